@@ -1,0 +1,5 @@
+namespace DataEngineer.Core;
+
+public static partial class InvoiceLines
+{
+}
