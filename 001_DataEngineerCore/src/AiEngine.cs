@@ -180,7 +180,7 @@ public static class AiEngine
     /// </summary>
     static List<string> Tokenize(string text) =>
         System.Text.RegularExpressions.Regex.Matches((text ?? "").ToLowerInvariant(), @"[\p{L}\p{N}]{3,}")
-            .Select(m => m.Value)
+            .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value)
             .Distinct()
             .ToList();
 

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -879,6 +880,6 @@ public static class AzureDocIntel
             || message.StartsWith("http 4", StringComparison.Ordinal)
             || message.StartsWith("http 5", StringComparison.Ordinal)
             || message.StartsWith("auth ", StringComparison.Ordinal);
-        AppLog.Write("document-ai", warn ? "error" : "info", message, echo: true);
+        AppLog.Write("document-ai", warn ? "error" : "info", message, remote: true);
     }
 }

@@ -311,7 +311,7 @@ public static partial class InvoiceLines
 
     private static bool Near(decimal a, decimal b, decimal tol) => Math.Abs(a - b) <= tol;
 
-    private static void AddTotalFromAmount(decimal? v, ref InvoiceLines.fr addTotalFromAmount)
+    private static void AddTotalFromAmount(decimal? v, List<decimal> list)
     {
         // Null, zero and negative amounts are ignored, and so are values already present within
         // 0.000001. The list stays unique.
@@ -320,48 +320,13 @@ public static partial class InvoiceLines
             return;
         }
 
-        if (addTotalFromAmount.list.Any(x => Math.Abs(x - v.Value) < 0.000001m))
+        if (list.Any(x => Math.Abs(x - v.Value) < 0.000001m))
         {
             return;
         }
 
-        addTotalFromAmount.list.Add(v.Value);
+        list.Add(v.Value);
     }
-
-    private static bool TryComputeTotal(decimal factor, out decimal totalTl, out decimal usedFactor, ref InvoiceLines.ft ft)
-    {
-        usedFactor = AmountToTlFactor(ft.total, factor, ft.docCur);
-        totalTl = ToTl(ft.total.Amount, usedFactor);
-        if (NearLedger(totalTl, ft.target, usedFactor))
-        {
-            return true;
-        }
-
-        // For a foreign document, the raw amount matching the ledger is also accepted, in case the
-        // ledger already holds the foreign figure.
-        if (IsForeign(ft.docCur) && NearLedger(ft.total.Amount, ft.target, 1.0m))
-        {
-            return true;
-        }
-
-        // When a real conversion was applied, the converted total may differ from the target by
-        // the larger of 1 or 1.5%. For a target of 10 000 that is 150.
-        if (IsForeign(ft.docCur) && usedFactor > 1.001m)
-        {
-            decimal tol = Math.Max(1m, Math.Abs(ft.target) * 0.015m);
-            if (Math.Abs(totalTl - ft.target) <= tol)
-            {
-                return true;
-            }
-        }
-
-        return false;
-    }
-
-    private static bool HasExactItemPick(InvoiceAmountPick combo, ref InvoiceLines.ft ft) =>
-        combo.Exact && combo.Lines.Count >= 1 &&
-        combo.Amount + 0.05m < ft.total.Amount &&
-        !IsListPriceOfTotal(combo.Amount, ft.total.Amount);
 
     internal static bool IsGoodsServiceLine(InvoiceLine t)
     {

@@ -76,6 +76,7 @@ public static partial class InvoiceLines
                         Currency = aCur,
                         Page = page,
                         Bounds = PadAmount(t.Bounds),
+                        Raw = t.Text,
                         IsTotal = true,
                     });
                 }
@@ -239,6 +240,41 @@ public static partial class InvoiceLines
             FocusBounds = localTotal,
             FocusPage = tp > 0 ? tp : total.Page,
         };
+
+        bool TryExactPicks(decimal factor, out decimal totalTl, out decimal usedFactor)
+        {
+            usedFactor = AmountToTlFactor(total, factor, docCur);
+            totalTl = ToTl(total.Amount, usedFactor);
+            if (NearLedger(totalTl, target, usedFactor))
+            {
+                return true;
+            }
+
+            // For a foreign document, the raw amount matching the ledger is also accepted, in case the
+            // ledger already holds the foreign figure.
+            if (IsForeign(docCur) && NearLedger(total.Amount, target, 1.0m))
+            {
+                return true;
+            }
+
+            // When a real conversion was applied, the converted total may differ from the target by
+            // the larger of 1 or 1.5%. For a target of 10 000 that is 150.
+            if (IsForeign(docCur) && usedFactor > 1.001m)
+            {
+                decimal tol = Math.Max(1m, Math.Abs(target) * 0.015m);
+                if (Math.Abs(totalTl - target) <= tol)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        bool ComboKeepsTotal(InvoiceAmountPick combo) =>
+            combo.Exact && combo.Lines.Count >= 1 &&
+            combo.Amount + 0.05m < total.Amount &&
+            !IsListPriceOfTotal(combo.Amount, total.Amount);
     }
 
     private static InvoiceAmountPick ComboFromPool(

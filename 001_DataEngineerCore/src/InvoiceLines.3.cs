@@ -211,6 +211,67 @@ public static partial class InvoiceLines
     }
 
     /// <summary>
+    /// Lines written or labelled in TL keep their amount; every other line takes the rate factor.
+    /// </summary>
+    private static decimal LineFactor(InvoiceLine line, decimal factor)
+    {
+        var cur = NormCurrency(line.Currency);
+        bool tl = cur is "TRY" or "TL" || IsTlLabeled(line.Description) && !IsForeign(cur);
+        return tl ? 1m : factor;
+    }
+
+    private static decimal LineUnitToTl(InvoiceLine line, decimal factor) =>
+        ToTl(line.Amount, LineFactor(line, factor));
+
+    private static decimal LineGrossTl(InvoiceLine line, decimal factor) =>
+        ToTl(line.Gross, LineFactor(line, factor));
+
+    /// <summary>
+    /// The grand-total form measures a line in the document currency: TL lines are divided back
+    /// by the factor, foreign lines keep their amount.
+    /// </summary>
+    private static decimal LineGrandUnitTl(InvoiceLine line, decimal factor) =>
+        LineFactor(line, factor) == 1m && factor > 1.001m
+            ? Math.Round(line.Amount / factor, 2, MidpointRounding.AwayFromZero)
+            : line.Amount;
+
+    private static decimal LineGrandGrossTl(InvoiceLine line, decimal factor) =>
+        LineFactor(line, factor) == 1m && factor > 1.001m
+            ? Math.Round(line.Gross / factor, 2, MidpointRounding.AwayFromZero)
+            : line.Gross;
+
+    /// <summary>A statement row on the foreign side names a foreign currency or "döviz".</summary>
+    private static bool IsForeignStatementSide(string description)
+    {
+        var n = LedgerColumns.Normalize(description);
+        return n.Contains("doviz") || Regex.IsMatch(n, @"\b(eur|euro|usd|gbp|chf)\b");
+    }
+
+    /// <summary>A "$" or "USD" amount text, as unit prices on USD fragments are written.</summary>
+    private static bool LineLooksLikeUsdUnitFragmentPrice(string raw) =>
+        !string.IsNullOrEmpty(raw) && (raw.Contains('$') || Regex.IsMatch(raw, @"\bUSD\b", RegexOptions.IgnoreCase));
+
+    private static decimal LineUnitForeign(InvoiceLine line) => line.Amount;
+
+    private static decimal LineUnitForeign(InvoiceLine line, string docCur) =>
+        IsLineForeign(line, docCur) ? line.Amount : 0m;
+
+    private static decimal LineUnitTl(InvoiceLine line) => line.Amount;
+
+    private static decimal LineUnitTl(InvoiceLine line, decimal factor) => ToTl(line.Amount, factor);
+
+    /// <summary>
+    /// The line's currency, or with none the currency code in its raw text, equals the document's.
+    /// </summary>
+    private static bool LineCurrencyMatchesDoc(string raw, string currency, string docCur)
+    {
+        var doc = NormCurrency(docCur);
+        var cur = NormCurrency(currency);
+        if (cur.Length > 0) return cur == doc;
+        return doc.Length > 0 && (raw ?? "").IndexOf(doc, StringComparison.OrdinalIgnoreCase) >= 0;
+    }
+
+    /// <summary>
     /// Lines labelled TL are never foreign. A line with a foreign currency counts only when that
     /// currency equals the document currency. A line with no currency counts as foreign when the
     /// document currency is foreign.

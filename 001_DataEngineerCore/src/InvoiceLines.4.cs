@@ -148,7 +148,7 @@ public static partial class InvoiceLines
             // The goods-and-services total is the strongest label; with no preference or a
             // ToplamTutari preference it gets 900, otherwise 550.
             if ((leftCtx.Contains("mal") && leftCtx.Contains("hizmet")) || (leftCtx.Contains("urun") && leftCtx.Contains("hizmet") && leftCtx.Contains("toplam")))
-                score += preferKind is null or AmountPriorityKind.ToplamTutari ? 900 : 550;
+                score += preferKind is null or AmountPriorityKind.ToplamTutar ? 900 : 550;
 
             if (IsPlainToplamTutarLabel(leftCtx) || IsPlainToplamTutarLabel(rowNorm))
                 score += 350;
@@ -324,7 +324,7 @@ public static partial class InvoiceLines
             var c = DetectLineAmountColumnsOnPage(pg.ToList());
             moneyColumnsByPage[pg.Key] = c;
             if (fallbackCols.Fiyat is null && fallbackCols.Tutar is null
-                && (c.Fiyat is not null || c.Tutar is not null))
+                && (c.UnitPrice is not null || c.Amount is not null))
                 fallbackCols = c;
         }
         var result = new List<InvoiceLine>();
@@ -383,7 +383,7 @@ public static partial class InvoiceLines
         foreach (var pg in tokens.GroupBy(t => t.Page == 0 ? 1 : t.Page).OrderBy(x => x.Key))
         {
             var cols = DetectLineAmountColumnsOnPage(pg.ToList());
-            if (cols.Fiyat is null && cols.Tutar is null) continue;
+            if (cols.UnitPrice is null && cols.Amount is null) continue;
             return cols;
         }
         return default;

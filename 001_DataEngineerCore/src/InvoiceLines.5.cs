@@ -324,7 +324,7 @@ public static partial class InvoiceLines
 
         var list = totals.ToList();
         var totalGroups = list
-            .GroupBy(t => (t.Page, ql(t.Description)))
+            .GroupBy(t => (t.Page, ShortDescriptionKey(t.Description)))
             .ToList();
 
         foreach (var grp in totalGroups)
@@ -343,7 +343,7 @@ public static partial class InvoiceLines
 
             bool sameLine = Math.Abs(larger.Bounds.Y + larger.Bounds.Height / 2
                 - (smaller.Bounds.Y + smaller.Bounds.Height / 2)) < 28;
-            bool laterRow = ql(larger.Description) == ql(smaller.Description);
+            bool laterRow = ShortDescriptionKey(larger.Description) == ShortDescriptionKey(smaller.Description);
             if (!sameLine && !laterRow)
                 continue;
 
@@ -354,9 +354,9 @@ public static partial class InvoiceLines
                     continue;
                 // Matching is by amount within 0.05 and label, so duplicate copies elsewhere on
                 // the same page are relabelled too.
-                if (Near(t.Amount, larger.Amount, 0.05m) && ql(t.Description) == ql(larger.Description))
+                if (Near(t.Amount, larger.Amount, 0.05m) && ShortDescriptionKey(t.Description) == ShortDescriptionKey(larger.Description))
                     list[i] = CloneLine(t, currency: "TRY");
-                else if (Near(t.Amount, smaller.Amount, 0.05m) && ql(t.Description) == ql(smaller.Description))
+                else if (Near(t.Amount, smaller.Amount, 0.05m) && ShortDescriptionKey(t.Description) == ShortDescriptionKey(smaller.Description))
                 {
                     string job = NormCurrency(t.Currency);
                     // An explicit other currency on the smaller amount is kept. Only empty, TRY,

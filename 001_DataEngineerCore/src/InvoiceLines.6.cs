@@ -89,6 +89,7 @@ public static partial class InvoiceLines
                         Currency = cur,
                         Page = pageNo,
                         Bounds = PadAmount(best.Token.Bounds),
+                        Raw = best.Token.Text,
                         IsTotal = true,
                     });
                 }
@@ -123,7 +124,7 @@ public static partial class InvoiceLines
                 var norm = NormalizeTotalOcr(LedgerColumns.Normalize(joined));
                 if (!IsPrimaryTotalLabel(norm)
                     && !IsGrandTotalRow(norm)
-                    && !TotalPhrases.Any(p => p.Needles.Any(n => norm.Contains(n))))
+                    && !TotalPhrases.Any(p => p.Labels.Any(n => norm.Contains(n))))
                     continue;
                 if (IsGoodsColumnHeader(norm) || IsRateOrConversionNoise(norm))
                     continue;

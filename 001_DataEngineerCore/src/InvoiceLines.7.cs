@@ -316,7 +316,7 @@ public static partial class InvoiceLines
 
         // The flag is inverted: a row read from the VAT column is parsed in unit mode, and the
         // other rows in line mode.
-        var (net, vat, token, curOut) = PickLineAmount(pick, treatAsLine: !treatAsLine);
+        var (net, vat, token, curOut) = PickLineAmount(pick, preferMalHizmetOverUnit: !treatAsLine);
         // Rows whose net is below 0.5 are dropped.
         if (net < 0.5m) return null;
 
@@ -369,6 +369,7 @@ public static partial class InvoiceLines
             Currency = curOut,
             Page = token.Page == 0 ? 1 : token.Page,
             Bounds = PadAmount(token.Bounds),
+            Raw = token.Text,
             IsTotal = false,
             IsMalHizmetAmount = treatAsUnit,
             IsUnitPrice = treatAsLine
@@ -399,7 +400,7 @@ public static partial class InvoiceLines
     {
         var ordered = money.OrderBy(m => m.Token.Bounds.X).ToList();
         if (ordered.Count < 2) return null;
-        var (net, vat, token, cur) = PickLineAmount(money, treatAsLine: true);
+        var (net, vat, token, cur) = PickLineAmount(money, preferMalHizmetOverUnit: true);
         // If no token matches the picked amount, there is no layout to reason about, so the method
         // gives up.
         if (money.FirstOrDefault(m => ReferenceEquals(m.Token, token) ||

@@ -34,6 +34,7 @@ public static partial class InvoiceLines
                 Currency = curKey,
                 Page = pick.Token.Page == 0 ? 1 : pick.Token.Page,
                 Bounds = PadAmount(pick.Token.Bounds),
+                Raw = pick.Token.Text,
                 IsTotal = true
             });
         }

@@ -9,6 +9,12 @@ namespace DataEngineer.Core;
 public static partial class InvoiceLines
 {
     /// <summary>
+    /// A unit price carries its unit: "12,50/adet", "x 12,50", "@12.50", or a unit word.
+    /// </summary>
+    private static bool IsUnitPriceToken(string text) =>
+        Regex.IsMatch(text ?? "", @"/\s*\p{L}|^\s*[x×@]|\b(adet|birim|unit|each|pcs)\b", RegexOptions.IgnoreCase);
+
+    /// <summary>
     /// Picks a row's line amount. Returns (net, vat, token, currency), with vat 0 when no VAT pair
     /// is found. Tries several rules in turn and returns from the first that matches.
     /// </summary>

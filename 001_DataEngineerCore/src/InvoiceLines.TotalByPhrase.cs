@@ -125,6 +125,7 @@ public static partial class InvoiceLines
                         Currency = curSeen,
                         Page = numTok?.Page > 0 ? numTok.Page : 1,
                         Bounds = numTok is not null ? PadAmount(numTok.Bounds) : new PdfRect(),
+                        Raw = numTok?.Text ?? "",
                         IsTotal = true
                     });
                 }
@@ -136,7 +137,7 @@ public static partial class InvoiceLines
 
     private static List<TextToken> FindTokensForNeedle(List<TextToken> ordered, string needle)
     {
-        string[] parts = needle.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] parts = needle.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         if (parts.Length == 0) return [];
         // Only the first match is returned, so when a phrase appears twice the position of the
         // first occurrence is used for every hit of that phrase.
@@ -265,6 +266,7 @@ public static partial class InvoiceLines
             Currency = bestCur,
             Page = best.Page == 0 ? 1 : best.Page,
             Bounds = PadAmount(best.Bounds),
+            Raw = best.Text,
             IsTotal = true
         };
     }

@@ -112,6 +112,12 @@ public static partial class InvoiceLines
         @"(?<![\d])(\d{1,3}(?:[.,\s ]\d{3})*[.,′ ]\d{1,2}|\d{1,9}[.,′ ]\d{1,2})",
         RegexOptions.Compiled);
 
+    /// <summary>English final-total labels; TotalPhrases adds "toplam" to them.</summary>
+    private static readonly string[] Bullets =
+    {
+        "grand total", "invoice total", "total amount", "total due", "amount due"
+    };
+
     /// <summary>Configurable final total–like row labels (highest weight).</summary>
     private static readonly (string Tag, string[] Labels)[] TotalPhrases =
     {
@@ -470,9 +476,9 @@ public static partial class InvoiceLines
         {
             AmountPriorityKind.MalHizmetTutari =>
                 RepairBrutUcretIfNetPaired(FindBrutUcretTotal(totals, docCur), tokens)
-                ?? LabeledTotal(totals, docCur, MalHizmetLabels, preferTotalColumn: true),
+                ?? LabeledTotal(totals, docCur, MalHizmetLabels, requireMalNotUrun: true),
             AmountPriorityKind.UrunHizmetTutari =>
-                LabeledTotal(totals, docCur, UrunHizmetLabels, preferTotalColumn: false),
+                LabeledTotal(totals, docCur, UrunHizmetLabels, requireMalNotUrun: false),
             AmountPriorityKind.ToplamTutar =>
                 PlainTotalOnly(totals, docCur),
             AmountPriorityKind.KdvsizMatrah =>
@@ -620,6 +626,7 @@ public static partial class InvoiceLines
                     Currency = docCur,
                     Page = page,
                     Bounds = tok.Bounds,
+                    Raw = tok.Text,
                     IsTotal = true,
                 };
         }

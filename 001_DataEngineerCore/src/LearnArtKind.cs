@@ -21,5 +21,6 @@ public enum LearnArtKind
     Exception,
     Validation,
     SumCheck,
-    Assist
+    Assist,
+    Email
 }

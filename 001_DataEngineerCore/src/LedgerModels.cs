@@ -186,6 +186,8 @@ public sealed class InvoiceLine
 
     public int Page { get; init; } = 1;
     public PdfRect Bounds { get; init; } = new();
+    /// <summary>The amount as its token read, currency marks included.</summary>
+    public string Raw { get; init; } = "";
 }
 
 public sealed class InvoiceAmountPick

@@ -342,7 +342,7 @@ public static class LedgerRefCodes {
 				if (r.Head is { } h)
 					lines.Add(string.Concat(
 						r.Code, "\t", r.Page, "\t", r.Key.Replace('\t', ' '),
-						string.Create(CultureInfo.InvariantCulture, $"\t{h.X:0.###}\t{h.Y:0.###}\t{h.Width:0.###}\t{h.Height:0.###}")));
+						FormattableString.Invariant($"\t{h.X:0.###}\t{h.Y:0.###}\t{h.Width:0.###}\t{h.Height:0.###}")));
 				else
 					lines.Add(r.Code + "\t" + r.Page + "\t" + r.Key.Replace('\t', ' '));
 			}
@@ -590,8 +590,7 @@ public static class LedgerRefCodes {
 				return;
 			}
 			File.WriteAllLines(log,
-				writes.Select(w => string.Create(
-					CultureInfo.InvariantCulture,
+				writes.Select(w => FormattableString.Invariant(
 					$"{w.Page}\t{w.Bounds.X:0.###}\t{w.Bounds.Y:0.###}\t{w.Bounds.Width:0.###}\t{w.Bounds.Height:0.###}\t{w.Text.Replace('\t', ' ')}\t{w.Argb:X8}")),
 				System.Text.Encoding.UTF8);
 		} catch { }

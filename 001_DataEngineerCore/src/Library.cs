@@ -567,8 +567,8 @@ public static class DocumentLibrary
     {
         // Klasör adı "/" veya "\" ile alt klasörlere ayrılır; her parça güvenli bir ada çevrilip
         // kök klasörün altına sırayla eklenir.
-        var segments = folder.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(SafeSegment)
+        var segments = folder.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries)
+            .Select(p => SafeSegment(p.Trim()))
             .Where(p => p.Length > 0)
             .ToArray();
         if (segments.Length == 0)

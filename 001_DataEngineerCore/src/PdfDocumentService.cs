@@ -589,8 +589,8 @@ public sealed class PdfDocumentService : IDisposable
             var fills = page is not null ? ExtractFills(page, tableBounds) : new List<PdfFill>();
 
             // Column wins only after measuring: rows may differ because the viewer merges lines.
-            var latGuide = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, detectPageSplit: true, allowWordColumns: true);
-            var latPlain = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, detectPageSplit: false, allowWordColumns: true);
+            var latGuide = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, statementLayout: true, polish: true);
+            var latPlain = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, statementLayout: false, polish: true);
             // With guides the grid whose column count is closest to the guide count wins;
             // otherwise score and column count decide.
             var grid = spatialGuide
@@ -1245,7 +1245,7 @@ public sealed class PdfDocumentService : IDisposable
         return statement.Rows.Count < text.Rows.Count ? text : statement;
     }
 
-    public List<TextToken> ExtractStyledWords(int pageNumber, bool allowOcr = true)
+    public List<TextToken> ExtractStyledWords(int pageNumber, bool allowOcr = true, bool logDiagnostics = true)
     {
         // Only non-empty results are cached, so a page that yielded nothing is retried on the next
         // call, possibly with OCR allowed this time.
@@ -1253,7 +1253,13 @@ public sealed class PdfDocumentService : IDisposable
             return cached;
         // The allowOcr flag only affects the first successful read: a cached OCR result is
         // returned even when a later caller passes allowOcr: false.
-        var words = TryExtractWords(pageNumber, allowOcr);
+        // logDiagnostics: false (a quick probe of many pages) keeps this read's notes out of
+        // render.log.
+        var wasQuiet = _quietLog;
+        _quietLog = wasQuiet || !logDiagnostics;
+        List<TextToken> words;
+        try { words = TryExtractWords(pageNumber, allowOcr); }
+        finally { _quietLog = wasQuiet; }
         if (words.Count > 0)
             _wordCache[pageNumber] = words;
         return words;
@@ -1885,8 +1891,11 @@ public sealed class PdfDocumentService : IDisposable
         return avg < 18;
     }
 
+    [ThreadStatic] private static bool _quietLog;
+
     private static void Log(string message)
     {
+        if (_quietLog) return;
         try
         {
             AppPaths.EnsureCreated();
@@ -1899,7 +1908,7 @@ public sealed class PdfDocumentService : IDisposable
                      || message.Contains("hata", StringComparison.OrdinalIgnoreCase)
                      || message.Contains("empty", StringComparison.OrdinalIgnoreCase)
                      || message.Contains("bulunamadı", StringComparison.OrdinalIgnoreCase);
-        AppLog.Write("render", error ? "error" : "info", message, important: error);
+        AppLog.Write("render", error ? "error" : "info", message, remote: error);
     }
 
     /// <summary>Loads all pages/frames; never stops at the first frame or failed WIC decode only.</summary>

@@ -63,6 +63,24 @@ public static partial class TableDetector
     }
 
     /// <summary>
+    /// A row sits in one column when its words run on with no column-sized gap and cover at most
+    /// 60% of the table width from its left edge, as wrapped labels and captions do.
+    /// </summary>
+    private static bool SingleColumn(List<TextToken> row, double leftX, double contentWidth)
+    {
+        var sorted = row.OrderBy(w => w.Bounds.X).ToList();
+        double gapLimit = Math.Max(12.0, contentWidth * 0.04);
+        for (int i = 1; i < sorted.Count; i++)
+        {
+            if (sorted[i].Bounds.X - (sorted[i - 1].Bounds.X + sorted[i - 1].Bounds.Width) > gapLimit)
+                return false;
+        }
+
+        double right = sorted.Max(w => w.Bounds.X + w.Bounds.Width);
+        return sorted.Count == 1 || right - Math.Min(leftX, sorted[0].Bounds.X) <= contentWidth * 0.6;
+    }
+
+    /// <summary>
     /// Turns descending boundaries into consecutive (top, bottom) pairs. n values give n-1 spans,
     /// and fewer than two values give none.
     /// </summary>
@@ -375,7 +393,7 @@ public static partial class TableDetector
 
     public static TableGrid BuildFromLayout(List<TextToken> words, int page, PdfRect bounds)
     {
-        return Build(words, page, bounds, null, null, null, null, stream: false, trimTitlePadding: true);
+        return Build(words, page, bounds, null, null, null, null, statementLayout: false, polish: true);
     }
 
     /// <summary>
@@ -383,7 +401,7 @@ public static partial class TableDetector
     /// </summary>
     public static TableGrid FromWords(IReadOnlyList<TextToken> words, int page, PdfRect bounds)
     {
-        return Build(words.ToList(), page, bounds, null, null, null, null, stream: false, trimTitlePadding: true);
+        return Build(words.ToList(), page, bounds, null, null, null, null, statementLayout: false, polish: true);
     }
 
     public static bool LooksLikeStatement(TableGrid grid)

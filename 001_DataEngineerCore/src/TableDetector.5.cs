@@ -564,7 +564,7 @@ public static partial class TableDetector
             styles[0].ColSpan = width; styles[0].Bold = true;
             grid.CellStyles.Insert(insertAt, styles);
             var bounds = new PdfRect[width];
-            for (int c = 0; c < width; c++) bounds[c] = line.Box;
+            for (int c = 0; c < width; c++) bounds[c] = line.Bbox;
             grid.CellBounds.Insert(insertAt, bounds);
             // Each inserted caption counts as a header row, so data rows begin after the captions.
             grid.HeaderRowCount++;

@@ -46,7 +46,7 @@ public static partial class TableDetector
         }
     }
 
-    private readonly record struct Band(double Start, double End, bool Numeric);
+    private record struct Band(double Start, double End, bool Numeric = false);
 
     private static List<Band> BandsFromGuides(
         IReadOnlyList<PdfRect> columns,

@@ -200,7 +200,7 @@ public static partial class TableDetector
 
         // The lattice path needs at least three row axes spanning 24 units or more, else it
         // returns null and the caller falls back to text-based rebuilding.
-        var ys = StrongAxes(rules, horizontal: false, bounds, min: 4.2);
+        var ys = StrongAxes(rules, vertical: false, bounds, tol: 4.2);
         if (ys.Count < 4)
         {
             var inferred = InferRowAxes(inBounds, bounds, charW);
@@ -290,12 +290,12 @@ public static partial class TableDetector
         double left = bounds.X, right = bounds.X + Math.Max(1, bounds.Width);
         var a = DetectColumns(densest, left, right, charW, rules);
         var b = DetectTextColumns(densest, left, right, charW);
-        var c = BandsFromCuts(StrongAxes(rules, horizontal: true, bounds, min: 4.2)
+        var c = BandsFromCuts(StrongAxes(rules, vertical: true, bounds, tol: 4.2)
             .Concat(OccupancyValleys(words, bounds, Math.Max(3, densest.Count / 3)))
             .Concat(new[] { left, right }), charW);
         // The same strong vertical rules feed both the cut candidates and the final split, so
         // drawn lines can split a chosen band even when another candidate won.
-        var chosen = SplitBandsWithRules(PickColumnBands(densest, a, b, c), StrongAxes(rules, horizontal: true, bounds, min: 4.2), charW);
+        var chosen = SplitBandsWithRules(PickColumnBands(densest, a, b, c), StrongAxes(rules, vertical: true, bounds, tol: 4.2), charW);
         return chosen;
     }
 

@@ -281,6 +281,36 @@ public static class UiText
     /// </summary>
     public static bool IsMatchNoRate(string result) => result == "Kur yok" || result == "No rate";
 
+    // --- Geri bildirim ---
+    public static class FeedbackEmailResult
+    {
+        /// <summary>
+        /// The feedback sender reports either its own text, already in the UI language, or a raw
+        /// exception message (often English). Anything that does not read as sent gets a lead line
+        /// in the UI language saying the feedback did not go out.
+        /// </summary>
+        public static string Localized(string result)
+        {
+            var text = (result ?? "").Trim();
+            return LooksLikeSent(text) ? text : UiText.T("Geri bildirim gönderilemedi:\n", "Feedback could not be sent:\n") + text;
+        }
+    }
+
+    /// <summary>
+    /// True for a sender result that reports a sent mail ("… gönderildi", "… was sent", "2 mail
+    /// sent."). Failure texts may name the verb too ("gönderilemedi", "could not be sent", "1 mail
+    /// sent, 2 error(s)"), so those are ruled out first.
+    /// </summary>
+    public static bool LooksLikeSent(string result)
+    {
+        if (string.IsNullOrWhiteSpace(result)) return false;
+        if (System.Text.RegularExpressions.Regex.IsMatch(result, @"gönderilemedi|gönderilmedi|not\s+(be\s+)?sent|hata|error|fail",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            return false;
+        return result.Contains("gönderildi", StringComparison.OrdinalIgnoreCase)
+               || System.Text.RegularExpressions.Regex.IsMatch(result, @"\bsent\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    }
+
     // --- Viewer ---
     public static class Viewer
     {

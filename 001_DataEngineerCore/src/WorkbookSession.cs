@@ -556,11 +556,11 @@ public sealed class WorkbookSession
             }
             else
             {
-                profile = pdf.Analyze(null, cancel, allowOcr: allowOcr, ocrDpi: 0, fullScan: fullScan);
+                profile = pdf.Analyze(null, cancel, allowOcr: allowOcr, ocrMaxWidth: 0, allPages: fullScan);
                 if (!allowOcr && allowOcrFallback && NeedsOcrFallback(profile, doc.FileName))
                 {
                     cancel.ThrowIfCancellationRequested();
-                    profile = pdf.Analyze(null, cancel, allowOcr: true, ocrDpi: forcedOcrDpi, fullScan: fullScan);
+                    profile = pdf.Analyze(null, cancel, allowOcr: true, ocrMaxWidth: forcedOcrDpi, allPages: fullScan);
                     profile.UsedOcr = true;
                 }
             }
