@@ -512,3 +512,255 @@ public static partial class InvoiceLines
         return false;
     }
 }
+
+/// <summary>
+/// Draws PDF pages through Windows.Data.Pdf. One loaded document is kept per path (a failed load
+/// too, so a broken file is not read again on every size request) until Release.
+/// </summary>
+public static class WindowsPdfRenderer
+{
+    private static readonly ConcurrentDictionary<string, Lazy<Windows.Data.Pdf.PdfDocument?>> Documents = new(StringComparer.Ordinal);
+
+    private static Windows.Data.Pdf.PdfDocument? Load(string path) =>
+        Documents.GetOrAdd(Path.GetFullPath(path), full => new Lazy<Windows.Data.Pdf.PdfDocument?>(() =>
+        {
+            try
+            {
+                var file = StorageFile.GetFileFromPathAsync(full).AsTask().GetAwaiter().GetResult();
+                return Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file).AsTask().GetAwaiter().GetResult();
+            }
+            catch
+            {
+                return null;
+            }
+        })).Value;
+
+    /// <summary>
+    /// Writes each page's upright size in points into the arrays (indexed by page number, index 0
+    /// unused); false when the file cannot be read.
+    /// </summary>
+    public static bool TryCopySizes(string path, double[] widthsPts, double[] heightsPts)
+    {
+        var doc = Load(path);
+        if (doc is null) return false;
+        int count = Math.Min((int)doc.PageCount, Math.Min(widthsPts.Length, heightsPts.Length) - 1);
+        for (int p = 1; p <= count; p++)
+        {
+            using var page = doc.GetPage((uint)(p - 1));
+            // Windows gives sizes in DIPs, 96 per inch; a point is 1/72 inch.
+            widthsPts[p] = page.Size.Width * 72 / 96;
+            heightsPts[p] = page.Size.Height * 72 / 96;
+        }
+        return count > 0;
+    }
+
+    /// <summary>
+    /// Draws a page maxWidth pixels wide; null for a page the file does not have or when drawing
+    /// takes longer than timeoutMs. The picture is upright as the page is shown (its /Rotate
+    /// applied), which is also the frame of PdfPig's words and of TryCopySizes; so a page stored
+    /// on its side already comes out landscape and rotateToLandscape asks for nothing more.
+    /// </summary>
+    public static WindowsBitmap? Render(string path, int page, int maxWidth, int timeoutMs, bool rotateToLandscape)
+    {
+        var work = Task.Run(() =>
+        {
+            var doc = Load(path);
+            if (doc is null || page < 1 || page > doc.PageCount) return null;
+            using var pdfPage = doc.GetPage((uint)(page - 1));
+            int width = Math.Max(1, maxWidth);
+            int height = Math.Max(1, (int)Math.Round(width * pdfPage.Size.Height / Math.Max(1, pdfPage.Size.Width)));
+            using var stream = new InMemoryRandomAccessStream();
+            pdfPage.RenderToStreamAsync(stream, new PdfPageRenderOptions { DestinationWidth = (uint)width, DestinationHeight = (uint)height })
+                .AsTask().GetAwaiter().GetResult();
+            stream.Seek(0);
+            // The copy lets the stream go: a GDI+ image needs its stream for as long as it lives.
+            using var image = System.Drawing.Image.FromStream(stream.AsStream());
+            return new WindowsBitmap(image);
+        });
+        return work.Wait(timeoutMs) ? work.Result : null;
+    }
+
+    public static void Release(string path) => Documents.TryRemove(Path.GetFullPath(path), out _);
+}
+
+/// <summary>
+/// Turns a Word file into a PDF beside it ("name.docx.pdf", so no PDF of the user's is
+/// overwritten), made again only when the Word file is newer. Paragraphs and table rows are
+/// laid out in order on A4 pages, a row's cells side by side in equal columns; pictures and
+/// styling are left out. A .docx is read as its XML; a binary .doc through the antiword program
+/// where that is installed.
+/// </summary>
+public static class WordPdfConverter
+{
+    private const double PageWidth = 595, PageHeight = 842, Margin = 56, FontSize = 11, LineHeight = 14;
+    private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+
+    public static string EnsurePdf(string wordPath)
+    {
+        var pdf = wordPath + ".pdf";
+        if (File.Exists(pdf) && File.GetLastWriteTimeUtc(pdf) >= File.GetLastWriteTimeUtc(wordPath))
+            return pdf;
+        // A .doc that is really a zip is a renamed .docx.
+        var rows = IsZip(wordPath) ? DocxRows(wordPath) : DocRows(wordPath);
+        var font = FindTrueTypeFont();
+        byte[] bytes;
+        try { bytes = Layout(rows, font); }
+        catch when (font is not null)
+        {
+            // A font PdfPig cannot embed: the built-in Helvetica does instead.
+            bytes = Layout(rows, null);
+        }
+        File.WriteAllBytes(pdf, bytes);
+        return pdf;
+    }
+
+    private static bool IsZip(string path)
+    {
+        using var s = File.OpenRead(path);
+        return s.ReadByte() == 'P' && s.ReadByte() == 'K';
+    }
+
+    /// <summary>Body paragraphs and table rows in document order; each row is a list of cell texts.</summary>
+    private static List<List<string>> DocxRows(string path)
+    {
+        XDocument xml;
+        using (var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read))
+        {
+            var entry = zip.GetEntry("word/document.xml")
+                ?? throw new InvalidDataException(UiLang.T("Word belgesinde metin yok: ", "The Word file has no document text: ") + Path.GetFileName(path));
+            using var s = entry.Open();
+            xml = XDocument.Load(s);
+        }
+        var rows = new List<List<string>>();
+        void Walk(XElement e)
+        {
+            if (e.Name == W + "p")
+                rows.Add(new List<string> { ParagraphText(e) });
+            else if (e.Name == W + "tr")
+                rows.Add(e.Elements(W + "tc").Select(tc => string.Join("\n", tc.Descendants(W + "p").Select(ParagraphText))).ToList());
+            else
+                foreach (var child in e.Elements()) Walk(child);
+        }
+        Walk(xml.Root!);
+        return rows;
+    }
+
+    private static string ParagraphText(XElement p)
+    {
+        var sb = new System.Text.StringBuilder();
+        foreach (var e in p.Descendants())
+        {
+            if (e.Name == W + "t") sb.Append(e.Value);
+            else if (e.Name == W + "tab") sb.Append("    ");
+            else if (e.Name == W + "br" || e.Name == W + "cr") sb.Append('\n');
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>antiword writes the text of a Word 97-2003 file, one paragraph a line with -w 0.</summary>
+    private static List<List<string>> DocRows(string path)
+    {
+        try
+        {
+            var info = new System.Diagnostics.ProcessStartInfo("antiword", "-m UTF-8.txt -w 0 \"" + path + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+                CreateNoWindow = true,
+            };
+            using var process = System.Diagnostics.Process.Start(info)!;
+            var text = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new InvalidDataException(process.StandardError.ReadToEnd().Trim());
+            return text.Replace("\r", "").Split('\n').Select(l => new List<string> { l }).ToList();
+        }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException(
+                UiLang.T("Eski Word (.doc) dosyası PDF'e çevrilemedi; .docx olarak kaydedin: ",
+                    "The old Word (.doc) file could not be turned into a PDF; save it as .docx: ") + Path.GetFileName(path), ex);
+        }
+    }
+
+    /// <summary>A TrueType font with Turkish letters (Arial on Windows, DejaVu Sans on Debian), else null.</summary>
+    private static byte[]? FindTrueTypeFont()
+    {
+        var candidates = new[]
+        {
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts", "arial.ttf"),
+            "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf",
+        };
+        var found = candidates.FirstOrDefault(File.Exists);
+        return found is null ? null : File.ReadAllBytes(found);
+    }
+
+    private static byte[] Layout(List<List<string>> rows, byte[]? trueType)
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = trueType is null ? builder.AddStandard14Font(Standard14Font.Helvetica) : builder.AddTrueTypeFont(trueType);
+        var page = builder.AddPage(PageWidth, PageHeight);
+        double y = PageHeight - Margin - FontSize;
+        foreach (var row in rows.Where(r => r.Count > 0))
+        {
+            double cellWidth = (PageWidth - 2 * Margin) / row.Count;
+            var cells = row.Select(c => Wrap(page, font, trueType is null ? Fold(c) : c, cellWidth - 6)).ToList();
+            int lines = Math.Max(1, cells.Max(c => c.Count));
+            for (int i = 0; i < lines; i++)
+            {
+                if (y < Margin)
+                {
+                    page = builder.AddPage(PageWidth, PageHeight);
+                    y = PageHeight - Margin - FontSize;
+                }
+                for (int c = 0; c < cells.Count; c++)
+                    if (i < cells[c].Count && cells[c][i].Length > 0)
+                        page.AddText(cells[c][i], FontSize, new PdfPoint(Margin + c * cellWidth, y), font);
+                y -= LineHeight;
+            }
+        }
+        return builder.Build();
+    }
+
+    /// <summary>Breaks text into lines no wider than width points, at spaces where it can.</summary>
+    private static List<string> Wrap(PdfPageBuilder page, PdfDocumentBuilder.AddedFont font, string text, double width)
+    {
+        double Measure(string s)
+        {
+            var letters = page.MeasureText(s, FontSize, new PdfPoint(0, 0), font);
+            return letters.Count == 0 ? 0 : letters[letters.Count - 1].EndBaseLine.X - letters[0].StartBaseLine.X;
+        }
+        var lines = new List<string>();
+        foreach (var hard in text.Split('\n'))
+        {
+            var line = "";
+            foreach (var word in new string(hard.Where(ch => !char.IsControl(ch)).ToArray()).Split(' '))
+            {
+                var next = line.Length == 0 ? word : line + " " + word;
+                if (line.Length > 0 && Measure(next) > width)
+                {
+                    lines.Add(line);
+                    next = word;
+                }
+                // A word wider than the column alone is cut where it stops fitting.
+                while (next.Length > 1 && Measure(next) > width)
+                {
+                    int cut = next.Length - 1;
+                    while (cut > 1 && Measure(next.Substring(0, cut)) > width) cut--;
+                    lines.Add(next.Substring(0, cut));
+                    next = next.Substring(cut);
+                }
+                line = next;
+            }
+            lines.Add(line.TrimEnd());
+        }
+        return lines;
+    }
+
+    /// <summary>PdfPig's built-in Helvetica writes ASCII only: letters lose their marks ("Şığ" to "Sig"), other signs become '?'.</summary>
+    private static string Fold(string text) => new(text.Select(ch =>
+        ch < 0x80 ? ch
+        : ch == 'ı' ? 'i'
+        : ch.ToString().Normalize(System.Text.NormalizationForm.FormD)[0] is var b && b < 0x80 ? b : '?').ToArray());
+}

@@ -9,5 +9,6 @@ public enum ExcelValueKind
     Text,
     Number,
     Date,
-    Percent
+    Percent,
+    Error
 }

@@ -134,6 +134,11 @@ public static class InvoiceAnalyzer
         return TryParseDate(t);
     }
 
+    /// <summary>
+    /// Reads the invoice pages (slip pages left out): number after its label (or a GİB number),
+    /// issue date, seller, VKN/TCKN, the total InvoiceLines finds (Ödenecek Tutar first), its
+    /// currency and a printed rate.
+    /// </summary>
     public static DocumentProfile FromTokens(List<TextToken> tokens, string? fullText, string? fileName = null)
     {
         tokens ??= new List<TextToken>();
@@ -144,20 +149,21 @@ public static class InvoiceAnalyzer
         var rows = RowsOf(page);
         var lines = rows.Count > 0 ? rows.Select(r => r.Text).ToList() : text.Split('\n').ToList();
         var pageText = string.Join("\n", lines);
-        var currency = page.Count > 0 ? InvoiceLines.DocumentCurrency(page) : "";
+        var docCur = page.Count > 0 ? Cur(InvoiceLines.DocumentCurrency(page)) : "";
         var number = LabelledNumber(lines) ?? (GibNumber.Match(pageText) is { Success: true } g ? g.Groups[1].Value : null);
-        var amount = TotalOf(page, currency);
+        var total = TotalOf(page, docCur);
+        var currency = total?.Currency is { Length: > 0 } code ? Cur(code) : docCur;
         return new DocumentProfile
         {
             Tokens = tokens,
             FullText = fullText ?? text,
             IsInvoice = !slip && (IsLikelyInvoice(text, fileName) || HasForeignInvoiceBody(text) || HasTravelTicketBody(text)
-                                  || number != null && amount != null),
+                                  || number != null && total != null),
             InvoiceNumber = number,
             Date = DateOfLines(lines),
             Vendor = VendorOf(rows),
             TaxId = TaxIdLabel.Match(LedgerColumns.Normalize(pageText)) is { Success: true } tax ? tax.Groups[1].Value : null,
-            Amount = amount?.ToString("N2", CultureInfo.GetCultureInfo("tr-TR")),
+            Amount = total?.Amount.ToString("N2", CultureInfo.GetCultureInfo("tr-TR")),
             Currency = currency.Length > 0 ? currency : null,
             FxRate = PickPrintedRatePublic(pageText, page),
         };
@@ -347,20 +353,22 @@ public static class InvoiceAnalyzer
             .Select(m => m.Groups[1].Value.TrimEnd('-', '/'))
             .FirstOrDefault(v => v.Any(char.IsDigit));
 
-    /// <summary>Payable total first (Ödenecek Tutar, Amount Due), then the grand total, then the largest; in the document's currency.</summary>
-    private static decimal? TotalOf(IReadOnlyList<TextToken> tokens, string currency)
+    /// <summary>
+    /// Payable total first (Ödenecek Tutar, Amount Due), then the grand total, then any; a total in
+    /// the page's foreign currency before others, then the largest.
+    /// </summary>
+    private static InvoiceLine? TotalOf(IReadOnlyList<TextToken> tokens, string currency)
     {
         if (tokens.Count == 0) return null;
-        static string Cur(string c) => c.ToUpperInvariant() is "TL" or "YTL" ? "TRY" : c.ToUpperInvariant();
-        var totals = InvoiceLines.ExtractTotals(tokens, currency.Length > 0 ? currency : null).Where(t => t.Amount > 0).ToList();
-        var own = totals.Where(t => t.Currency.Length == 0 || Cur(t.Currency) == Cur(currency)).ToList();
-        if (own.Count > 0) totals = own;
-        return totals
+        return InvoiceLines.ExtractTotals(tokens, currency.Length > 0 ? currency : null)
+            .Where(t => t.Amount > 0)
             .OrderBy(t => PayableLabel.IsMatch(LedgerColumns.Normalize(t.Description)) ? 0 : GrandLabel.IsMatch(LedgerColumns.Normalize(t.Description)) ? 1 : 2)
+            .ThenByDescending(t => currency is not ("" or "TRY") && Cur(t.Currency) == currency)
             .ThenByDescending(t => t.Amount)
-            .Select(t => (decimal?)t.Amount)
             .FirstOrDefault();
     }
+
+    private static string Cur(string code) => code.ToUpperInvariant() is "TL" or "YTL" ? "TRY" : code.ToUpperInvariant();
 
     /// <summary>The seller: the first company-looking row (A.Ş., Ltd. Şti., Inc, GmbH) above the buyer block («Sayın», «Bill To»).</summary>
     private static string? VendorOf(List<Row> rows)

@@ -87,10 +87,11 @@ public static partial class InvoiceLines
             }
         }
 
-        // Last resort: the smallest value at most 55% of the largest. First throws when no value
-        // qualifies. ThenByDescending has no effect after ordering by the same key.
+        // Last resort: the smallest value at most 55% of the largest, or the largest itself when no
+        // value qualifies (a row with one amount). ThenByDescending has no effect after ordering by
+        // the same key.
         var top = desc[0];
-        var prefer = desc.Where(v => v <= top * 0.55m).OrderBy(v => v).ThenByDescending(v => v).First();
+        var prefer = desc.Where(v => v <= top * 0.55m).OrderBy(v => v).ThenByDescending(v => v).DefaultIfEmpty(top).First();
         var amount = money.OrderByDescending(m => m.Token.Bounds.X).First(m => m.Value == prefer);
         return (prefer, 0m, amount.Token, amount.Currency);
     }

@@ -1,6 +1,6 @@
 namespace DataEngineer.Core;
 
-public enum SnipKind { Text, Table, Exception, SumCheck, Validation, Web, FormField, Comment, Image }
+public enum SnipKind { Text, Table, Exception, SumCheck, Validation, Web, FormField, Comment, Image, Identifier, LookupChoices }
 
 /// <summary>
 /// None, TableScan, TextTable and Reference have no same-named SnipKind, so modes and kinds don't
@@ -10,4 +10,4 @@ public enum SnipMode { None, Text, Table, TableScan, TextTable, Image, Exception
 
 public enum TableEditMode { None, Columns, Rows, Cells }
 
-public enum TableRowKind { Data, Header, Section, Title }
+public enum TableRowKind { Data, Header, Section, Title, Total }

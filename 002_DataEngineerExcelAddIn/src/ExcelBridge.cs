@@ -378,7 +378,7 @@ internal static class ExcelBridge
         var address = CellRef.ToAddress(cell.Column, cell.Row);
         // These kinds are forced to text so values such as ids or error text are not turned into
         // numbers or dates.
-        var textOnly = kind is SnipKind.Table or SnipKind.Error or SnipKind.Text or SnipKind.Identifier;
+        var textOnly = kind is SnipKind.Table or SnipKind.Exception or SnipKind.Text or SnipKind.Identifier;
         var parsed = ExcelValue.Parse(value, textOnly ? ExcelParseOptions.TextOnly : ExcelParseOptions.Default);
 
         Excel.Application app = App;
@@ -501,7 +501,7 @@ internal static class ExcelBridge
             // The cell under the picture gets a text label, so the link result points to a
             // non-empty cell.
             SafeSet(cell, label);
-            try { StyleSnipCell(cell, SnipKind.PictureLike); } catch { }
+            try { StyleSnipCell(cell, SnipKind.Image); } catch { }
             try
             {
                 var logPath = Path.Combine(AppPaths.LogsRoot, "viewer.log");
@@ -773,7 +773,7 @@ internal static class ExcelBridge
         cell.Font.ColorIndex = Excel.XlColorIndex.xlColorIndexAutomatic;
         cell.Font.Underline = Excel.XlUnderlineStyle.xlUnderlineStyleNone;
         cell.Font.Bold = false;
-        if (kind is SnipKind.Error or SnipKind.SumCheck or SnipKind.LookupChoices or SnipKind.PictureLike)
+        if (kind is SnipKind.Exception or SnipKind.SumCheck or SnipKind.LookupChoices or SnipKind.Image)
         {
             var i = cell.Interior;
             // Interior.Color expects BGR order, so the ToOle conversion is needed; passing the RGB
@@ -781,7 +781,7 @@ internal static class ExcelBridge
             i.Color = kind switch
             {
                 // RGB → OLE BGR: pastel tonlar
-                SnipKind.Error => System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(255, 235, 238)),
+                SnipKind.Exception => System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(255, 235, 238)),
                 SnipKind.LookupChoices => System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(232, 245, 233)),
                 SnipKind.SumCheck => System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(255, 243, 224)),
                 _ => System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(237, 231, 246))

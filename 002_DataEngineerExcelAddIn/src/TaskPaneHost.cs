@@ -156,3 +156,7 @@ internal sealed class PaneFocusFilter : IMessageFilter
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     static extern nint SetFocus(nint hWnd);
 }
+
+/// <summary>The COM interface that Excel sees on the task pane's control; Excel calls none of its members.</summary>
+[System.Runtime.InteropServices.ComVisible(true)]
+public interface ITaskPaneHost { }

@@ -83,16 +83,16 @@ public static class LearnArt
     private static string[] HotButtons(LearnArtKind kind) => kind switch
     {
         LearnArtKind.Import => new[] { "btnImport" },
-        LearnArtKind.Docs => new[] { "btnViewer" },
-        LearnArtKind.TextSnippet => new[] { "btnTextSnip" },
-        LearnArtKind.TableSnippet => new[] { "btnTableSnip" },
-        LearnArtKind.TextToTable => new[] { "btnTextTable" },
-        LearnArtKind.ImageSnippet => new[] { "btnImageSnip" },
-        LearnArtKind.Match => new[] { "btnMatching" },
-        LearnArtKind.Assign => new[] { "btnAssignRef" },
-        LearnArtKind.Pdf => new[] { "btnViewer" },
+        LearnArtKind.Viewer => new[] { "btnViewer" },
+        LearnArtKind.Text => new[] { "btnTextSnip" },
+        LearnArtKind.Table => new[] { "btnTableSnip" },
+        LearnArtKind.TextTable => new[] { "btnTextTable" },
+        LearnArtKind.Image => new[] { "btnImageSnip" },
+        LearnArtKind.Invoice => new[] { "btnMatching" },
+        LearnArtKind.Reference => new[] { "btnAssignRef" },
+        LearnArtKind.SourceLink => new[] { "btnViewer" },
         LearnArtKind.Ocr => new[] { "btnOcr" },
-        LearnArtKind.Checking => new[] { "btnSumCheck", "btnFindSums" },
+        LearnArtKind.SumCheck => new[] { "btnSumCheck", "btnFindSums" },
         LearnArtKind.Email => new[] { "btnMail" },
         LearnArtKind.Assist => new[] { "btnAssist" },
         _ => new[] { "btnLearn" }
@@ -106,12 +106,12 @@ public static class LearnArt
     {
         LearnArtKind.Overview => Ribbon.Select(x => x.id).ToArray(),
         LearnArtKind.Import => new[] { "grpImport" },
-        LearnArtKind.TextSnippet or LearnArtKind.TableSnippet
-            or LearnArtKind.TextToTable or LearnArtKind.ImageSnippet
+        LearnArtKind.Text or LearnArtKind.Table
+            or LearnArtKind.TextTable or LearnArtKind.Image
             => new[] { "grpSnips" },
-        LearnArtKind.Checking => new[] { "grpSum" },
-        LearnArtKind.Match or LearnArtKind.Assign or LearnArtKind.Ocr => new[] { "grpBulk" },
-        LearnArtKind.Pdf or LearnArtKind.Docs => new[] { "grpDocs" },
+        LearnArtKind.SumCheck => new[] { "grpSum" },
+        LearnArtKind.Invoice or LearnArtKind.Reference or LearnArtKind.Ocr => new[] { "grpBulk" },
+        LearnArtKind.SourceLink or LearnArtKind.Viewer => new[] { "grpDocs" },
         LearnArtKind.Email => new[] { "grpSettings" },
         LearnArtKind.Assist => new[] { "grpInfo" },
         _ => Ribbon.Select(x => x.id).ToArray()
@@ -278,7 +278,7 @@ public static class LearnArt
     {
         switch (kind)
         {
-            case LearnArtKind.TextSnippet:
+            case LearnArtKind.Text:
                 Page(g, r);
                 // The band starts one fifth across and one third down, half the width wide and
                 // 22px tall. For example, r width 500 gives a band at x+100 that is 250 wide.
@@ -290,8 +290,8 @@ public static class LearnArt
                     g.DrawRectangle(sp, band);
                 }
                 break;
-            case LearnArtKind.TableSnippet:
-            case LearnArtKind.TextToTable:
+            case LearnArtKind.Table:
+            case LearnArtKind.TextTable:
                 Page(g, r);
                 // The grid is inset 16px at the sides and 6px at top and bottom. It is split into
                 // thirds across and halves down to suggest a table.
@@ -306,13 +306,13 @@ public static class LearnArt
                     g.DrawLine(gp, grid.X, grid.Y + grid.Height / 2, grid.Right, grid.Y + grid.Height / 2);
                 }
                 break;
-            case LearnArtKind.ImageSnippet:
+            case LearnArtKind.Image:
                 Page(g, r);
                 using (var frame = new SolidBrush(Theme.TealSoft))
                 using (var fp = new Pen(Theme.Teal, 2f))
                     g.DrawRectangle(fp, r.X + r.Width / 4, r.Y + 6, r.Width / 3, r.Height - 12);
                 break;
-            case LearnArtKind.Match:
+            case LearnArtKind.Invoice:
                 // The sheet and page each take 42% of the width at opposite edges, leaving a 16%
                 // gap in the middle. The same reference is drawn on both to show a match.
                 Sheet(g, new Rectangle(r.X, r.Y, (int)(r.Width * 0.42), r.Height));
@@ -324,7 +324,7 @@ public static class LearnArt
                     g.DrawString("INV-1042", mf, tb, r.Right - (int)(r.Width * 0.42) + 8, r.Y + 8);
                 }
                 break;
-            case LearnArtKind.Pdf:
+            case LearnArtKind.SourceLink:
                 using (var pdf = new SolidBrush(Color.FromArgb(120, 25, 118, 210)))
                     g.FillRectangle(pdf, r.X + 8, r.Y + r.Height / 2 - 10, 64, 22);
                 // The page starts 120px in, which leaves room for the 64px file badge and its 8px

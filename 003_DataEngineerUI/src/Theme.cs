@@ -473,10 +473,17 @@ public static class Theme
             return;
         }
 
-        ReleaseCapture();
         // 0xA1 with wParam 2 posts a non-client left-button-down on the caption, so Windows runs
         // its own move loop; capture must be released first or the control keeps the mouse.
-        SendMessage(form.Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
+        // Without user32 (Mono) the window just does not move.
+        try
+        {
+            ReleaseCapture();
+            SendMessage(form.Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
+        }
+        catch
+        {
+        }
     }
 
     private static void ToggleMaximize(Form form, bool enabled)
@@ -562,12 +569,12 @@ public static class Theme
     }
 
     /// <summary>Flat buttons keep a fixed fill; WinForms disabled paint ignores it. Tag + EnabledChanged pick colors.</summary>
-    public static void BindFlatButtonColors(Button btn, bool primary = false)
+    public static void BindFlatButtonColors(Button btn, bool accent = false)
     {
         // Tag marks a button as bound; a rebind only refreshes colours and the primary/ghost mode,
         // so the event handlers are never attached twice.
         var wasBound = btn.Tag is string s && s.Contains("themeFlatBound", StringComparison.Ordinal);
-        btn.Tag = primary ? "themeFlatBound|primary" : "themeFlatBound|ghost";
+        btn.Tag = accent ? "themeFlatBound|primary" : "themeFlatBound|ghost";
         btn.UseVisualStyleBackColor = false;
         ApplyFlatButtonColors(btn);
 

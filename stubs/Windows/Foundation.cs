@@ -26,6 +26,14 @@ namespace Windows.Foundation
         public double Height { get; set; }
     }
 
+    /// <summary>A width and height (Windows.Data.Pdf gives page sizes in DIPs, 96 per inch).</summary>
+    public struct Size
+    {
+        public Size(double width, double height) { Width = width; Height = height; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+    }
+
     internal sealed class TaskAction : IAsyncAction
     {
         private readonly Task task;
@@ -46,6 +54,7 @@ namespace Windows.Foundation
         public static IAsyncOperation<T> Run<T>(Func<T> work) => new TaskOperation<T>(Task.Run(work));
         public static IAsyncOperation<T> FromResult<T>(T value) => new TaskOperation<T>(Task.FromResult(value));
         public static IAsyncAction Done() => new TaskAction(Task.CompletedTask);
+        public static IAsyncAction Run(Action work) => new TaskAction(Task.Run(work));
     }
 }
 

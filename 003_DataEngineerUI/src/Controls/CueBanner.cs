@@ -14,6 +14,8 @@ internal static class CueBanner
         // Before the handle exists there is no window to send the message to, so the call is
         // skipped and the hint is not applied.
         if (!box.IsHandleCreated) return;
-        SendMessage(box.Handle, EmSetCueBanner, 1, text);
+        // Without user32 (Mono) there is no cue banner; the box still works.
+        try { SendMessage(box.Handle, EmSetCueBanner, 1, text); }
+        catch { }
     }
 }

@@ -13,6 +13,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
     public event EventHandler<SnipCommittedEventArgs>? SnipCommitted;
     public event EventHandler<ImportedDocument>? DocumentChanged;
     public event EventHandler? ManualReferenceRequested;
+    public event EventHandler? ModeChanged;
 
     private readonly Panel _chrome = new();
     private readonly Panel _toolbar = new();
@@ -121,7 +122,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
 
     /// <summary>
     /// Setting the mode also resets state that belongs to other modes. The table draft survives
-    /// only in the two table modes, and detections survive only in TableStructure.
+    /// only in the two table modes, and detections survive only in TableScan.
     /// </summary>
     public SnipMode Mode
     {
@@ -130,15 +131,15 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         {
             _mode = value;
             _pages.Mode = value;
-            if (value != SnipMode.Table && value != SnipMode.TableStructure)
+            if (value != SnipMode.Table && value != SnipMode.TableScan)
                 ClearTableDraft();
-            if (value != SnipMode.TableStructure)
+            if (value != SnipMode.TableScan)
                 ClearDetectedTables();
             // The combo is synced after the mode changes. Its handler is muted by _syncingMode, so
             // it cannot set Mode again.
             SyncSelectionCombo();
             UpdateZoomStatus();
-            if (value == SnipMode.ScanTable)
+            if (value == SnipMode.TextTable)
                 _status.Text = UiLang.T(
                     "Metin tablo: tabloyu çerçeveleyin. Sütun çizmeden Excel'e gider.",
                     "Text table: draw around the table. It goes to Excel without drawing columns.");
@@ -146,10 +147,11 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
                 _status.Text = UiLang.T(
                     "Resim: alanı çerçeveleyin. Excel'e resim olarak yapıştırılır.",
                     "Image: draw a box. The crop is pasted into Excel as a picture.");
+            ModeChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
-    private bool IsTableDraw => Mode is SnipMode.Table or SnipMode.TableStructure;
+    private bool IsTableDraw => Mode is SnipMode.Table or SnipMode.TableScan;
 
     public bool HasDetections => _pages.DetectedTables.Count > 0;
 
@@ -507,7 +509,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             {
                 1 => SnipMode.Text,
                 2 => SnipMode.Table,
-                3 => SnipMode.ScanTable,
+                3 => SnipMode.TextTable,
                 4 => SnipMode.Image,
                 5 => SnipMode.Exception,
                 6 => SnipMode.SumCheck,
@@ -1235,7 +1237,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             {
                 SnipMode.Text => 1,
                 SnipMode.Table => 2,
-                SnipMode.ScanTable => 3,
+                SnipMode.TextTable => 3,
                 SnipMode.Image => 4,
                 SnipMode.Exception => 5,
                 SnipMode.SumCheck => 6,
@@ -1544,7 +1546,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
 
         // When detections exist, a box drawn in Table mode edits detections instead of starting a
         // guide draft.
-        if (Mode == SnipMode.TableStructure || (_pages.DetectedTables.Count > 0 && IsTableDraw))
+        if (Mode == SnipMode.TableScan || (_pages.DetectedTables.Count > 0 && IsTableDraw))
         {
             AddManualDetection(e.Page, rect);
             return;
@@ -1556,7 +1558,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             return;
         }
 
-        if (Mode == SnipMode.ScanTable)
+        if (Mode == SnipMode.TextTable)
         {
             CommitTextTable(e.Page, rect);
             return;
@@ -1734,13 +1736,13 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
     }
 
     /// <summary>
-    /// Clicking toggles inclusion in export and switches to TableStructure mode, which also drops
+    /// Clicking toggles inclusion in export and switches to TableScan mode, which also drops
     /// any guide draft.
     /// </summary>
     private void OnDetectedTableClicked(object? sender, DetectedTable hit)
     {
         hit.Selected = !hit.Selected;
-        Mode = SnipMode.TableStructure;
+        Mode = SnipMode.TableScan;
         ClearTableDraft();
         ReorderDetectedTables();
         var index = _pages.DetectedTables.IndexOf(hit) + 1;
@@ -1824,7 +1826,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             });
             _status.Text = "Tablo elle eklendi.";
         }
-        Mode = SnipMode.TableStructure;
+        Mode = SnipMode.TableScan;
         ClearTableDraft();
         ReorderDetectedTables();
         // The index is looked up after reordering, so the status reports the table's position in
@@ -1951,7 +1953,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         ClearTableDraft();
         _pages.DetectedTables.Clear();
         _pages.RefreshHighlights();
-        Mode = SnipMode.TableStructure;
+        Mode = SnipMode.TableScan;
         _tableRegion = null;
         _pages.TableRegion = null;
         HideWelcome();
@@ -2074,7 +2076,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             // Tüm tablolar tek seferde gider.
             SnipCommitted.Invoke(this, new SnipCommittedEventArgs
             {
-                Mode = SnipMode.TableStructure,
+                Mode = SnipMode.TableScan,
                 Document = ActiveDocument,
                 Page = items[0].Page,
                 Bounds = items[0].Bounds,
@@ -2261,7 +2263,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         _pages.TableRows.Clear();
         _pages.TableMerges.Clear();
         _pages.ClearCellSelection();
-        _pages.EditMode = TableEditMode.Off;
+        _pages.EditMode = TableEditMode.None;
         _pages.ClearSource();
         _pages.RefreshHighlights();
         _tableBar.Visible = false;
@@ -2278,7 +2280,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         {
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(UiText.Viewer.Reanalyze, null, (_, _) =>
-                SuggestLayoutWithAi(_pages.EditMode == TableEditMode.Off ? TableEditMode.Cells : _pages.EditMode));
+                SuggestLayoutWithAi(_pages.EditMode == TableEditMode.None ? TableEditMode.Cells : _pages.EditMode));
         }
         menu.Show(_tableAi, new Point(0, _tableAi.Height));
     }
@@ -2459,7 +2461,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         _status.Text = UiLang.T("Excel'e aktarılıyor...", "Sending to Excel...");
         SnipCommitted.Invoke(this, new SnipCommittedEventArgs
         {
-            Mode = SnipMode.ScanTable,
+            Mode = SnipMode.TextTable,
             Document = ActiveDocument,
             Page = page,
             Bounds = rect,
@@ -2634,4 +2636,9 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         }
         base.Dispose(disposing);
     }
+}
+
+/// <summary>Marks the viewer for hosts; it declares no members.</summary>
+public interface IDocumentViewerControl
+{
 }

@@ -178,11 +178,17 @@ public sealed class PdfCanvas : Panel
 
         if (_draft is { } d)
         {
+            DrawDraft(g, d);
+        }
+    }
+
+    /// <summary>The dashed rubber band of a region being drawn; ContinuousPdfView uses it too.</summary>
+    internal static void DrawDraft(Graphics g, Rectangle d)
+    {
             using var pen = new Pen(Theme.SelectionDash, 1.4f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
             using var brush = new SolidBrush(Color.FromArgb(30, 0, 120, 215));
             g.FillRectangle(brush, d);
             g.DrawRectangle(pen, d);
-        }
     }
 
     private RectangleF Scale(RectangleF r) => new(r.X * _zoom, r.Y * _zoom, r.Width * _zoom, r.Height * _zoom);
@@ -202,24 +208,24 @@ public sealed class PdfCanvas : Panel
             (int)(r.Height / _zoom));
     }
 
-    private static Rectangle Normalize(Point a, Point b)
+    internal static Rectangle Normalize(Point a, Point b)
     {
         return new Rectangle(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y));
     }
 
-    private static Color FillFor(SnipKind kind) => kind switch
+    internal static Color FillFor(SnipKind kind) => kind switch
     {
         SnipKind.Exception => Theme.ExceptionFill,
         SnipKind.Validation => Theme.ValidationFill,
-        SnipKind.ValidationSum => Theme.SumFill,
+        SnipKind.SumCheck => Theme.SumFill,
         _ => Theme.SnipFill
     };
 
-    private static Color BorderFor(SnipKind kind) => kind switch
+    internal static Color BorderFor(SnipKind kind) => kind switch
     {
         SnipKind.Exception => Color.FromArgb(198, 40, 40),
         SnipKind.Validation => Color.FromArgb(46, 125, 50),
-        SnipKind.ValidationSum => Color.FromArgb(239, 108, 0),
+        SnipKind.SumCheck => Color.FromArgb(239, 108, 0),
         _ => Theme.SnipBorder
     };
 }

@@ -48,6 +48,7 @@ public sealed class DocumentMatchingDialog : Form
         Controls.Add(bottom);
         Controls.Add(note);
         // Matching runs once when the dialog opens, so results are visible before any click.
-        run.PerformClick();
+        // PerformClick does nothing while the form is still hidden, hence Shown.
+        Shown += (_, _) => run.PerformClick();
     }
 }

@@ -1,0 +1,110 @@
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+using DataEngineer.Core;
+using DataEngineer.ExcelAddIn;
+using DataEngineer.UI.Dialogs;
+using ExcelDna.Integration;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace DataEngineer.Tests;
+
+[Collection(nameof(UiScreensTests))]
+public class AddInTests
+{
+    /// <summary>
+    /// Runs the body on an STA thread with a fresh stand-in Excel; every window that opens is noted
+    /// and closed, so a modal dialog or message box cannot hang the test.
+    /// </summary>
+    private static List<string> InExcel(Action<Excel.Application> body)
+    {
+        var opened = new List<string>();
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            void CloseOpenForms(object? s, EventArgs e)
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    opened.Add(form.GetType().Name + ": " + form.Text);
+                    form.Close();
+                }
+            }
+            Application.Idle += CloseOpenForms;
+            try
+            {
+                var app = new Excel.Application();
+                app.Workbooks.Add();
+                ExcelDnaUtil.Application = app;
+                body(app);
+            }
+            catch (Exception ex) { error = ex; }
+            finally { Application.Idle -= CloseOpenForms; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(120)), "UI thread hung");
+        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
+        return opened;
+    }
+
+    [Fact]
+    public void UnlicensedCommandOpensOnlyTheLicenceDialog()
+    {
+        Assert.False(LicenseService.IsUsable);
+        var opened = InExcel(app =>
+        {
+            var sheet = (Excel.Worksheet)app.ActiveSheet!;
+            sheet.Range["A1"].Value2 = "Kayıt Açıklama";
+            AddInRuntime.Handle("btnMatching");
+            Assert.Null(sheet.Range["B1"].Value2);
+        });
+        Assert.Equal(nameof(LicenseDialog), Assert.Single(opened).Split(':')[0]);
+    }
+
+    [Fact]
+    public void MatchCommandWritesTheInvoiceIntoItsLedgerRow()
+    {
+        var invoiceNo = "ADD" + new Random().Next(100000000, 999999999) + "0123";
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        var lines = new[]
+        {
+            "ABC Gida Ltd. Sti.", "VKN: 1234567890", "e-Arsiv Fatura", "Fatura No: " + invoiceNo,
+            "Fatura Tarihi: 15-01-2024", "Odenecek Tutar 1.200,00 TL",
+        };
+        for (var i = 0; i < lines.Length; i++)
+            page.AddText(lines[i], 10, new PdfPoint(40, 800 - i * 16), font);
+        var path = Path.Combine(Path.GetTempPath(), "addin-" + invoiceNo + ".pdf");
+        File.WriteAllBytes(path, builder.Build());
+
+        var opened = InExcel(app =>
+        {
+            var sheet = (Excel.Worksheet)app.ActiveSheet!;
+            sheet.Range["A1"].Value2 = "Kayıt Açıklama";
+            sheet.Range["B1"].Value2 = "Muavin Tutar";
+            sheet.Range["C1"].Value2 = "Fatura No";
+            sheet.Range["D1"].Value2 = "Fatura Tarihi";
+            sheet.Range["E1"].Value2 = "Fatura Tutarı";
+            sheet.Range["A2"].Value2 = invoiceNo + " gida alisi";
+            sheet.Range["B2"].Value2 = 1200.0;
+            var session = AddInRuntime.Session!;
+            var doc = session.ImportFile(path);
+            try
+            {
+                AddInRuntime.Run("btnMatching");
+                var row = (object[,])sheet.Range["A2", "Z2"].Value2;
+                var cells = Enumerable.Range(1, row.GetLength(1)).Select(c => Convert.ToString(row[1, c])).ToList();
+                Assert.Equal(new[] { invoiceNo, "15.01.2024", "1200", "Faturayı aç" }, cells.Skip(2).Take(4));
+            }
+            finally { session.RemoveDocument(doc.Id); }
+        });
+        File.Delete(path);
+        Assert.Empty(opened);
+    }
+}

@@ -1,0 +1,148 @@
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+using DataEngineer.Core;
+using DataEngineer.UI.Dialogs;
+using Xunit;
+
+namespace DataEngineer.Tests;
+
+/// <summary>
+/// Runs alone: it points the process's app data (XDG_DATA_HOME, which Mono reads for
+/// LocalApplicationData) and the licence server (DE_SITE_URL) elsewhere while it runs.
+/// </summary>
+[CollectionDefinition("InfoDialogs", DisableParallelization = true)]
+public class InfoDialogsCollection { }
+
+[Collection("InfoDialogs")]
+public sealed class InfoDialogsTests : IDisposable
+{
+    private readonly string _data = Path.Combine(Path.GetTempPath(), "de-info-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string? _oldSite = Environment.GetEnvironmentVariable("DE_SITE_URL");
+
+    public InfoDialogsTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
+        // 127.0.0.2 is loopback on this machine with nothing listening on port 9, so the licence
+        // call fails to connect here. (UpdateChannel skips only localhost/127.0.0.1/::1.)
+        Environment.SetEnvironmentVariable("DE_SITE_URL", "http://127.0.0.2:9");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldData);
+        Environment.SetEnvironmentVariable("DE_SITE_URL", _oldSite);
+        try { Directory.Delete(_data, true); } catch { }
+    }
+
+    [Fact]
+    public void LicenseDialogShowsTheServersRefusal() => OnSta(() =>
+    {
+        using var dialog = Shown(new LicenseDialog());
+        var status = Find<Label>(dialog, "licenseStatus");
+        Find<TextBox>(dialog, "licenseKey").Text = "ABCD-EFGH-IJKL";
+        Find<Button>(dialog, "activate").PerformClick();
+        var refusal = UiLang.T("Lisans sunucusuna ulaşılamadı.", "Could not reach the license server.");
+        WaitFor(() => status.Text == refusal);
+        Assert.Equal(refusal, status.Text);
+        Assert.False(LicenseService.IsUsable);
+        Assert.Null(SettingsService.Current.LicenseToken);
+    });
+
+    [Fact]
+    public void SettingsDialogSavesAndReloadsAChangedValue() => OnSta(() =>
+    {
+        var before = SettingsService.Current.DefaultCurrency;
+        var changed = before == "EUR" ? "USD" : "EUR";
+        try
+        {
+            using (var dialog = Shown(new SettingsDialog()))
+            {
+                Find<ComboBox>(dialog, "currency").Text = changed;
+                Find<TextBox>(dialog, "mailFrom").Text = "sender@mail.example";
+                Find<Button>(dialog, "save").PerformClick();
+            }
+
+            Assert.Equal(changed, JsonStore.Load(AppPaths.SettingsFile, () => new AppSettings()).DefaultCurrency);
+            Assert.Equal("sender@mail.example", MailAccount.Load().From);
+            using var again = new SettingsDialog();
+            Assert.Equal(changed, Find<ComboBox>(again, "currency").Text);
+            Assert.Equal("sender@mail.example", Find<TextBox>(again, "mailFrom").Text);
+        }
+        finally
+        {
+            SettingsService.Current.DefaultCurrency = before;
+            SettingsService.Save();
+        }
+    });
+
+    [Fact]
+    public void LearnDialogShowsALessonWithItsPicture() => OnSta(() =>
+    {
+        using var dialog = Shown(new LearnDialog());
+        Find<ListBox>(dialog, "lessons").SelectedIndex = 4;
+        var lesson = LearnKnowledge.Lessons[4];
+        Assert.Equal(lesson.Title, Find<Label>(dialog, "lessonTitle").Text);
+        Assert.Contains("1. " + lesson.Steps[0], Find<TextBox>(dialog, "lessonText").Text);
+        var picture = Find<PictureBox>(dialog, "lessonPicture");
+        Assert.NotNull(picture.Image);
+        Assert.Equal(picture.Size, picture.Image.Size);
+    });
+
+    [Fact]
+    public void AssistantAnswersFromTheLessonsWithoutAnAiService() => OnSta(() =>
+    {
+        using var dialog = Shown(new AssistDialog());
+        var chat = Find<TextBox>(dialog, "chat");
+        Find<TextBox>(dialog, "question").Text = UiLang.T("Taranmış PDF için OCR nasıl çalışır?", "How does OCR work for a scanned PDF?");
+        Find<Button>(dialog, "ask").PerformClick();
+        var ocr = LearnKnowledge.Chunks.Single(c => c.Id == "ocr");
+        WaitFor(() => chat.Text.Contains(ocr.Title));
+        Assert.Contains(ocr.Text, chat.Text);
+    });
+
+    /// <summary>
+    /// Shows the form and lets its awaits come back to this thread through the form itself. Mono's
+    /// WindowsFormsSynchronizationContext posts to one control made by the first UI thread of the
+    /// process, which is gone once an earlier test's thread has ended.
+    /// </summary>
+    private static T Shown<T>(T form) where T : Form
+    {
+        form.Show();
+        SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+        return form;
+    }
+
+    private sealed class FormContext(Form form) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => form.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => form.Invoke(d, state);
+    }
+
+    private static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+    /// <summary>Pumps the dialog's messages until the awaited work has shown its result (at most 15 s).</summary>
+    private static void WaitFor(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(15);
+        while (!done() && DateTime.UtcNow < until)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static void OnSta(Action body)
+    {
+        ExceptionDispatchInfo? error = null;
+        var thread = new Thread(() =>
+        {
+            try { body(); }
+            catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        error?.Throw();
+    }
+}
