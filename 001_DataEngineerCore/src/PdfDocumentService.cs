@@ -1428,11 +1428,12 @@ public sealed class PdfDocumentService : IDisposable
         List<Letter> letters;
         try
         {
-            // Sorting top-down then left-right makes consecutive letters in the list neighbours on
-            // the page, which the gap test below depends on.
+            // Sorting top-down by baseline, then left-right, makes consecutive letters in the list
+            // neighbours on the page, which the gap test below depends on (glyph bottoms differ
+            // within a line: "p" reaches lower than "h").
             letters = (page.Letters ?? Array.Empty<Letter>())
                 .Where(l => !string.IsNullOrWhiteSpace(l.Value))
-                .OrderByDescending(l => l.GlyphRectangle.Bottom)
+                .OrderByDescending(l => l.StartBaseLine.Y)
                 .ThenBy(l => l.GlyphRectangle.Left)
                 .ToList();
         }

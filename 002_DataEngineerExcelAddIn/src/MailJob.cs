@@ -98,7 +98,7 @@ internal static class MailJob
     }
 
     /// <summary>Aynı anda tek Excel/SMTP işi — çift gönderimi engeller.</summary>
-    private static void Run(MailSettings item)
+    internal static void Run(MailSettings item)
     {
         // The named mutex is per Windows session ("Local\") and per campaign, so two Excel
         // instances loading this add-in cannot send the same campaign at once.

@@ -39,6 +39,23 @@ public class DocumentPagesTests
     }
 
     [Fact]
+    public void SparsePageKeepsItsWordsWhole()
+    {
+        // Too few words for the word layer to be trusted, so letters are grouped by line.
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText("Alpha", 12, new PdfPoint(60, 700), font);
+        page.AddText("Beta", 12, new PdfPoint(200, 700), font);
+        page.AddText("Delta", 12, new PdfPoint(60, 600), font);
+        var path = Path.Combine(_dir, "seyrek.pdf");
+        File.WriteAllBytes(path, builder.Build());
+
+        using var pdf = new PdfDocumentService(path);
+        Assert.Equal(new[] { "Alpha", "Beta", "Delta" }, pdf.ExtractStyledWords(1, allowOcr: false).Select(w => w.Text));
+    }
+
+    [Fact]
     public async Task ScannedPageIsReadByOcrWithWordBoxesInPoints()
     {
         // An A4 scan at 150 dpi (1240 x 1754 px) with one line of text, put into a PDF as a picture.

@@ -127,12 +127,9 @@ public class MailTests : IClassFixture<SmtpStandIn>
 
         try
         {
-            // What MailJob does for each due list once the licence is usable (its Tick is gated by
-            // LicenseService.IsUsable, which these tests cannot satisfy without a licence server).
-            var due = MailStore.All().Where(c => c.DueNow(DateTime.Now)).ToList();
-            var note = MailSender.SendNow(due.Single(), excelComOk: false, markSchedule: true);
+            // The job's send of a due list, behind its licence check.
+            MailJob.Run(MailStore.All().Single(c => c.DueNow(DateTime.Now)));
             var mails = _smtp.Received(before + 2).Skip(before).ToList();
-            Assert.StartsWith("2 ", note);
             Assert.Equal(new[] { "ali@example.test", "ayse@example.test" }, mails.Select(m => m.To.Mailboxes.Single().Address));
             Assert.Equal("Ekstre Ali", mails[0].Subject);
             Assert.Contains("Sayın Ayşe Demir,", mails[1].TextBody);
