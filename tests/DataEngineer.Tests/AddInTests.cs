@@ -37,7 +37,8 @@ public class AddInTests
             Application.Idle += CloseOpenForms;
             try
             {
-                var app = new Excel.Application();
+                using var excelWindow = new Form();
+                var app = new Excel.Application { Hwnd = excelWindow.Handle.ToInt32() };
                 app.Workbooks.Add();
                 ExcelDnaUtil.Application = app;
                 body(app);
