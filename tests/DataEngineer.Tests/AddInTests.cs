@@ -1,15 +1,11 @@
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using DataEngineer.Core;
 using DataEngineer.ExcelAddIn;
 using DataEngineer.UI.Dialogs;
 using ExcelDna.Integration;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
+using static DataEngineer.Tests.TestUi;
 
 namespace DataEngineer.Tests;
 
@@ -23,17 +19,16 @@ public class AddInTests
     private static List<string> InExcel(Action<Excel.Application> body)
     {
         var opened = new List<string>();
-        Exception? error = null;
-        var thread = new Thread(() =>
+        void CloseOpenForms(object? s, EventArgs e)
         {
-            void CloseOpenForms(object? s, EventArgs e)
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
             {
-                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
-                {
-                    opened.Add(form.GetType().Name + ": " + form.Text);
-                    form.Close();
-                }
+                opened.Add(form.GetType().Name + ": " + form.Text);
+                form.Close();
             }
+        }
+        Sta(() =>
+        {
             Application.Idle += CloseOpenForms;
             try
             {
@@ -43,13 +38,8 @@ public class AddInTests
                 ExcelDnaUtil.Application = app;
                 body(app);
             }
-            catch (Exception ex) { error = ex; }
             finally { Application.Idle -= CloseOpenForms; }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(120)), "UI thread hung");
-        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
         return opened;
     }
 
@@ -71,18 +61,9 @@ public class AddInTests
     public void MatchCommandWritesTheInvoiceIntoItsLedgerRow()
     {
         var invoiceNo = "ADD" + new Random().Next(100000000, 999999999) + "0123";
-        var builder = new PdfDocumentBuilder();
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        var page = builder.AddPage(PageSize.A4);
-        var lines = new[]
-        {
+        var path = Pdf(Path.Combine(Path.GetTempPath(), "addin-" + invoiceNo + ".pdf"),
             "ABC Gida Ltd. Sti.", "VKN: 1234567890", "e-Arsiv Fatura", "Fatura No: " + invoiceNo,
-            "Fatura Tarihi: 15-01-2024", "Odenecek Tutar 1.200,00 TL",
-        };
-        for (var i = 0; i < lines.Length; i++)
-            page.AddText(lines[i], 10, new PdfPoint(40, 800 - i * 16), font);
-        var path = Path.Combine(Path.GetTempPath(), "addin-" + invoiceNo + ".pdf");
-        File.WriteAllBytes(path, builder.Build());
+            "Fatura Tarihi: 15-01-2024", "Odenecek Tutar 1.200,00 TL");
 
         var opened = InExcel(app =>
         {

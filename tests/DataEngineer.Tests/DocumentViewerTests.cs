@@ -7,6 +7,7 @@ using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using Xunit;
+using static DataEngineer.Tests.TestUi;
 
 namespace DataEngineer.Tests;
 
@@ -35,7 +36,7 @@ public class DocumentViewerTests
         var doc = session.ImportFile(pdfPath);
 
         var commits = new List<SnipCommittedEventArgs>();
-        RunSta(() =>
+        Sta(() =>
         {
             using var form = new Form { Width = 900, Height = 900 };
             var viewer = new DocumentViewerControl();
@@ -48,7 +49,7 @@ public class DocumentViewerTests
             viewer.Mode = SnipMode.Text;
             Application.DoEvents();
 
-            var view = FindView(viewer);
+            var view = All(viewer).OfType<ContinuousPdfView>().First();
             // Page 1 is fitted to the view's width at zoom 1 and sits 12 px from its top-left
             // corner, so PDF points map to client pixels by one scale.
             var scale = (view.AutoScrollMinSize.Width - 24) / 595.0;
@@ -68,36 +69,5 @@ public class DocumentViewerTests
         Assert.Equal(1, commit.Page);
         Assert.Equal("Alpha Beta", commit.Text);
         Directory.Delete(dir, true);
-    }
-
-    private static ContinuousPdfView FindView(Control root)
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is ContinuousPdfView view) return view;
-            if (c.HasChildren && FindView(c) is { } inner) return inner;
-        }
-        return null!;
-    }
-
-    /// <summary>Delivers a mouse message through the control's own window procedure.</summary>
-    private static void Send(Control target, int msg, int keys, Point at)
-    {
-        var m = Message.Create(target.Handle, msg, (IntPtr)keys, (IntPtr)((at.Y << 16) | (at.X & 0xFFFF)));
-        target.WindowTarget.OnMessage(ref m);
-    }
-
-    private static void RunSta(Action body)
-    {
-        Exception? error = null;
-        var thread = new Thread(() =>
-        {
-            try { body(); }
-            catch (Exception ex) { error = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (error is not null) throw new Exception("UI thread failed", error);
     }
 }

@@ -1,8 +1,8 @@
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using DataEngineer.Core;
 using DataEngineer.UI.Dialogs;
 using Xunit;
+using static DataEngineer.Tests.TestUi;
 
 namespace DataEngineer.Tests;
 
@@ -36,21 +36,21 @@ public sealed class InfoDialogsTests : IDisposable
     }
 
     [Fact]
-    public void LicenseDialogShowsTheServersRefusal() => OnSta(() =>
+    public void LicenseDialogShowsTheServersRefusal() => Sta(() =>
     {
         using var dialog = Shown(new LicenseDialog());
         var status = Find<Label>(dialog, "licenseStatus");
         Find<TextBox>(dialog, "licenseKey").Text = "ABCD-EFGH-IJKL";
         Find<Button>(dialog, "activate").PerformClick();
         var refusal = UiLang.T("Lisans sunucusuna ulaşılamadı.", "Could not reach the license server.");
-        WaitFor(() => status.Text == refusal);
+        Pump(() => status.Text == refusal);
         Assert.Equal(refusal, status.Text);
         Assert.False(LicenseService.IsUsable);
         Assert.Null(SettingsService.Current.LicenseToken);
     });
 
     [Fact]
-    public void SettingsDialogSavesAndReloadsAChangedValue() => OnSta(() =>
+    public void SettingsDialogSavesAndReloadsAChangedValue() => Sta(() =>
     {
         var before = SettingsService.Current.DefaultCurrency;
         var changed = before == "EUR" ? "USD" : "EUR";
@@ -77,7 +77,7 @@ public sealed class InfoDialogsTests : IDisposable
     });
 
     [Fact]
-    public void LearnDialogShowsALessonWithItsPicture() => OnSta(() =>
+    public void LearnDialogShowsALessonWithItsPicture() => Sta(() =>
     {
         using var dialog = Shown(new LearnDialog());
         Find<ListBox>(dialog, "lessons").SelectedIndex = 4;
@@ -90,59 +90,14 @@ public sealed class InfoDialogsTests : IDisposable
     });
 
     [Fact]
-    public void AssistantAnswersFromTheLessonsWithoutAnAiService() => OnSta(() =>
+    public void AssistantAnswersFromTheLessonsWithoutAnAiService() => Sta(() =>
     {
         using var dialog = Shown(new AssistDialog());
         var chat = Find<TextBox>(dialog, "chat");
         Find<TextBox>(dialog, "question").Text = UiLang.T("Taranmış PDF için OCR nasıl çalışır?", "How does OCR work for a scanned PDF?");
         Find<Button>(dialog, "ask").PerformClick();
         var ocr = LearnKnowledge.Chunks.Single(c => c.Id == "ocr");
-        WaitFor(() => chat.Text.Contains(ocr.Title));
+        Pump(() => chat.Text.Contains(ocr.Title));
         Assert.Contains(ocr.Text, chat.Text);
     });
-
-    /// <summary>
-    /// Shows the form and lets its awaits come back to this thread through the form itself. Mono's
-    /// WindowsFormsSynchronizationContext posts to one control made by the first UI thread of the
-    /// process, which is gone once an earlier test's thread has ended.
-    /// </summary>
-    private static T Shown<T>(T form) where T : Form
-    {
-        form.Show();
-        SynchronizationContext.SetSynchronizationContext(new FormContext(form));
-        return form;
-    }
-
-    private sealed class FormContext(Form form) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) => form.BeginInvoke(d, state);
-        public override void Send(SendOrPostCallback d, object? state) => form.Invoke(d, state);
-    }
-
-    private static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
-    /// <summary>Pumps the dialog's messages until the awaited work has shown its result (at most 15 s).</summary>
-    private static void WaitFor(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (!done() && DateTime.UtcNow < until)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static void OnSta(Action body)
-    {
-        ExceptionDispatchInfo? error = null;
-        var thread = new Thread(() =>
-        {
-            try { body(); }
-            catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        error?.Throw();
-    }
 }

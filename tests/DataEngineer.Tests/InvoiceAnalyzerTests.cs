@@ -1,8 +1,4 @@
 using DataEngineer.Core;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace DataEngineer.Tests;
@@ -35,13 +31,7 @@ public class InvoiceAnalyzerTests
     [Fact]
     public void PdfInvoiceIsProfiledAndMatchedToItsLedgerRow()
     {
-        var builder = new PdfDocumentBuilder();
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        var page = builder.AddPage(PageSize.A4);
-        for (var i = 0; i < InvoiceBody.Length; i++)
-            page.AddText(InvoiceBody[i], 10, new PdfPoint(40, 800 - i * 16), font);
-        var path = Path.Combine(Path.GetTempPath(), "fatura-" + Guid.NewGuid().ToString("N") + ".pdf");
-        File.WriteAllBytes(path, builder.Build());
+        var path = TestUi.Pdf(Path.Combine(Path.GetTempPath(), "fatura-" + Guid.NewGuid().ToString("N") + ".pdf"), InvoiceBody);
         try
         {
             DocumentProfile profile;

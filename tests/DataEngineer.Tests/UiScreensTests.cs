@@ -1,16 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Windows.Forms;
 using DataEngineer.Core;
 using DataEngineer.UI.Controls;
 using DataEngineer.UI.Dialogs;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using Xunit;
+using static DataEngineer.Tests.TestUi;
 
 namespace DataEngineer.Tests;
 
@@ -28,19 +24,10 @@ public sealed class UiInvoiceFixture : IDisposable
 
     public UiInvoiceFixture()
     {
-        var builder = new PdfDocumentBuilder();
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        var page = builder.AddPage(PageSize.A4);
-        var lines = new[]
-        {
+        var path = Pdf(Path.Combine(Path.GetTempPath(), "ui-fatura-" + Guid.NewGuid().ToString("N") + ".pdf"),
             "ABC Gida Ltd. Sti.", "VKN: 1234567890", "e-Arsiv Fatura", "SAYIN", "XYZ Tekstil A.S.",
             "Fatura No: " + InvoiceNo, "Fatura Tarihi: 15-01-2024",
-            "Vergiler Dahil Toplam Tutar 1.200,00 TL", "Odenecek Tutar 1.200,00 TL",
-        };
-        for (var i = 0; i < lines.Length; i++)
-            page.AddText(lines[i], 10, new PdfPoint(40, 800 - i * 16), font);
-        var path = Path.Combine(Path.GetTempPath(), "ui-fatura-" + Guid.NewGuid().ToString("N") + ".pdf");
-        File.WriteAllBytes(path, builder.Build());
+            "Vergiler Dahil Toplam Tutar 1.200,00 TL", "Odenecek Tutar 1.200,00 TL");
         Session = new WorkbookSession("ui-test-" + Guid.NewGuid().ToString("N"));
         Document = Session.ImportFile(path, Folder);
         File.Delete(path);
@@ -64,55 +51,6 @@ public class UiScreensTests : IClassFixture<UiInvoiceFixture>
     private readonly UiInvoiceFixture _fx;
 
     public UiScreensTests(UiInvoiceFixture fx) => _fx = fx;
-
-    /// <summary>
-    /// Mono's WindowsFormsSynchronizationContext posts to the first UI thread of the process, so an
-    /// await in a click handler on a later test thread would never resume; this context runs the
-    /// posts on the test's own thread whenever Pump pumps. Mono installs its own again whenever a
-    /// control is made, so a test sets this one just before the click.
-    /// </summary>
-    private sealed class PumpContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Run, object? State)> _posts = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _posts.Enqueue((d, state));
-
-        public void Drain()
-        {
-            while (_posts.TryDequeue(out var post)) post.Run(post.State);
-        }
-    }
-
-    /// <summary>Runs the body on an STA thread, as WinForms needs, and rethrows what it threw.</summary>
-    private static void Sta(Action body)
-    {
-        Exception? error = null;
-        var thread = new Thread(() =>
-        {
-            try { body(); }
-            catch (Exception ex) { error = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "UI thread hung");
-        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
-
-    /// <summary>Pumps messages until the condition holds (Shown, async handlers) or time runs out.</summary>
-    private static void Pump(Func<bool> until, int ms = 10000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        do
-        {
-            Application.DoEvents();
-            (SynchronizationContext.Current as PumpContext)?.Drain();
-            if (until()) return;
-            Thread.Sleep(10);
-        } while (DateTime.UtcNow < end);
-    }
-
-    private static IEnumerable<Control> All(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     private static T One<T>(Control root, Func<T, bool>? match = null) where T : Control
     {
@@ -142,9 +80,7 @@ public class UiScreensTests : IClassFixture<UiInvoiceFixture>
             Assert.Equal(new[] { "02.05.2024 10:30:00", "mehmet", ActivityLog.ActionLabel("snip"), "b.pdf", "S2" }, grid[0]);
             Assert.Equal("ayse", grid[1][1]);
             // Dragging the custom header calls user32, which Mono lacks; the screen must survive it.
-            var header = form.Controls.Find("customHeader", true).Single();
-            var down = Message.Create(header.Handle, 0x201, (IntPtr)1, (IntPtr)((10 << 16) | 200));
-            header.WindowTarget.OnMessage(ref down);
+            Send(Find<Control>(form, "customHeader"), 0x201, 1, new(200, 10));
         });
     }
 
@@ -218,12 +154,10 @@ public class UiScreensTests : IClassFixture<UiInvoiceFixture>
         });
         Sta(() =>
         {
-            using var form = new WebSnipDialog();
-            form.Show();
+            using var form = Shown(new WebSnipDialog());
             var url = One<TextBox>(form, t => !t.Multiline);
             var preview = One<TextBox>(form, t => t.Multiline);
             url.Text = $"  http://127.0.0.1:{port}/kur  ";
-            SynchronizationContext.SetSynchronizationContext(new PumpContext());
             ButtonNamed(form, "Yükle").PerformClick();
             Pump(() => preview.Text.Length > 0);
             ButtonNamed(form, "Hücreye aktar").PerformClick();
