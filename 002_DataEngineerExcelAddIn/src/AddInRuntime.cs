@@ -263,11 +263,7 @@ internal static class AddInRuntime
     }
 
     /// <summary>Hücreler değişirken belge önizlemesini bir süre bekletir.</summary>
-    public static void SuppressSnipReveal(TimeSpan span)
-    {
-        var until = DateTime.UtcNow + span;
-        if (until > _revealHeldUntil) _revealHeldUntil = until;
-    }
+    public static void SuppressSnipReveal(TimeSpan span) => _revealHeldUntil = DateTime.UtcNow + span;
 
     /// <summary>Seçilen hücrede bir aktarım varsa kaynağını viewer'da gösterir.</summary>
     public static void OnSelectionChange(object sheet, Excel.Range target)

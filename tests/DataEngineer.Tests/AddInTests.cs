@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using DataEngineer.Core;
 using DataEngineer.ExcelAddIn;
+using DataEngineer.UI.Controls;
 using DataEngineer.UI.Dialogs;
 using ExcelDna.Integration;
 using Xunit;
@@ -87,6 +88,42 @@ public class AddInTests
             finally { session.RemoveDocument(doc.Id); }
         });
         File.Delete(path);
+        Assert.Empty(opened);
+    }
+
+    [Fact]
+    public void StartedAddInWritesSnipsAndRevealsTheSourceOfASelectedCell()
+    {
+        var opened = InExcel(app =>
+        {
+            var addIn = new AddIn();
+            addIn.AutoOpen();
+            Assert.Equal(17, app.CommandBars["Data Engineer Menu"].Controls.Count);
+            var sheet = (Excel.Worksheet)app.ActiveSheet!;
+            var session = AddInRuntime.Session!;
+            var doc = session.ImportFile(Pdf(Path.Combine(Path.GetTempPath(), "snip-" + Guid.NewGuid().ToString("N") + ".pdf"), "Alpha Beta Gamma"));
+            AddInRuntime.Run("btnTextSnip");
+            var viewer = ViewerHost.Viewer!;
+            Assert.Equal(SnipMode.Text, viewer.Mode);
+
+            AddInRuntime.OnSnipCommitted(viewer, new SnipCommittedEventArgs { Mode = SnipMode.Text, Document = doc, Page = 1, Text = "Alpha Beta" });
+            Assert.Equal("Alpha Beta", sheet.Range["A1"].Value2);
+            Assert.Equal(doc.Id, session.FindSnip(sheet.Name, "A1")?.DocumentId);
+
+            // A bulk export stacks each table one blank row below the one before.
+            sheet.Range["C3"].Select();
+            var grid = new TableGrid { Rows = { new[] { "a", "1" }, new[] { "b", "2" } } };
+            var item = new TableExportItem { Table = grid };
+            AddInRuntime.OnSnipCommitted(viewer, new SnipCommittedEventArgs { Mode = SnipMode.TableScan, Document = doc, Table = grid, Bulk = new[] { item, item } });
+            Assert.Equal(new object[] { "a", "b", null!, "a", "b" }, Enumerable.Range(3, 5).Select(r => sheet.Range["C" + r].Value2));
+
+            // Writing a snip holds the reveal off for a while; the test lifts the hold.
+            AddInRuntime.SuppressSnipReveal(TimeSpan.Zero);
+            viewer.ShowDocumentsPanel();
+            sheet.Range["A1"].Select();
+            Assert.Equal(doc.Id, viewer.ActiveDocument?.Id);
+            addIn.AutoClose();
+        });
         Assert.Empty(opened);
     }
 }
