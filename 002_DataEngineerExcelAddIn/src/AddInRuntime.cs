@@ -180,7 +180,7 @@ internal static class AddInRuntime
     public static void OnSnipCommitted(object? sender, SnipCommittedEventArgs e)
     {
         var viewer = sender as DocumentViewerControl;
-        var window = ExcelBridge.WindowByHwnd(ViewerHost.HwndOfViewer(viewer)) ?? ExcelBridge.ActiveExcelWindow();
+        var window = WindowOf(viewer);
         var session = SessionForWindow(window);
         SuppressSnipReveal(TimeSpan.FromSeconds(2));
         string status = e.Status;
@@ -235,13 +235,17 @@ internal static class AddInRuntime
         viewer?.SetStatus(string.IsNullOrWhiteSpace(status) ? UiLang.T("Excel'e yazıldı.", "Written to Excel.") : status);
     }
 
+    /// <summary>The Excel window whose pane holds the viewer; the active window when none does.</summary>
+    static Excel.Window? WindowOf(DocumentViewerControl? viewer) =>
+        ExcelBridge.WindowByHwnd(ViewerHost.HwndOfViewer(viewer)) ?? ExcelBridge.ActiveExcelWindow();
+
     /// <summary>
     /// Açık belgeye defter referansı verir: etkin hücredeki yazı, yoksa planın önekinden sıradaki kod.
     /// </summary>
     public static void OnManualReferenceRequested(object? sender, EventArgs e)
     {
         if (sender is not DocumentViewerControl viewer || viewer.ActiveDocument is not { } doc) return;
-        var window = ExcelBridge.WindowByHwnd(ViewerHost.HwndOfViewer(viewer)) ?? ExcelBridge.ActiveExcelWindow();
+        var window = WindowOf(viewer);
         if (window is null) return;
         var session = SessionForWindow(window);
         try
