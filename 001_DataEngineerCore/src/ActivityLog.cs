@@ -72,7 +72,7 @@ public static class ActivityLog
     }
 
     // Paylaşılan _calisma altındaki diğer kitap kimliklerinin satırlarını da
-    // ekler; aynı satırlar bir kez alınır, sonuç yeniden eskiye sıralanır.
+    // ekler; aynı satırlar bir kez alınır, sonuç Read gibi eskiden yeniye sıralanır.
     public static IReadOnlyList<ActivityEntry> ReadShared(string workbookId)
     {
         var list = Read(workbookId).ToList(); // Read hep yerel yolu gosterir
@@ -96,7 +96,7 @@ public static class ActivityLog
             }
         }
         catch { }
-        return list.OrderByDescending(r => r.At).ToList();
+        return list.OrderBy(r => r.At).ToList();
     }
 
     /// <summary>

@@ -54,15 +54,23 @@ public sealed class InfoDialogsTests : IDisposable
     {
         var before = SettingsService.Current.DefaultCurrency;
         var changed = before == "EUR" ? "USD" : "EUR";
+        var (turkish, language) = (UiLang.IsTurkish, SettingsService.Current.Language);
         try
         {
+            // English in use while "tr" is saved: the list shows English, and choosing Türkçe applies it.
+            SettingsService.Current.Language = "tr";
+            UiLang.SetTurkish(false);
             using (var dialog = Shown(new SettingsDialog()))
             {
+                var languages = Find<ComboBox>(dialog, "language");
+                Assert.Equal("English", languages.Text);
+                languages.SelectedIndex = 0;
                 Find<ComboBox>(dialog, "currency").Text = changed;
                 Find<TextBox>(dialog, "mailFrom").Text = "sender@mail.example";
                 Find<Button>(dialog, "save").PerformClick();
             }
 
+            Assert.True(UiLang.IsTurkish);
             Assert.Equal(changed, JsonStore.Load(AppPaths.SettingsFile, () => new AppSettings()).DefaultCurrency);
             Assert.Equal("sender@mail.example", MailAccount.Load().From);
             using var again = new SettingsDialog();
@@ -72,6 +80,8 @@ public sealed class InfoDialogsTests : IDisposable
         finally
         {
             SettingsService.Current.DefaultCurrency = before;
+            SettingsService.Current.Language = language;
+            UiLang.SetTurkish(turkish);
             SettingsService.Save();
         }
     });

@@ -69,16 +69,16 @@ public class UiScreensTests : IClassFixture<UiInvoiceFixture>
     {
         Sta(() =>
         {
-            var rows = new[]
-            {
-                new ActivityEntry { At = new DateTime(2024, 5, 1, 9, 0, 0), User = "ayse", Action = "import", Target = "a.pdf", Sheet = "S1" },
-                new ActivityEntry { At = new DateTime(2024, 5, 2, 10, 30, 0), User = "mehmet", Action = "snip", Target = "b.pdf", Sheet = "S2" },
-            };
-            using var form = new ActivityDialog(rows);
+            // Read as AddInRuntime reads them; the workbook's folder under _calisma exists once written.
+            var workbook = "activity-" + Guid.NewGuid().ToString("N");
+            ActivityLog.Append(workbook, "import", "a.pdf", "S1");
+            Thread.Sleep(20);
+            ActivityLog.Append(workbook, "snip", "b.pdf", "S2");
+            using var form = new ActivityDialog(ActivityLog.ReadShared(workbook));
             form.Show();
             var grid = Rows(One<DataGridView>(form));
-            Assert.Equal(new[] { "02.05.2024 10:30:00", "mehmet", ActivityLog.ActionLabel("snip"), "b.pdf", "S2" }, grid[0]);
-            Assert.Equal("ayse", grid[1][1]);
+            Assert.Equal(new[] { ActivityLog.ActionLabel("snip"), "b.pdf", "S2" }, grid[0].Skip(2));
+            Assert.Equal(new[] { ActivityLog.ActionLabel("import"), "a.pdf", "S1" }, grid[1].Skip(2));
             // Dragging the custom header calls user32, which Mono lacks; the screen must survive it.
             Send(Find<Control>(form, "customHeader"), 0x201, 1, new(200, 10));
         });

@@ -32,7 +32,7 @@ public sealed class SettingsDialog : Form
 
         var s = SettingsService.Current;
         _language.Items.AddRange(new object[] { "Türkçe", "English" });
-        _language.SelectedIndex = s.Language == "en" ? 1 : 0;
+        _language.SelectedIndex = UiLang.IsTurkish ? 0 : 1;
         _language.SetBounds(20, 40, 240, 28);
         _currency.Items.AddRange(new object[] { "TRY", "USD", "EUR", "GBP" });
         _currency.Text = s.DefaultCurrency;
@@ -75,9 +75,8 @@ public sealed class SettingsDialog : Form
     {
         var s = SettingsService.Current;
         var language = Languages[Math.Max(0, _language.SelectedIndex)];
-        // The new language applies at once, so the next window already opens in it.
-        if (language != s.Language)
-            UiLang.SetTurkish(language == "tr");
+        // The chosen language applies at once, so the next window already opens in it.
+        UiLang.SetTurkish(language == "tr");
         s.Language = language;
         // A blank currency keeps the one saved before.
         if (!string.IsNullOrWhiteSpace(_currency.Text))
