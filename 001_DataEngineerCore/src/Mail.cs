@@ -182,7 +182,7 @@ public static class MailMerge
     {
         var text = template ?? "";
         foreach (var pair in person.Fields)
-            text = Replace(text, "{" + pair.Key + "}", pair.Value);
+            text = text.Replace("{" + pair.Key + "}", pair.Value, StringComparison.OrdinalIgnoreCase);
         return text;
     }
 
@@ -219,17 +219,6 @@ public static class MailMerge
     }
 
     private static string Key(string cell) => (cell ?? "").Trim().ToLowerInvariant();
-
-    private static string Replace(string text, string token, string value)
-    {
-        var i = text.IndexOf(token, StringComparison.OrdinalIgnoreCase);
-        while (i >= 0)
-        {
-            text = text.Substring(0, i) + value + text.Substring(i + token.Length);
-            i = text.IndexOf(token, i + value.Length, StringComparison.OrdinalIgnoreCase);
-        }
-        return text;
-    }
 }
 
 /// <summary>Kayıtlı mail listeleri; tek JSON dosyası, uygulama klasöründe.</summary>

@@ -50,7 +50,6 @@ sealed class HostForm : Form
     readonly string? _startCommand;
     readonly Dictionary<string, MethodInfo> _commands = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<Keys, string> _shortcuts = new();
-    readonly List<string> _shortcutTexts = new();
     readonly List<IExcelAddIn> _addins = new();
     readonly Dictionary<CustomTaskPane, Panel> _panes = new();
     readonly ToolStrip _toolbar = new() { GripStyle = ToolStripGripStyle.Hidden };
@@ -113,15 +112,16 @@ sealed class HostForm : Form
             return File.Exists(path) ? Assembly.LoadFrom(path) : null;
         };
         var types = Assembly.LoadFrom(_addinPath).GetTypes();
+        var shortcutTexts = new List<string>();
         foreach (var method in types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static)))
         {
             if (method.GetCustomAttribute<ExcelCommandAttribute>() is not { } command) continue;
             _commands[method.Name] = method;
             if (ShortcutKeys(command.ShortCut) is not { } keys) continue;
             _shortcuts[keys] = method.Name;
-            _shortcutTexts.Add(string.Concat(command.ShortCut!.Select(ch => ch switch { '^' => "Ctrl+", '+' => "Shift+", '%' => "Alt+", _ => ch.ToString() })) + ": " + method.Name);
+            shortcutTexts.Add(string.Concat(command.ShortCut!.Select(ch => ch switch { '^' => "Ctrl+", '+' => "Shift+", '%' => "Alt+", _ => ch.ToString() })) + ": " + method.Name);
         }
-        _keys.Text = string.Join("   ", _shortcutTexts);
+        _keys.Text = string.Join("   ", shortcutTexts);
         foreach (var type in types.Where(t => typeof(IExcelAddIn).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface))
         {
             var addin = (IExcelAddIn)Activator.CreateInstance(type, nonPublic: true)!;

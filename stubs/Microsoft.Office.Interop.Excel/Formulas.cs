@@ -47,7 +47,7 @@ static class Formulas
     /// "#,##0.00;(#,##0.00);0" or "0.00%", and day/month/year masks such as "dd.mm.yyyy".</summary>
     public static string Display(object? value, string format)
     {
-        if (value is not double d) return value is bool b ? (b ? "TRUE" : "FALSE") : value is CellError e ? e.Text : Convert.ToString(value, CultureInfo.CurrentCulture) ?? "";
+        if (value is not double d) return Constant(value);
         var culture = CultureInfo.CurrentCulture;
         if (format is "General" or "@") return d.ToString("G10", culture);
         try

@@ -65,18 +65,13 @@ namespace System
     public static class WindowsRuntimeSystemExtensions
     {
         public static Task AsTask(this IAsyncAction source) => source.Completion;
-        public static Task AsTask(this IAsyncAction source, CancellationToken cancellationToken) => WithCancellation(source.Completion, cancellationToken);
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) => source.Result;
-        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken) =>
-            (Task<TResult>)WithCancellation(source.Result, cancellationToken);
+        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return source.Result;
+        }
         public static TaskAwaiter GetAwaiter(this IAsyncAction source) => source.Completion.GetAwaiter();
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => source.Result.GetAwaiter();
-
-        private static Task WithCancellation(Task task, CancellationToken ct)
-        {
-            if (!ct.CanBeCanceled) return task;
-            ct.ThrowIfCancellationRequested();
-            return task;
-        }
     }
 }

@@ -14,19 +14,12 @@ namespace Windows.Graphics.Imaging
     /// <summary>A decoded picture held as a 32-bit GDI+ bitmap.</summary>
     public sealed class SoftwareBitmap : IDisposable
     {
-        internal SoftwareBitmap(Bitmap bitmap, BitmapPixelFormat format, BitmapAlphaMode alpha)
-        {
-            Pixels = bitmap; BitmapPixelFormat = format; BitmapAlphaMode = alpha;
-        }
+        internal SoftwareBitmap(Bitmap bitmap) => Pixels = bitmap;
 
         internal Bitmap Pixels { get; }
-        public BitmapPixelFormat BitmapPixelFormat { get; }
-        public BitmapAlphaMode BitmapAlphaMode { get; }
-        public int PixelWidth => Pixels.Width;
-        public int PixelHeight => Pixels.Height;
 
         public static SoftwareBitmap Convert(SoftwareBitmap source, BitmapPixelFormat format, BitmapAlphaMode alpha) =>
-            new(Copy32(source.Pixels), format, alpha);
+            new(Copy32(source.Pixels));
 
         internal static Bitmap Copy32(Image source)
         {
@@ -58,7 +51,7 @@ namespace Windows.Graphics.Imaging
         public IAsyncOperation<SoftwareBitmap> GetSoftwareBitmapAsync() => GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
 
         public IAsyncOperation<SoftwareBitmap> GetSoftwareBitmapAsync(BitmapPixelFormat format, BitmapAlphaMode alpha) =>
-            AsyncInfo.Run(() => new SoftwareBitmap(Copy(), format, alpha));
+            AsyncInfo.Run(() => new SoftwareBitmap(Copy()));
     }
 
     public sealed class BitmapDecoder

@@ -22,8 +22,6 @@ namespace Windows.Data.Pdf
 {
     using Windows.Storage;
 
-    public enum PdfPageRotation { Normal = 0, Rotate90 = 1, Rotate180 = 2, Rotate270 = 3 }
-
     public sealed class PdfPageRenderOptions
     {
         public uint DestinationWidth { get; set; }
@@ -74,7 +72,6 @@ namespace Windows.Data.Pdf
         {
             this.path = path;
             Index = index;
-            Rotation = (PdfPageRotation)(rotate / 90 % 4);
             sideways = rotate is 90 or 270;
             // Like Windows: the size is the crop box turned by /Rotate, in DIPs (96 per inch).
             Size = sideways
@@ -84,7 +81,6 @@ namespace Windows.Data.Pdf
 
         public uint Index { get; }
         public Size Size { get; }
-        public PdfPageRotation Rotation { get; }
 
         /// <summary>Draws the page upright (turned by /Rotate) as a PNG into the stream.</summary>
         public IAsyncAction RenderToStreamAsync(IRandomAccessStream outputStream, PdfPageRenderOptions options) => AsyncInfo.Run(() =>

@@ -45,7 +45,8 @@ public sealed class ContinuousPdfView : ScrollableControl
 
     private PdfDocumentService? _pdf;
     private readonly List<PageSlot> _slots = new();
-    private readonly Dictionary<int, RenderedPage> _cache = new();
+    /// <summary>Each page's last render and the width it was asked for.</summary>
+    private readonly Dictionary<int, (RenderedPage Page, int Width)> _cache = new();
     private float _zoom = 1f;
     private int _rotation;
     private int _visiblePage = 1;
@@ -414,16 +415,17 @@ public sealed class ContinuousPdfView : ScrollableControl
 
     /// <summary>
     /// Renders at the page's display width rounded up (at least 800 px, so extraction and OCR
-    /// have detail), and again only when zooming in makes the cached image too small.
+    /// have detail), and again only when zooming in makes the cached image too small. A render
+    /// narrower than asked (pictures are not enlarged) is not asked for again at the same width.
     /// </summary>
     private RenderedPage? Rendered(PageSlot slot)
     {
-        _cache.TryGetValue(slot.Page, out var cached);
-        if (_pdf is null || (cached is not null && cached.Image.Width >= slot.W * 0.95f)) return cached;
+        var cached = _cache.TryGetValue(slot.Page, out var entry) ? entry.Page : null;
+        var width = Math.Clamp((int)Math.Ceiling(slot.W / 200f) * 200, 800, 3000);
+        if (_pdf is null || (cached is not null && (cached.Image.Width >= slot.W * 0.95f || entry.Width >= width))) return cached;
         RenderedPage fresh;
         try
         {
-            var width = Math.Clamp((int)Math.Ceiling(slot.W / 200f) * 200, 800, 3000);
             fresh = _pdf.Render(slot.Page, width);
         }
         catch
@@ -431,12 +433,12 @@ public sealed class ContinuousPdfView : ScrollableControl
             return cached;
         }
         cached?.Dispose();
-        _cache[slot.Page] = fresh;
+        _cache[slot.Page] = (fresh, width);
         // The renders farthest from the visible page go first.
         foreach (var far in _cache.Keys.Where(k => k != slot.Page)
                      .OrderByDescending(k => Math.Abs(k - _visiblePage)).Take(Math.Max(0, _cache.Count - MaxCachedPages)).ToList())
         {
-            _cache[far].Dispose();
+            _cache[far].Page.Dispose();
             _cache.Remove(far);
         }
         return fresh;
@@ -444,7 +446,7 @@ public sealed class ContinuousPdfView : ScrollableControl
 
     private void ClearCache()
     {
-        foreach (var page in _cache.Values) page.Dispose();
+        foreach (var (page, _) in _cache.Values) page.Dispose();
         _cache.Clear();
     }
 

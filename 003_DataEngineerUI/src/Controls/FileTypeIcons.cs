@@ -1,4 +1,3 @@
-using System.Drawing.Drawing2D;
 using DataEngineer.Core;
 
 namespace DataEngineer.UI.Controls;
@@ -37,42 +36,23 @@ internal static class FileTypeIcons
         return Other;
     }
 
-    private static Bitmap DrawFolder()
+    private static Image DrawFolder() => HeaderGlyphs.Canvas(g =>
     {
-        var bmp = New(out var g);
-        using (g)
-        using (var fill = new SolidBrush(Theme.Teal))
-        {
-            g.FillRectangle(fill, 1, 3, 6, 3);
-            g.FillRectangle(fill, 1, 5, 14, 9);
-        }
-        return bmp;
-    }
+        using var fill = new SolidBrush(Theme.Teal);
+        g.FillRectangle(fill, 1, 3, 6, 3);
+        g.FillRectangle(fill, 1, 5, 14, 9);
+    });
 
     /// <summary>A white sheet with a dog-ear and a coloured band across its lower half.</summary>
-    private static Bitmap DrawPage(Color band)
+    private static Image DrawPage(Color band) => HeaderGlyphs.Canvas(g =>
     {
-        var bmp = New(out var g);
-        using (g)
-        using (var paper = new SolidBrush(Theme.Page))
-        using (var edge = new Pen(Theme.Icon))
-        using (var mark = new SolidBrush(band))
-        {
-            var outline = new[] { new Point(3, 1), new Point(10, 1), new Point(13, 4), new Point(13, 14), new Point(3, 14) };
-            g.FillPolygon(paper, outline);
-            g.FillRectangle(mark, 2, 8, 10, 4);
-            g.DrawPolygon(edge, outline);
-            g.DrawLines(edge, new[] { new Point(10, 1), new Point(10, 4), new Point(13, 4) });
-        }
-        return bmp;
-    }
-
-    private static Bitmap New(out Graphics g)
-    {
-        var bmp = new Bitmap(16, 16, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        g = Graphics.FromImage(bmp);
-        g.Clear(Color.Transparent);
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        return bmp;
-    }
+        using var paper = new SolidBrush(Theme.Page);
+        using var edge = new Pen(Theme.Icon);
+        using var mark = new SolidBrush(band);
+        var outline = new[] { new Point(3, 1), new Point(10, 1), new Point(13, 4), new Point(13, 14), new Point(3, 14) };
+        g.FillPolygon(paper, outline);
+        g.FillRectangle(mark, 2, 8, 10, 4);
+        g.DrawPolygon(edge, outline);
+        g.DrawLines(edge, new[] { new Point(10, 1), new Point(10, 4), new Point(13, 4) });
+    });
 }

@@ -74,14 +74,20 @@ internal static class HeaderGlyphs
         if (sign == '+') g.DrawLine(p, 6.5f, 4.5f, 6.5f, 8.5f);
     });
 
-    private static Image Draw(Action<Graphics, Pen> paint)
+    private static Image Draw(Action<Graphics, Pen> paint) => Canvas(g =>
+    {
+        using var pen = new Pen(Theme.Icon, 1.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
+        paint(g, pen);
+    });
+
+    /// <summary>A transparent, anti-aliased 16 by 16 icon painted by the action.</summary>
+    internal static Image Canvas(Action<Graphics> paint)
     {
         var bmp = new Bitmap(Size, Size, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using var g = Graphics.FromImage(bmp);
         g.Clear(Color.Transparent);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using var pen = new Pen(Theme.Icon, 1.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
-        paint(g, pen);
+        paint(g);
         return bmp;
     }
 }

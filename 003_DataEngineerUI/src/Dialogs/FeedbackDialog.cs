@@ -125,7 +125,7 @@ public sealed class FeedbackDialog : Form
         }
     }
 
-    private static Label L(string text, int top, int left = 20) => new()
+    internal static Label L(string text, int top, int left = 20) => new()
     {
         Text = text,
         Left = left,

@@ -44,17 +44,17 @@ public sealed class LicenseDialog : Form
             }
 
             var key = _key.Text;
-            await Run(() => LicenseService.Activate(key));
+            await Run(async () => await LicenseService.ActivateAsync(key));
         };
         _check.Location = new Point(150, 224);
-        _check.Click += async (_, _) => await Run(LicenseService.ValidateNow);
+        _check.Click += async (_, _) => await Run(async () => await LicenseService.ValidateAsync());
         _deactivate.Location = new Point(260, 224);
         _deactivate.Click += async (_, _) =>
         {
             if (MessageBox.Show(this, UiLang.T("Lisans bu bilgisayardan kaldırılsın mı?", "Remove the license from this computer?"), "Data Engineer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
             // Deactivate has no status of its own: the cleared local fields are shown afterwards.
-            await Run(() => { LicenseService.Deactivate(); return null; });
+            await Run(async () => { await LicenseService.DeactivateAsync(); return null; });
             _key.Clear();
         };
         _close.Location = new Point(420, 224);
@@ -67,7 +67,7 @@ public sealed class LicenseDialog : Form
     /// Runs a licence call off the UI thread (it waits on the network) and shows its answer; a null
     /// or successful answer shows the stored licence.
     /// </summary>
-    private async Task Run(Func<LicenseStatus?> call)
+    private async Task Run(Func<Task<LicenseStatus?>> call)
     {
         foreach (var b in new[] { _activate, _check, _deactivate })
             b.Enabled = false;

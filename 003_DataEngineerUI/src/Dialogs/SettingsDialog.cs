@@ -1,4 +1,5 @@
 using DataEngineer.Core;
+using static DataEngineer.UI.Dialogs.FeedbackDialog;
 
 namespace DataEngineer.UI.Dialogs;
 
@@ -102,14 +103,4 @@ public sealed class SettingsDialog : Form
 
         DialogResult = DialogResult.OK;
     }
-
-    private static Label L(string text, int top, int left = 20) => new()
-    {
-        Text = text,
-        Left = left,
-        Top = top,
-        AutoSize = true,
-        Font = Theme.UiBold,
-        ForeColor = Theme.TealDark
-    };
 }
