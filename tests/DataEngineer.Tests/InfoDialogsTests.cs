@@ -7,10 +7,10 @@ using static DataEngineer.Tests.TestUi;
 namespace DataEngineer.Tests;
 
 /// <summary>
-/// Runs alone: it points the process's app data (XDG_DATA_HOME, which Mono reads for
-/// LocalApplicationData) and the licence server (DE_SITE_URL) elsewhere while it runs.
+/// Points the process's app data (XDG_DATA_HOME, which Mono reads for LocalApplicationData) and
+/// the licence server (DE_SITE_URL) elsewhere while it runs; no other test runs meanwhile.
 /// </summary>
-[CollectionDefinition("InfoDialogs", DisableParallelization = true)]
+[CollectionDefinition("InfoDialogs")]
 public class InfoDialogsCollection { }
 
 [Collection("InfoDialogs")]

@@ -21,12 +21,7 @@ public class InvoiceAnalyzerTests
         return tokens;
     }
 
-    private static readonly string[] InvoiceBody =
-    {
-        "ABC Gida Ltd. Sti.", "VKN: 1234567890", "e-Arsiv Fatura", "SAYIN", "XYZ Tekstil A.S.",
-        "Fatura No: ABC2024000000123", "Fatura Tarihi: 15-01-2024",
-        "Vergiler Dahil Toplam Tutar 1.200,00 TL", "Odenecek Tutar 1.200,00 TL",
-    };
+    private static readonly string[] InvoiceBody = TestUi.InvoiceLines("ABC2024000000123");
 
     [Fact]
     public void PdfInvoiceIsProfiledAndMatchedToItsLedgerRow()

@@ -20,10 +20,7 @@ public sealed class SmtpStandIn : IDisposable
 
     public SmtpStandIn()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "smtp", "server.py")))
-            dir = dir.Parent ?? throw new InvalidOperationException("stubs/smtp not found");
-        var stub = Path.Combine(dir.FullName, "stubs", "smtp");
+        var stub = TestUi.StubDir("smtp");
         if (!File.Exists(Path.Combine(stub, "certs", "server.crt")))
             throw new InvalidOperationException("run stubs/smtp/make-ca.sh first");
         _server = Process.Start(new ProcessStartInfo("python3", $"server.py --port 0 --folder \"{Folder}\" --user me@example.test --password secret")

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using DataEngineer.Core;
 using Xunit;
@@ -13,17 +12,11 @@ public sealed class TcmbServer : IDisposable
 
     public TcmbServer()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "tcmb", "server.py")))
-            dir = dir.Parent ?? throw new InvalidOperationException("stubs/tcmb not found");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = TestUi.FreePort();
 
         _server = Process.Start(new ProcessStartInfo("python3", $"server.py {port}")
         {
-            WorkingDirectory = Path.Combine(dir.FullName, "stubs", "tcmb"),
+            WorkingDirectory = TestUi.StubDir("tcmb"),
             UseShellExecute = false
         })!;
         for (var i = 0; i < 100; i++)
@@ -45,8 +38,6 @@ public sealed class TcmbServer : IDisposable
 
 public class TcmbRatesTests : IClassFixture<TcmbServer>
 {
-    public TcmbRatesTests(TcmbServer server) { }
-
     /// <summary>One word per token, laid out left to right on a line as a PDF text layer gives them.</summary>
     private static IEnumerable<TextToken> Line(double y, params (double X, string Text)[] cells)
     {

@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using UglyToad.PdfPig.Content;
@@ -80,5 +82,32 @@ internal static class TestUi
             page.AddText(lines[i], 10, new PdfPoint(40, 800 - i * 16), font);
         File.WriteAllBytes(path, builder.Build());
         return path;
+    }
+
+    /// <summary>The lines of a one-page e-Arşiv invoice of 1.200,00 TL dated 15-01-2024.</summary>
+    internal static string[] InvoiceLines(string invoiceNo) =>
+    [
+        "ABC Gida Ltd. Sti.", "VKN: 1234567890", "e-Arsiv Fatura", "SAYIN", "XYZ Tekstil A.S.",
+        "Fatura No: " + invoiceNo, "Fatura Tarihi: 15-01-2024",
+        "Vergiler Dahil Toplam Tutar 1.200,00 TL", "Odenecek Tutar 1.200,00 TL",
+    ];
+
+    /// <summary>The folder of a stand-in under stubs/, found above the test build's folder.</summary>
+    internal static string StubDir(string name)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "stubs", name, "server.py")))
+            dir = dir.Parent ?? throw new InvalidOperationException("stubs/" + name + " not found");
+        return Path.Combine(dir.FullName, "stubs", name);
+    }
+
+    /// <summary>A loopback port that was free a moment ago.</summary>
+    internal static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
 using DataEngineer.Core;
@@ -24,10 +23,7 @@ public sealed class UiInvoiceFixture : IDisposable
 
     public UiInvoiceFixture()
     {
-        var path = Pdf(Path.Combine(Path.GetTempPath(), "ui-fatura-" + Guid.NewGuid().ToString("N") + ".pdf"),
-            "ABC Gida Ltd. Sti.", "VKN: 1234567890", "e-Arsiv Fatura", "SAYIN", "XYZ Tekstil A.S.",
-            "Fatura No: " + InvoiceNo, "Fatura Tarihi: 15-01-2024",
-            "Vergiler Dahil Toplam Tutar 1.200,00 TL", "Odenecek Tutar 1.200,00 TL");
+        var path = Pdf(Path.Combine(Path.GetTempPath(), "ui-fatura-" + Guid.NewGuid().ToString("N") + ".pdf"), InvoiceLines(InvoiceNo));
         Session = new WorkbookSession("ui-test-" + Guid.NewGuid().ToString("N"));
         Document = Session.ImportFile(path, Folder);
         File.Delete(path);
@@ -37,10 +33,9 @@ public sealed class UiInvoiceFixture : IDisposable
 }
 
 /// <summary>
-/// The document library is one static catalogue on disk, and Mono's WinForms shares one display
-/// connection, so these tests run on their own, after the parallel ones.
+/// The screens and the add-in share the document library, one static catalogue on disk.
 /// </summary>
-[CollectionDefinition(nameof(UiScreensTests), DisableParallelization = true)]
+[CollectionDefinition(nameof(UiScreensTests))]
 public class UiScreensCollection
 {
 }
@@ -137,10 +132,7 @@ public class UiScreensTests : IClassFixture<UiInvoiceFixture>
     [Fact]
     public void WebSnipDialogCapturesAPagesTextFromItsUrl()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();
