@@ -25,7 +25,7 @@ public static class AppLog
     /// <summary>
     /// Keeps only the key name and drops its value, so "token=abc123" becomes "token".
     /// </summary>
-    private static readonly Regex Secret = new(@"(?i)\b(api[_-]?key|token|password|secret|authorization|ocp-apim-subscription-key)\b\s*[:=]\s*\S+", RegexOptions.Compiled);
+    private static readonly Regex Secret = new(@"(?i)\b(api[_-]?key|token|password|secret|authorization|ocp-apim-subscription-key)\b\s*[:=]\s*(?:(?:bearer|basic|digest|negotiate|ntlm|sharedkey|sharedaccesssignature|token|apikey)\s+)?\S+", RegexOptions.Compiled);
     /// <summary>
     /// Matches a Windows drive path, so "C:\Data\report.xlsx" is reduced to "report.xlsx".
     /// </summary>

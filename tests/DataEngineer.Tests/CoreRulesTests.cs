@@ -48,6 +48,15 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void LoggedCredentialsKeepOnlyTheirName()
+    {
+        AppLog.Local("test", "request Authorization: Bearer abc123secret sent");
+        var log = File.ReadAllText(Path.Combine(AppPaths.LogsRoot, "app.log"));
+        Assert.Contains("request Authorization sent", log);
+        Assert.DoesNotContain("abc123secret", log);
+    }
+
+    [Fact]
     public void ActivityLinesRoundTripWithTheirFields()
     {
         var id = "test-" + Guid.NewGuid().ToString("N");
