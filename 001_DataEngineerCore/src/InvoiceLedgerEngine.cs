@@ -423,7 +423,7 @@ public static class InvoiceLedgerEngine
                 var gap = Math.Abs(Math.Abs(invTl) - Math.Abs(ledT));
                 // Gaps under half a kuruş are shown as zero; otherwise the signed difference
                 // invoice minus ledger is kept.
-                fill.Difference = gap < 0.005m ? 0m : invTl - ledT;
+                fill.Difference = gap < 0.005m ? 0m : (ledT < 0 ? -Math.Abs(invTl) : Math.Abs(invTl)) - ledT;
             }
 
             var usedFx = fill.Currency is not ("" or "TRY" or "TL");

@@ -48,6 +48,11 @@ public class InvoiceAnalyzerTests
             Assert.Equal("15.01.2024", fill.InvoiceDate);
             Assert.Equal(1200m, fill.InvoiceAmount);
             Assert.True(UiText.IsMatchOk(fill.Result), fill.Result);
+
+            // A credit row takes the invoice with the ledger's sign, so the gap stays small.
+            var credit = new LedgerRow { ExcelRow = 3, Description = "ABC2024000000123 iade", LedgerAmount = -1190m };
+            var refund = Assert.Single(InvoiceLedgerEngine.Fill(new[] { credit }, new[] { (doc, profile) }, new InvoiceMatchPlan()));
+            Assert.Equal(-10m, refund.Difference);
         }
         finally
         {
