@@ -23,10 +23,12 @@ public static partial class InvoiceLines
             foreach (string phrase in phrases)
             {
                 int from = 0;
+                int occurrence = 0;
                 for (; ; )
                 {
                     int pos = norm.IndexOf(phrase, from, StringComparison.Ordinal);
                     if (pos < 0) break;
+                    occurrence++;
                     // Search resumes after this hit, so each occurrence of a phrase yields its own
                     // line and the loop always moves forward.
                     from = pos + phrase.Length;
@@ -69,9 +71,14 @@ public static partial class InvoiceLines
                     // the phrase tokens below.
                     var merged = MergeSplitAmountTokens(tokens.OrderBy(t => t.Page).ThenBy(t => t.Bounds.Y).ThenBy(t => t.Bounds.X).ToList());
                     merged = merged.OrderBy(t => t.Page).ThenByDescending(t => t.Bounds.Y).ThenBy(t => t.Bounds.X).ToList();
-                    var phraseToks = FindTokensForNeedle(
-                        tokens.OrderBy(t => t.Page).ThenByDescending(t => t.Bounds.Y).ThenBy(t => t.Bounds.X).ToList(),
-                        phrase);
+                    var orderedToks = tokens.OrderBy(t => t.Page).ThenByDescending(t => t.Bounds.Y).ThenBy(t => t.Bounds.X).ToList();
+                    var phraseToks = FindTokensForNeedle(orderedToks, phrase);
+                    int skipToks = 0;
+                    for (int n = 1; n < occurrence && phraseToks.Count > 0; n++)
+                    {
+                        skipToks = orderedToks.IndexOf(phraseToks[0], skipToks) + 1;
+                        phraseToks = FindTokensForNeedle(orderedToks.Skip(skipToks).ToList(), phrase);
+                    }
                     double phraseRight = phraseToks.Count > 0
                         ? phraseToks.Max(t => t.Bounds.X + t.Bounds.Width)
                         : 0;
@@ -139,8 +146,8 @@ public static partial class InvoiceLines
     {
         string[] parts = needle.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         if (parts.Length == 0) return [];
-        // Only the first match is returned, so when a phrase appears twice the position of the
-        // first occurrence is used for every hit of that phrase.
+        // Only the first match is returned; callers pass a shortened list to reach a later
+        // occurrence of the phrase.
         for (int start = 0; start < ordered.Count; start++)
         {
             bool ok = true;
