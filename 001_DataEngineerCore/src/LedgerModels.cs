@@ -75,8 +75,8 @@ public sealed class LedgerColumns
             var d = new LedgerColumns
             {
                 HeaderRow = r, StartCol = 0,
-                Description = FindContains(map, "aciklama", exclude: "sonuc") is >= 0
-                    ? Prefer(map, "kayit aciklama", "aciklama") : -1,
+                Description = FindContains(map, "aciklama", exclude: "sonuc") is >= 0 and var a
+                    ? (Prefer(map, "kayit aciklama") is >= 0 and var ka ? ka : a) : -1,
                 LedgerAmount = FindContains(map, "muavin tutar"),
                 InvoiceNo = FindContains(map, "fatura no"),
                 InvoiceDate = FindContains(map, "fatura tarih"),
