@@ -467,9 +467,10 @@ public static class LedgerRefCodes {
 		if (!pdfPath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) return;
 		try {
 		var marked = ReadMarks(pdfPath);
-		// Any code already in the marker file is skipped, so running this twice never draws a ref
+		// A code already marked on its own page is skipped, so running this twice never draws a ref
 		// twice.
-		var pending = refs.Where(item => !marked.ContainsKey(item.Code)).ToList();
+		var pending = refs.Where(item => !marked.TryGetValue(item.Code, out int markedPage)
+			|| markedPage != Math.Max(1, item.Page)).ToList();
 		if (pending.Count == 0) return;
 		// Keep the untouched original before drawing so a removal can restore it
 		KeepOriginal(pdfPath);
@@ -479,16 +480,21 @@ public static class LedgerRefCodes {
 		// exactly on each other and become unreadable.
 		var slot = new Dictionary<int, int>();
 		var all = new List<PlacedWrite>();
+		var taken = ReadWrites(pdfPath);
 		foreach (var item in pending) {
 			// Out-of-range pages are clamped. Page 0 or below goes to the first page, and anything
 			// past the end goes to the last page.
 			int p = Math.Clamp(item.Page - 1, 0, doc.PageCount - 1);
 			PdfPage page = doc.Pages[p];
 			int key = p + 1;
-			// The slot counts stamps on each page in this run, so the second stamp on a page sits
-			// 14 points lower than the first.
+			if (marked.TryGetValue(item.Code, out int donePage) && donePage == key) continue;
+			// The slot counts stamps on each page in this run and skips boxes already used by
+			// earlier labels, so the second stamp on a page sits 14 points lower than the first.
 			slot.TryGetValue(key, out int stack);
 			var place = Place(page.Width.Point, page.Height.Point, item.Code, null, stack);
+			while (place.Y > 8 && taken.Any(w => w.Page == key && Math.Abs(w.Bounds.Y - place.Y) < 12
+				&& w.Bounds.X < place.X + place.Width && place.X < w.Bounds.X + w.Bounds.Width))
+				place = Place(page.Width.Point, page.Height.Point, item.Code, null, ++stack);
 			slot[key] = stack + 1;
 			DrawStamp(page, place, item.Code);
 			marked[item.Code] = key;
@@ -533,7 +539,8 @@ public static class LedgerRefCodes {
 		string text,
 		int argb = 0) {
 		var all = ReadWrites(pdfPath);
-		if (all.Any(w => SameWrite(w, page, bounds, text))) return;
+		if (all.Any(w => w.Text.Equals((text ?? "").Trim(), StringComparison.OrdinalIgnoreCase)
+			&& SameWrite(w, page, bounds, ""))) return;
 		all.Add(new PlacedWrite(page, bounds, text, argb));
 		SaveWrites(pdfPath, all);
 	}
