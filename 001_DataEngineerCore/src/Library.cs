@@ -12,6 +12,7 @@ public static class DocumentLibrary
     /// Cached catalogue. Null means the next Load reads it from disk again.
     /// </summary>
     private static DocumentLibraryState? _state;
+    private static bool _legacyCopied;
     private const string SharedWorkFolder = "_calisma";
 
     public static string PathFile => Path.Combine(AppPaths.Root, "fatura-yolu.txt");
@@ -41,8 +42,10 @@ public static class DocumentLibrary
         {
             var modern = ModernizePath(raw);
             // Files are copied before the path file is rewritten, so the new folder already holds
-            // the old contents.
+            // the old contents. The old folder stays in use until every file has been copied.
             MigrateLegacyFolder(raw, modern);
+            if (!_legacyCopied)
+                return raw;
             WritePathFile(modern);
             return modern;
         }
@@ -96,6 +99,7 @@ public static class DocumentLibrary
 
     private static void MigrateLegacyFolder(string from, string to)
     {
+        _legacyCopied = true;
         try
         {
             // The target is created even when the old folder no longer exists.
@@ -110,12 +114,16 @@ public static class DocumentLibrary
                 // folder is left in place.
                 if (!File.Exists(dest))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                    File.Copy(file, dest, false);
+                    try
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                        File.Copy(file, dest, false);
+                    }
+                    catch { _legacyCopied = false; }
                 }
             }
         }
-        catch { }
+        catch { _legacyCopied = false; }
     }
 
     private static void WritePathFile(string path)
