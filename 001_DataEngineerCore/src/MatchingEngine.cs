@@ -120,8 +120,11 @@ public static class MatchingEngine
         // always pass the 72 floor.
         if (string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase)) return 100;
         // Takes the highest of plain, partial and token-set ratios, so a cell containing the value
-        // as a substring can score high.
-        return Math.Max(FuzzySharp.Fuzz.Ratio(a, b),
-            Math.Max(FuzzySharp.Fuzz.PartialRatio(a, b), FuzzySharp.Fuzz.TokenSetRatio(a, b)));
+        // as a substring can score high; partial and token-set only count when the cell is not
+        // shorter than the value.
+        int contained = a.Trim().Length >= b.Trim().Length
+            ? Math.Max(FuzzySharp.Fuzz.PartialRatio(a, b), FuzzySharp.Fuzz.TokenSetRatio(a, b))
+            : 0;
+        return Math.Max(FuzzySharp.Fuzz.Ratio(a, b), contained);
     }
 }

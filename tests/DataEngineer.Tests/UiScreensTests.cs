@@ -258,7 +258,7 @@ public class UiScreensTests : IClassFixture<UiInvoiceFixture>
     {
         Sta(() =>
         {
-            var rows = new List<IReadOnlyList<string>> { new[] { "yok-boyle-bir-sey" }, new[] { UiInvoiceFixture.InvoiceNo, "gida" } };
+            var rows = new List<IReadOnlyList<string>> { new[] { "yok-boyle-bir-sey", "1" }, new[] { UiInvoiceFixture.InvoiceNo, "gida" } };
             using var form = new DocumentMatchingDialog(_fx.Session, rows);
             form.Show();
             Pump(() => form.Hits.Count > 0);
