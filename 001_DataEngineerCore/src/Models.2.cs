@@ -95,7 +95,7 @@ public sealed class AppSettings
     {
         new() { Name = "Tarih", Kind = "date", Pattern = @"\d{1,2}[./-]\d{1,2}[./-]\d{2,4}", Message = "Geçerli bir tarih değil." },
         new() { Name = "Vergi No / VKN", Kind = "tax", Pattern = @"^\d{10,11}$", Message = "VKN 10, TCKN 11 haneli olmalıdır." },
-        new() { Name = "Tutar", Kind = "amount", Pattern = @"^-?[0-9]{1,3}(?:[.\s][0-9]{3})*(?:[.,][0-9]{1,2})?$", Message = "Tutar formatı geçersiz." },
+        new() { Name = "Tutar", Kind = "amount", Pattern = @"^-?(?:[0-9]{1,3}(?:[.\s][0-9]{3})*|[0-9]+)(?:[.,][0-9]{1,2})?$", Message = "Tutar formatı geçersiz." },
         new() { Name = "Fatura No", Kind = "invoice", Pattern = @"^[A-Z0-9\-/]{3,32}$", Message = "Fatura numarası beklenen formatta değil." },
         new() { Name = "IBAN", Kind = "iban", Pattern = @"^[A-Z]{2}\d{2}[A-Z0-9]{10,30}$", Message = "IBAN geçersiz." }
     };

@@ -45,6 +45,8 @@ public class CoreRulesTests
         var (ok, detail) = ValidationEngine.Validate("123456789", tax);
         Assert.False(ok);
         Assert.Contains("10", detail);
+
+        Assert.True(ValidationEngine.Validate("1250,00", ValidationEngine.GuessRule("1250,00")).Ok);
     }
 
     [Fact]
