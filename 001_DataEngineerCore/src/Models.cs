@@ -224,11 +224,16 @@ public sealed class LedgerSheet
         var descriptionCol = columns.FindIndex(c =>
         {
             var h = LedgerColumns.Normalize(c.Header);
-            // Headers are compared after Normalize; the "sonuc" exclusion keeps a
-            // result/explanation column from being taken for the description.
-            return h.Contains("kayit aciklama") || (h.Contains("kayit") && h.Contains("aciklama")) ||
-                   (h.Contains("aciklama") && !h.Contains("sonuc"));
+            return h.Contains("kayit aciklama") || (h.Contains("kayit") && h.Contains("aciklama"));
         });
+        if (descriptionCol < 0)
+            descriptionCol = columns.FindIndex(c =>
+            {
+                var h = LedgerColumns.Normalize(c.Header);
+                // Headers are compared after Normalize; the "sonuc" exclusion keeps a
+                // result/explanation column from being taken for the description.
+                return h.Contains("aciklama") && !h.Contains("sonuc");
+            });
         // The detector's description column is used only when no header text matched.
         if (descriptionCol < 0) descriptionCol = detected?.Description ?? -1;
 
