@@ -1917,6 +1917,11 @@ public sealed class PdfDocumentService : IDisposable
     {
         var bytes = File.ReadAllBytes(path);
         int offset = FindImageStart(bytes);
+        // A file that already decodes as it is keeps its bytes untouched.
+        if (offset > 0)
+        {
+            try { return LoadImagesGdi(bytes); } catch { }
+        }
         // Bytes before a recognised image signature are dropped, and the cleaned bytes are written
         // back over the file.
         var payload = offset > 0 ? bytes.AsSpan(offset).ToArray() : bytes;
@@ -2068,7 +2073,7 @@ public sealed class PdfDocumentService : IDisposable
         g.DrawString($"Sayfa {pageNumber}", font, System.Drawing.Brushes.Gray, 24f, 48f);
         try
         {
-            var text = ExtractPageText(pageNumber);
+            var text = string.Join(" ", TryExtractWords(pageNumber, allowOcr: false).Select(t => t.Text));
             if (string.IsNullOrWhiteSpace(text))
                 text = "Bu sayfa görsel olarak çizilemedi. OCR ile metne çevirebilirsiniz.";
             g.DrawString(text, font, System.Drawing.Brushes.Black, new System.Drawing.RectangleF(24f, 80f, width - 48, height - 110));

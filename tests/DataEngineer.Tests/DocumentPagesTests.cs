@@ -39,6 +39,39 @@ public class DocumentPagesTests
     }
 
     [Fact]
+    public void BlackPageWithoutTextIsReplacedByADrawnPage()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        page.SetTextAndFillColor(0, 0, 0);
+        page.DrawRectangle(new PdfPoint(0, 0), 595, 842, 1, fill: true);
+        var path = Path.Combine(_dir, "siyah.pdf");
+        File.WriteAllBytes(path, builder.Build());
+
+        using var pdf = new PdfDocumentService(path);
+        using var drawn = pdf.Render(1, 600);
+        Assert.Equal(900, drawn.Image.Width);
+    }
+
+    [Fact]
+    public void ImageFileIsOpenedWithoutRewritingIt()
+    {
+        // A bitmap whose pink pixels (255, 216, 255) hold the bytes that start a JPEG.
+        var path = Path.Combine(_dir, "pembe.bmp");
+        using (var picture = new Bitmap(40, 20, PixelFormat.Format24bppRgb))
+        {
+            using (var g = Graphics.FromImage(picture))
+                g.Clear(Color.FromArgb(255, 216, 255));
+            picture.Save(path, ImageFormat.Bmp);
+        }
+        var before = File.ReadAllBytes(path);
+
+        using (var pdf = new PdfDocumentService(path))
+            Assert.Equal(1, pdf.PageCount);
+        Assert.Equal(before, File.ReadAllBytes(path));
+    }
+
+    [Fact]
     public void SparsePageKeepsItsWordsWhole()
     {
         // Too few words for the word layer to be trusted, so letters are grouped by line.
