@@ -220,7 +220,7 @@ public static partial class TableDetector
             TableRowKind kind;
             // Classification order matters: a header check comes first, so a label-only row above
             // the data is a caption only if it is not a header.
-            if (LooksLikeColumnHeader(row))
+            if (r < firstData && LooksLikeColumnHeader(row))
                 kind = TableRowKind.Header;
             else if (r < firstData && LooksCaptionText(joined))
                 kind = TableRowKind.Title;
