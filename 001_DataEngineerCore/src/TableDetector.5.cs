@@ -268,7 +268,7 @@ public static partial class TableDetector
         // When the cumulative header has a "Kazanç" word, the phrase goes on its own line right
         // before it. Otherwise it is appended as a new line.
         if (Regex.IsMatch(cumulativeText, @"kazan[cç]", RegexOptions.IgnoreCase))
-            row[cumulative] = CollapseHeaderLines(Regex.Replace(cumulativeText, @"(\n)?(?=Kazanç)", "\nYeniden Ölçüm\n", RegexOptions.IgnoreCase));
+            row[cumulative] = CollapseHeaderLines(Regex.Replace(cumulativeText, @"(\n)?(?=Kazan[cç])", "\nYeniden Ölçüm\n", RegexOptions.IgnoreCase));
         else
             row[cumulative] = CollapseHeaderLines(JoinCell(cumulativeText, "Yeniden Ölçüm", "\n"));
     }
@@ -527,9 +527,9 @@ public static partial class TableDetector
             string joined = string.Join(" ", parts);
             bool solitary = row.Skip(1).All(string.IsNullOrWhiteSpace);
             if (!solitary && !LooksCaptionText(joined)) continue;
-            // If the first cell is blank, the first text moves there. Otherwise a caption row's
+            // If the first cell is blank, the joined text moves there. Otherwise a caption row's
             // full joined text replaces it.
-            if (parts.Count >= 1 && string.IsNullOrWhiteSpace(row[0])) row[0] = parts[0];
+            if (parts.Count >= 1 && string.IsNullOrWhiteSpace(row[0])) row[0] = joined;
             else if (parts.Count > 1 && LooksCaptionText(joined)) row[0] = joined;
             if (solitary || LooksCaptionText(joined))
             {
