@@ -342,7 +342,7 @@ public static partial class TableDetector
         {
             return text ?? "";
         }
-        var words = Regex.Split(text.Trim(), @"\s+").Where(p => p.Length > 0).ToList();
+        var words = Regex.Split(text.Trim(), @"[^\S\n]+").Where(p => p.Length > 0).ToList();
         var result = new List<string>();
         foreach (var word in words)
         {
