@@ -226,7 +226,8 @@ public static partial class TableDetector
         // Negative horizontal clip is used to trim guide ink at the left edge.
         // In that mode, the probe point below decides whether the shortened cell
         // still owns the word; intersection ratios would be near zero.
-        if (bounds.Width <= 1 || bounds.Height <= 1) return true;
+        if (bounds.Width <= 1 || bounds.Height <= 1)
+            return bounds.ContainsPoint(word.Bounds.X + word.Bounds.Width / 2, word.Bounds.Y + word.Bounds.Height / 2);
         // Word centre inside the cell is enough; otherwise at least 6% of the word's area has to
         // overlap the cell.
         if (bounds.ContainsPoint(word.Bounds.X + word.Bounds.Width / 2, word.Bounds.Y + word.Bounds.Height / 2))
