@@ -104,7 +104,7 @@ public static class XlsxTable
         if (string.IsNullOrWhiteSpace(target))
             return "xl/worksheets/sheet1.xml";
 
-        target = target.Replace('\\', '/');
+        target = target.Replace('\\', '/').TrimStart('/');
         // Relative targets are rooted under "xl/", e.g. "worksheets/sheet2.xml" becomes
         // "xl/worksheets/sheet2.xml".
         if (!target.StartsWith("xl/", StringComparison.OrdinalIgnoreCase))
