@@ -165,6 +165,9 @@ internal static class ExcelBridge
         catch { fullName = ""; }
         // Kimlik çalışma kitabı bazında sabit — önbellekten dön.
         if (fullName.Length > 0 && fullName == _idCacheKey && _idCache.Length > 0) return _idCache;
+        // Only a saved book is looked up by its path: an unsaved one's window name is reused.
+        string? remembered = null;
+        try { if (!string.IsNullOrWhiteSpace(wb.Path)) remembered = BookIndex.Find(fullName); } catch { }
         try
         {
             dynamic props = wb.CustomDocumentProperties;
@@ -193,7 +196,7 @@ internal static class ExcelBridge
             // still resolve.
             if (string.IsNullOrWhiteSpace(existing))
             {
-                var id = BookIndex.Find(fullName) ?? Guid.NewGuid().ToString("N");
+                var id = remembered ?? Guid.NewGuid().ToString("N");
                 existing = id;
                 // Type 4 is the string property type; the value is written into the workbook so
                 // the id travels with the file.
@@ -212,7 +215,6 @@ internal static class ExcelBridge
         catch
         {
             // Koleksiyon okunamadı — hatırlanan kimlik ya da yoldan türetilen bir değer dön.
-            var remembered = BookIndex.Find(fullName);
             // Hash fallback gives the same text for the same path only within one process, since
             // string hashing is randomized per run. Example: a hash of -1234 becomes "wb-4d2".
             var fallback = string.IsNullOrWhiteSpace(remembered)
@@ -429,6 +431,7 @@ internal static class ExcelBridge
 
             if (!string.IsNullOrWhiteSpace(comment))
             {
+                try { cell.ClearComments(); } catch { }
                 try { cell.AddComment(comment); } catch { }
             }
             try

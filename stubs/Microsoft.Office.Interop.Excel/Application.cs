@@ -111,7 +111,7 @@ public sealed class Workbook
         Name = name;
         FullName = fullName;
         Worksheets = new Sheets(this);
-        var sheetName = Path.GetFileNameWithoutExtension(name);
+        var sheetName = System.IO.Path.GetFileNameWithoutExtension(name);
         foreach (var bad in "[]:*?/\\") sheetName = sheetName.Replace(bad, '_');
         Worksheets.Create(name == fullName ? "Sheet1" : sheetName.Length > 31 ? sheetName[..31] : sheetName, null);
         _windows.Add(new Window(this));
@@ -121,6 +121,8 @@ public sealed class Workbook
     public string Name { get; }
     /// <summary>The file's full path; for an unsaved book the same as Name.</summary>
     public string FullName { get; }
+    /// <summary>The file's folder; empty for an unsaved book.</summary>
+    public string Path => FullName == Name ? "" : System.IO.Path.GetDirectoryName(FullName)!;
     public Sheets Worksheets { get; }
     public Windows Windows => new(_windows);
     public object CustomDocumentProperties { get; } = new DocumentProperties();
