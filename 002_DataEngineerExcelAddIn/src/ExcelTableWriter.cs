@@ -116,10 +116,10 @@ internal static class ExcelTableWriter
             {
                 // Each setting is restored whatever happens in the write. Calculation is restored
                 // first, so the sheet recalculates once with the final values.
-                app.Calculation = oldCalc;
-                app.EnableEvents = oldEnable;
-                app.DisplayAlerts = oldAlerts;
-                app.ScreenUpdating = oldScreen;
+                Try(() => app.Calculation = oldCalc);
+                Try(() => app.EnableEvents = oldEnable);
+                Try(() => app.DisplayAlerts = oldAlerts);
+                Try(() => app.ScreenUpdating = oldScreen);
             }
             catch { }
         }
