@@ -17,7 +17,7 @@ internal static class MailSender
     /// </summary>
     private static bool _busy;
 
-    public static void BeginSend(MailSettings settings, Action<string> done, Action<string>? status = null, bool excelComOk = true)
+    public static void BeginSend(MailSettings settings, Action<string> done, Action<string>? status = null)
     {
         if (_busy)
         {
@@ -28,7 +28,7 @@ internal static class MailSender
         var thread = new Thread(() =>
         {
             string text;
-            try { text = SendNow(settings, status, excelComOk); }
+            try { text = SendNow(settings, status, false); }
             catch (Exception ex) { text = Explain(ex); }
             finally { _busy = false; }
             Notify(done, text);
@@ -328,6 +328,7 @@ internal static class MailSender
     private static dynamic? FindOpen(dynamic app, string path)
     {
         var full = System.IO.Path.GetFullPath(path);
+        dynamic? byName = null;
         foreach (var workbook in app.Workbooks)
         {
             try
@@ -335,13 +336,13 @@ internal static class MailSender
                 var name = System.IO.Path.GetFileName(full);
                 if (!string.IsNullOrWhiteSpace(workbook.FullName) &&
                     string.Equals(System.IO.Path.GetFullPath(workbook.FullName), full, StringComparison.OrdinalIgnoreCase)) return workbook;
-                // If the full paths differ, the first open workbook with the same file name is
+                // If no full path matches, the first open workbook with the same file name is
                 // accepted, which allows for a moved or remapped path.
-                if (!string.IsNullOrWhiteSpace(name) && string.Equals(System.IO.Path.GetFileName((string)workbook.FullName), name, StringComparison.OrdinalIgnoreCase)) return workbook;
+                if (byName == null && !string.IsNullOrWhiteSpace(name) && string.Equals(System.IO.Path.GetFileName((string)workbook.FullName), name, StringComparison.OrdinalIgnoreCase)) byName = workbook;
             }
             catch { /* ignore */ }
         }
-        return null;
+        return byName;
     }
 
     private static dynamic ResolveSheet(dynamic wb, string name)
