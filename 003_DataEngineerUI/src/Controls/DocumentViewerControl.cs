@@ -1107,9 +1107,10 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             {
                 if (node.Tag is ImportedDocument doc && doc.Id == id)
                 {
+                    var was = _opening;
                     _opening = true;
                     try { _docsTree.SelectedNode = node; }
-                    finally { _opening = false; }
+                    finally { _opening = was; }
                     node.Parent?.Expand();
                     node.EnsureVisible();
                     return;
@@ -1418,6 +1419,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         if (_pdf is null)
         {
             _status.Text = UiLang.T("Belge bulunamadı.", "Document not found.");
+            _pages.ClearDocument();
             _scanBar.Visible = false;
             Log("render skipped: pdf null");
             return;
@@ -1968,7 +1970,8 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         try
         {
             var found = 0;
-            for (var page = 1; page <= _pdf.PageCount; page++)
+            var scanPdf = _pdf;
+            for (var page = 1; ReferenceEquals(_pdf, scanPdf) && page <= scanPdf.PageCount; page++)
             {
                 _status.Text = UiLang.T($"Tablolar taranıyor ({page}/{_pdf.PageCount})…",
                                         $"Scanning tables ({page}/{_pdf.PageCount})…");
@@ -1977,6 +1980,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
                 _status.Refresh();
                 _scanBar.Refresh();
                 Application.DoEvents();
+                if (!ReferenceEquals(_pdf, scanPdf)) return;
                 List<DetectedTable> pageTables;
                 try { pageTables = TableScanner.FindOnPage(_pdf, page); }
                 catch { pageTables = new List<DetectedTable>(); }
@@ -2008,6 +2012,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             _pages.RefreshHighlights();
             UpdateScanHint();
 
+            if (!ReferenceEquals(_pdf, scanPdf)) return;
             if (found == 0)
             {
                 _status.Text = "Tablo bulunamadı. Elle çerçeve çizin.";
