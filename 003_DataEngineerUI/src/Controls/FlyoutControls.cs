@@ -316,6 +316,7 @@ public sealed class HeaderRowComboBox : UserControl
     private void RefreshDisplay()
     {
         _chips.SuspendLayout();
+        while (_chips.Controls.Count > 0) _chips.Controls[0].Dispose();
         _chips.Controls.Clear();
         var item = SelectedItem;
         if (item is null)
