@@ -504,6 +504,7 @@ public sealed class OrganizeDialog : Form
         }
         allNode.Expand();
         _folders.SelectedNode = selectedNode;
+        _selectedFolder = selectedNode.Tag as string;
         _folders.EndUpdate();
         _loading = false;
         FillFiles();
