@@ -1,5 +1,0 @@
-namespace DataEngineer.Core;
-
-public static partial class InvoiceLines
-{
-}
