@@ -22,7 +22,7 @@ static class Program
         string? csv = null, command = null;
         // From examples/ExcelHost/bin/Debug/net48 to the add-in's build output.
         var addin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../../002_DataEngineerExcelAddIn/bin/Debug/net48/DataEngineer.ExcelAddIn.dll");
+            "../../../../../DataEngineer.ExcelAddIn/bin/Debug/net48/DataEngineer.ExcelAddIn.dll");
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--addin" && i + 1 < args.Length) addin = args[++i];
