@@ -144,7 +144,7 @@ public static class LearnArt
 
         int x = r.X + 8;
         int top = r.Y + 24;
-        int groupW = 44;
+        int buttonH = 44;
         int sep = 10;
         using var labelF = new Font("Segoe UI", 7f);
         using var btnF = new Font("Segoe UI Semibold", 7.5f);
@@ -167,8 +167,7 @@ public static class LearnArt
                 // later groups are still tried from the same x. A narrower button in a later group
                 // can still appear.
                 if (x + bw > r.Right - 8) break;
-                // groupW is used here as the button height, 44px.
-                var cell = new Rectangle(x, top, bw, groupW);
+                var cell = new Rectangle(x, top, bw, buttonH);
                 bool isHot = hot.Contains(id);
                 if (isHot)
                     g.FillRectangle(glowB, cell);

@@ -395,14 +395,13 @@ public static class Theme
 
     private static Button HeaderButton(string _)
     {
-        var b = new Button
+        return new Button
         {
             Text = string.Empty,
             FlatStyle = FlatStyle.Flat,
             TabStop = false,
             Cursor = Cursors.Hand,
         };
-        return b;
     }
 
     private static void StyleHeaderButton(Button button, Color accent, Action<Graphics, Rectangle, Color>? paint)

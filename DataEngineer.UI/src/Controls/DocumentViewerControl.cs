@@ -335,7 +335,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
                 .Where(r => r.Page > 0)
                 .ToList();
             // After remapping, the first region decides the page and focus box. A snip with no
-            // usable regions gets an empty box, which line 280 turns into "no focus".
+            // usable regions gets an empty box, which the open below turns into "no focus".
             if (regions.Count > 0) { page = regions[0].Page; box = regions[0].Rect; }
             else box = new PdfRect();
             // A focus box narrower than 2 units is treated as no focus, so the page opens without
@@ -1583,8 +1583,8 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             {
                 // Images and Word files depend on OCR for text. The OCR hint is shown only for
                 // those, and only when OCR is unavailable.
-                var hasText = DocumentFormats.IsImage(ActiveDocument.FullPath) || DocumentFormats.IsWord(ActiveDocument.FullPath);
-                SetStatus(!OcrService.IsAvailable && hasText
+                var needsOcr = DocumentFormats.IsImage(ActiveDocument.FullPath) || DocumentFormats.IsWord(ActiveDocument.FullPath);
+                SetStatus(!OcrService.IsAvailable && needsOcr
                     ? UiLang.T("Seçimde metin yok. Windows OCR dil paketini ekleyin.", "No readable text. Add a Windows OCR language pack.")
                     : UiLang.T("Seçimde okunabilir metin yok. Alanı büyütün.", "No readable text in the selection. Make the area larger."));
             }
@@ -1657,12 +1657,12 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         }
 
         var region = _tableRegion;
-        // horizontal is true when the stroke is at least 0.85 times as tall as it is wide. Such
+        // vertical is true when the stroke is at least 0.85 times as tall as it is wide. Such
         // strokes become columns, and the others become rows.
-        var horizontal = rect.Height >= rect.Width * 0.85;
+        var vertical = rect.Height >= rect.Width * 0.85;
 
         // İnce dikey çizgi: sütunu o noktadan böl.
-        if (horizontal
+        if (vertical
             && rect.Width < 14
             && _tableColumns.Count > 0)
         {
@@ -1672,7 +1672,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         }
 
         // İnce yatay çizgi: satırı o noktadan böl.
-        if (!horizontal
+        if (!vertical
             && rect.Height < 14
             && _tableRows.Count > 0)
         {
@@ -1684,7 +1684,7 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
         // New guides are clipped to the region on the cross axis and span it fully on the other
         // axis. Clipped columns 6 units wide or less, and rows 4 units tall or less, are discarded
         // as stray strokes.
-        if (horizontal)
+        if (vertical)
         {
             var guide = new PdfRect
             {
@@ -1898,12 +1898,12 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
     private static bool MostlyOverlaps(PdfRect a, PdfRect b)
     {
         var left = Math.Max(a.X, b.X);
-        var top = Math.Max(a.Y, b.Y);
+        var bottom = Math.Max(a.Y, b.Y);
         var right = Math.Min(a.X + a.Width, b.X + b.Width);
-        var bottom = Math.Min(a.Y + a.Height, b.Y + b.Height);
+        var top = Math.Min(a.Y + a.Height, b.Y + b.Height);
         // Boxes that only touch or do not meet return false before any division.
-        if (right <= left || bottom <= top) return false;
-        var inter = (right - left) * (bottom - top);
+        if (right <= left || top <= bottom) return false;
+        var inter = (right - left) * (top - bottom);
         var min = Math.Min(a.Width * a.Height, b.Width * b.Height);
         // The min > 1 check keeps degenerate or zero-area boxes from ever counting as overlapping.
         return min > 1 && inter / min >= 0.45;
@@ -2250,9 +2250,9 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             .OrderByDescending(r => r.Y + r.Height / 2)
             .FirstOrDefault(r => y > r.Y + 6 && y < r.Y + r.Height - 6);
         if (target is null) return;
-        var bottom = target.Y + target.Height;
+        var top = target.Y + target.Height;
         target.Height = y - target.Y;
-        _tableRows.Add(new PdfRect { X = target.X, Y = y, Width = target.Width, Height = bottom - y });
+        _tableRows.Add(new PdfRect { X = target.X, Y = y, Width = target.Width, Height = top - y });
         _pages.SelectedRow = _tableRows.OrderByDescending(r => r.Y + r.Height / 2).ToList()
             .FindIndex(r => Math.Abs(r.Y - y) < 0.01);
     }
@@ -2340,8 +2340,8 @@ public sealed class DocumentViewerControl : UserControl, IDocumentViewerControl
             return;
         }
 
-        // The sequence number is taken before the task starts; it is what line 2062 compares
-        // against.
+        // The sequence number is taken before the task starts; it is what the continuation
+        // compares against.
         var seq = ++_aiLayoutSeq;
         _status.Text = mode switch
         {

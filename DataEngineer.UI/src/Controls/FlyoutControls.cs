@@ -368,13 +368,11 @@ public sealed class HeaderRowComboBox : UserControl
 
     private static void PaintBox(Graphics g, Rectangle r, string text, bool selected)
     {
-        var bg = Theme.Surface;
         var fg = selected ? Theme.TealDark : Theme.Teal;
-        var text2 = Theme.TealDark;
-        using (var b = new SolidBrush(bg)) g.FillRectangle(b, r);
+        using (var b = new SolidBrush(Theme.Surface)) g.FillRectangle(b, r);
         using (var p = new Pen(fg)) g.DrawRectangle(p, r);
         TextRenderer.DrawText(g, text, Theme.Ui,
-            new Rectangle(r.X + 6, r.Y, r.Width - 10, r.Height), text2,
+            new Rectangle(r.X + 6, r.Y, r.Width - 10, r.Height), Theme.TealDark,
             TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
     }
 
