@@ -108,7 +108,7 @@ public static class XlsxTable
         // Relative targets are rooted under "xl/", e.g. "worksheets/sheet2.xml" becomes
         // "xl/worksheets/sheet2.xml".
         if (!target.StartsWith("xl/", StringComparison.OrdinalIgnoreCase))
-            return "xl/" + target.TrimStart('/');
+            return "xl/" + target;
         return target;
     }
 

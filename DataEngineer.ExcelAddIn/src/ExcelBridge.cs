@@ -281,7 +281,7 @@ internal static class ExcelBridge
     public static int HwndOf(Excel.Window? window)
     {
         if (window is null) return 0;
-        try { return Convert.ToInt32(window.Hwnd); } catch { return 0; }
+        try { return window.Hwnd; } catch { return 0; }
     }
 
     public static int ActiveWindowHwnd()
@@ -364,7 +364,7 @@ internal static class ExcelBridge
         {
             try
             {
-                if (Convert.ToInt32(win.Hwnd) == hwnd) return win;
+                if (win.Hwnd == hwnd) return win;
             }
             catch { }
         }
@@ -403,7 +403,7 @@ internal static class ExcelBridge
                     catch
                     {
                         if (parsed.Kind == ExcelValueKind.Number)
-                            cell.NumberFormat = parsed.Format == "0" ? "0" : "#,##0.00;(#,##0.00);0";
+                            cell.NumberFormat = parsed.Format == ExcelValue.IntegerFormat ? ExcelValue.IntegerFormat : ExcelValue.AmountFormat;
                     }
                     cell.HorizontalAlignment = parsed.RightAlign ? Excel.XlHAlign.xlHAlignRight : Excel.XlHAlign.xlHAlignLeft;
                 }
@@ -425,7 +425,7 @@ internal static class ExcelBridge
                 try { cell.NumberFormat = parsed.Format; }
                 catch
                 {
-                    try { cell.NumberFormat = parsed.Format == "0" ? "0" : "#,##0.00;(#,##0.00);0"; } catch { }
+                    try { cell.NumberFormat = parsed.Format == ExcelValue.IntegerFormat ? ExcelValue.IntegerFormat : ExcelValue.AmountFormat; } catch { }
                 }
             }
 
@@ -743,7 +743,7 @@ internal static class ExcelBridge
             return SnipResult(sheet.Name, address, cell);
         }
         cell.Value2 = (double)sum.Computed;
-        try { cell.NumberFormat = "#,##0.00;(#,##0.00);0"; } catch { }
+        try { cell.NumberFormat = ExcelValue.AmountFormat; } catch { }
         try { StyleSnipCell(cell, SnipKind.SumCheck); } catch { }
         TryComment(cell, sum.Detail);
         status = UiLang.T("Toplam yazıldı: ", "Total written: ") + number;
@@ -778,10 +778,9 @@ internal static class ExcelBridge
         cell.Font.Bold = false;
         if (kind is SnipKind.Exception or SnipKind.SumCheck or SnipKind.LookupChoices or SnipKind.Image)
         {
-            var i = cell.Interior;
             // Interior.Color expects BGR order, so the ToOle conversion is needed; passing the RGB
             // value directly would swap red and blue.
-            i.Color = kind switch
+            cell.Interior.Color = kind switch
             {
                 // RGB → OLE BGR: pastel tonlar
                 SnipKind.Exception => System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(255, 235, 238)),

@@ -142,7 +142,7 @@ internal static class ExcelLedgerWriter
                                 break;
                             case "Rate":
                                 WriteAmount(excel, f.ExcelRow, sheet.StartCol, map.ExcelColumn,
-                                    InvoiceFields.Number(f, "Rate"), "#,##0.0000");
+                                    InvoiceFields.Number(f, "Rate"), ExcelValue.RateFormat);
                                 break;
                             // An empty invoice number clears the cell so a stale number from an
                             // earlier match does not stay beside a new result.
@@ -233,14 +233,14 @@ internal static class ExcelLedgerWriter
                 ? $"=IF({rateAddr}=\"\",\"\",{amAddr}*{rateAddr})"
                 : "=" + amAddr;
             WriteFormula(sheet, row, ledger.StartCol, tlCol,
-                tlFormula, "#,##0.00;(#,##0.00);0");
+                tlFormula, ExcelValue.AmountFormat);
         }
 
         // Fark: mutlak değerler arasındaki fark 0,51'in altındaysa 0, değilse TL - kayıt.
         if (diffCol >= 0 && tlAddr.Length > 0 && ledgerAmAddr.Length > 0 && diffCol != resultCol)
             WriteFormula(sheet, row, ledger.StartCol, diffCol,
                 $"=IF(OR({tlAddr}=\"\",{ledgerAmAddr}=\"\"),\"\",IF(ABS(ABS({tlAddr})-ABS({ledgerAmAddr}))<0.51,0,{tlAddr}-{ledgerAmAddr}))",
-                "#,##0.00;(#,##0.00);0");
+                ExcelValue.AmountFormat);
     }
 
     /// <summary>Sonuç hücresini düz metin olarak yazar.</summary>
@@ -694,8 +694,7 @@ internal static class ExcelLedgerWriter
             catch { /* ignore */ }
             return;
         }
-        dynamic cell2 = sheet.Cells[row, startCol + col];
-        ExcelBridge.SafeSet(cell2, value);
+        ExcelBridge.SafeSet(sheet.Cells[row, startCol + col], value);
     }
 
     /// <summary>Tutar hücresini sayı biçimiyle yazar.</summary>
@@ -722,7 +721,7 @@ internal static class ExcelLedgerWriter
             return;
         }
 
-        var fmt = format ?? "#,##0.00;(#,##0.00);0";
+        var fmt = format ?? ExcelValue.AmountFormat;
         try
         {
             cell.NumberFormat = fmt;
@@ -734,10 +733,9 @@ internal static class ExcelLedgerWriter
             // When the numeric write fails, the number is written as Turkish-formatted text, with
             // four decimals for the rate format and two otherwise.
             var tr = new CultureInfo("tr-TR");
-            dynamic cell2 = cell;
             ExcelBridge.SafeSet(
-                cell2,
-                format == "#,##0.0000"
+                cell,
+                format == ExcelValue.RateFormat
                     ? value.Value.ToString("N4", tr)
                     : value.Value.ToString("N2", tr));
         }

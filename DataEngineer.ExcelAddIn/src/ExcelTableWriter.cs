@@ -112,16 +112,12 @@ internal static class ExcelTableWriter
         }
         finally
         {
-            try
-            {
-                // Each setting is restored whatever happens in the write. Calculation is restored
-                // first, so the sheet recalculates once with the final values.
-                Try(() => app.Calculation = oldCalc);
-                Try(() => app.EnableEvents = oldEnable);
-                Try(() => app.DisplayAlerts = oldAlerts);
-                Try(() => app.ScreenUpdating = oldScreen);
-            }
-            catch { }
+            // Each setting is restored whatever happens in the write. Calculation is restored
+            // first, so the sheet recalculates once with the final values.
+            Try(() => app.Calculation = oldCalc);
+            Try(() => app.EnableEvents = oldEnable);
+            Try(() => app.DisplayAlerts = oldAlerts);
+            Try(() => app.ScreenUpdating = oldScreen);
         }
     }
 
@@ -430,8 +426,8 @@ internal static class ExcelTableWriter
                 {
                     // Left cell plus empty spans makes a wide banner. Non-empty split headers (Satılan) keep their own widths.
                     bool sparseBanner = table.Rows[r].Count(v => !string.IsNullOrWhiteSpace(v)) <= 4;
-                    int runErp = sparseBanner ? HeaderRun(table, r, c, cols) : 1;
-                    span = Math.Clamp(Math.Max(Math.Max(1, cs.ColSpan), runErp), 1, cols - c);
+                    int bannerRun = sparseBanner ? HeaderRun(table, r, c, cols) : 1;
+                    span = Math.Clamp(Math.Max(Math.Max(1, cs.ColSpan), bannerRun), 1, cols - c);
                 }
                 // Non-title merges are cut back to one column when they would cover a number or
                 // percent.
@@ -531,22 +527,22 @@ internal static class ExcelTableWriter
     {
         // The PDF width share is scaled to 128 width units. A 0.25 share gives 32 before the
         // text-based minimums below are applied.
-        double span = (col < table.ColumnWidthShare.Count ? table.ColumnWidthShare[col] : 1.0 / Math.Max(1, cols)) * 128.0;
+        double width = (col < table.ColumnWidthShare.Count ? table.ColumnWidthShare[col] : 1.0 / Math.Max(1, cols)) * 128.0;
         bool amount = IsAmountColumn(table, col);
         int mostText = 0;
-        foreach (var rows in table.Rows)
+        foreach (var row in table.Rows)
         {
-            string cell = col < rows.Length ? (rows[col] ?? "") : "";
+            string cell = col < row.Length ? (row[col] ?? "") : "";
             foreach (var part in cell.Split('\n'))
                 mostText = Math.Max(mostText, part.Trim().Length);
         }
         // PDF column-slice shares can collapse fixed report columns to one tiny width for every table.
         // Only real headers/notes may use all page width; ordinary numeric data keeps a compact fixed width.
-        if (col == 0 || (!amount && mostText >= 18)) span = Math.Max(span, Math.Clamp(mostText * 0.95 + 4, 28, 48));
-        else if (amount) span = Math.Max(span, Math.Clamp(mostText * 0.85 + 4, 13, 20));
-        else if (IsDipnotColumn(table, col) && !amount) span = Math.Clamp(span, 6, 10);
+        if (col == 0 || (!amount && mostText >= 18)) width = Math.Max(width, Math.Clamp(mostText * 0.95 + 4, 28, 48));
+        else if (amount) width = Math.Max(width, Math.Clamp(mostText * 0.85 + 4, 13, 20));
+        else if (IsDipnotColumn(table, col) && !amount) width = Math.Clamp(width, 6, 10);
         // The final width stays between 8 and 52, with 13 as the minimum for amount columns.
-        return Math.Clamp(span, amount ? 13 : 8, 52);
+        return Math.Clamp(width, amount ? 13 : 8, 52);
     }
 
     private static double PdfRowHeight(TableGrid table, int row, TableRowKind kind)
@@ -612,9 +608,9 @@ internal static class ExcelTableWriter
         int span = 1;
         // Banner headers must reach every column to the right of the label. Medium labels ("Kamu Ortaklığı")
         // stay capped at 4 to avoid swallowing the next column's own banner.
-        int maxExtra = spanning || label.Length >= 24 ? cols - col : label.Length >= 18 ? Math.Min(4, cols - col) : 1;
+        int maxSpan = spanning || label.Length >= 24 ? cols - col : label.Length >= 18 ? Math.Min(4, cols - col) : 1;
         // The run stops at the next filled cell, so a banner never covers another label.
-        for (int k = col + 1; k < cols && k < table.Rows[row].Length && span < maxExtra; k++, span++)
+        for (int k = col + 1; k < cols && k < table.Rows[row].Length && span < maxSpan; k++, span++)
             if (!string.IsNullOrWhiteSpace(table.Rows[row][k])) break;
         return span;
     }
@@ -700,7 +696,7 @@ internal static class ExcelTableWriter
         catch
         {
             // One stale Excel grid proxy must not leave the whole writer transaction half-formatted.
-            if (format == "#,##0.00;(#,##0.00);0") Try(() => { range.NumberFormat = "#,##0.00;(#,##0.00);0"; });
+            if (format == ExcelValue.AmountFormat) Try(() => { range.NumberFormat = ExcelValue.AmountFormat; });
         }
     }
 

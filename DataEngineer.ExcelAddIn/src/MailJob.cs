@@ -91,7 +91,7 @@ internal static class MailJob
             if (_stop) return;
             // A campaign that failed is skipped until its retry time, 2 minutes after the failure,
             // even if it is still due.
-            if (RetryAfter.TryGetValue(item.Id, out var skip) && skip > DateTime.Now) continue;
+            if (RetryAfter.TryGetValue(item.Id, out var retryAt) && retryAt > DateTime.Now) continue;
             Log(item.Name + " saat geldi, gönderiliyor");
             Run(item);
         }

@@ -90,7 +90,7 @@ internal static class MailSender
                 var passHint = MailAccount.GmailPasswordHint(account.From, account.Password);
                 if (passHint != null) throw new InvalidOperationException(passHint);
                 // The recipient is fixed; the user only supplies subject and body.
-                SendPlain(account, "feedback@support.example", subject, body);
+                SendPlain(account, Product.FeedbackTo, subject, body);
                 text = UiLang.T("Geri bildiriminiz gönderildi. Teşekkürler.", "Your feedback was sent. Thank you.");
             }
             catch (Exception ex) { text = Explain(ex); }
@@ -350,11 +350,11 @@ internal static class MailSender
         if (!string.IsNullOrWhiteSpace(name))
         {
             foreach (var item in wb.Worksheets)
-                if (string.Equals((string)item.Name, name, StringComparison.OrdinalIgnoreCase)) return (dynamic)item;
+                if (string.Equals((string)item.Name, name, StringComparison.OrdinalIgnoreCase)) return item;
             throw new InvalidOperationException(UiLang.T("Sayfa bulunamadı: ", "Sheet not found: ") + name);
         }
         // With no sheet name, the first worksheet is used; Excel collections are 1-based.
-        return (dynamic)wb.Worksheets[1];
+        return wb.Worksheets[1];
     }
 
     private static List<List<string>> ReadSheet(dynamic sheet)

@@ -851,7 +851,7 @@ internal static class ViewerHost
         // Çok büyük bir genişlik iste; Excel kendi üst sınırına kırpar
         pane.Width = 20000;
         // Reads back the width Excel actually accepted after clamping the 20000 request.
-        var max = Convert.ToInt32(pane.Width);
+        var max = pane.Width;
         // The result is never below 420, even if Excel reports something smaller.
         return Math.Max(420, max);
     }
