@@ -236,12 +236,12 @@ public static class ActivityLog
         {
             var fi = new FileInfo(path);
             var acl = fi.GetAccessControl();
-            var everyone = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            var users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             const FileSystemRights denied = FileSystemRights.CreateFiles | FileSystemRights.Delete |
                 FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
             // ResetAccessRule replaces this identity's Deny rules, so repeated calls do not stack
             // rules.
-            acl.ResetAccessRule(new FileSystemAccessRule(everyone, denied, AccessControlType.Deny));
+            acl.ResetAccessRule(new FileSystemAccessRule(users, denied, AccessControlType.Deny));
             fi.SetAccessControl(acl);
         }
         catch { }
@@ -253,10 +253,10 @@ public static class ActivityLog
         {
             var fi = new FileInfo(path);
             var acl = fi.GetAccessControl();
-            var everyone = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            var users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             const FileSystemRights denied = FileSystemRights.CreateFiles | FileSystemRights.Delete |
                 FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
-            acl.RemoveAccessRule(new FileSystemAccessRule(everyone, denied, AccessControlType.Deny));
+            acl.RemoveAccessRule(new FileSystemAccessRule(users, denied, AccessControlType.Deny));
             fi.SetAccessControl(acl);
         }
         catch { }

@@ -111,7 +111,7 @@ Kurallar:
     static List<PdfRect> ReadBands(JsonElement root, string name, string pos, string size, double other, double otherSize)
     {
         if (!root.TryGetProperty(name, out var arrayProp)) return new List<PdfRect>();
-        var cols = new List<PdfRect>();
+        var bands = new List<PdfRect>();
         foreach (var item in arrayProp.EnumerateArray())
         {
             if (!item.TryGetProperty(pos, out var sp) || !item.TryGetProperty(size, out var sw)) continue;
@@ -119,15 +119,15 @@ Kurallar:
             var width = sw.GetDouble();
             // Bands narrower than 4 points are dropped as noise.
             if (width < 4) continue;
-            cols.Add(name == "columns"
+            bands.Add(name == "columns"
                 ? new PdfRect { X = start, Y = other, Width = width, Height = otherSize }
                 : new PdfRect { X = other, Y = start, Width = otherSize, Height = width });
         }
         // Rows are sorted by descending Y so that index 0 is the top row, matching the 0-based row
         // indices used in merges.
         return name == "columns"
-            ? cols.OrderBy(c => c.X).ToList()
-            : cols.OrderByDescending(r => r.Y).ToList();
+            ? bands.OrderBy(c => c.X).ToList()
+            : bands.OrderByDescending(r => r.Y).ToList();
     }
 
     static List<TableCellMerge> ReadMerges(JsonElement root, int colCount, int rowCount)

@@ -709,8 +709,7 @@ public static class AzureDocIntel
         pdfWidthPts = 0; pdfHeightPts = 0;
         TryPdfPoints(source, page, out pdfWidthPts, out pdfHeightPts);
 
-        string? jpeg = SavePageJpeg(source, page, 1400);
-        return jpeg;
+        return SavePageJpeg(source, page, 1400);
     }
 
     /// <summary>Sayfayi gecici bir JPEG dosyasina cizer.</summary>

@@ -213,7 +213,7 @@ public static class InvoiceKeys
             if (compact.Length < 10) continue;
 
             var (seriesPart, seqPart) = Split(compact);
-            (seriesPart, seqPart) = (StripFtSeriesPrefix(seriesPart), seqPart);
+            seriesPart = StripFtSeriesPrefix(seriesPart);
             if (seriesPart.Length is >= 2 and <= 5 && seqPart.Length >= 6)
             {
                 var baseName = Compact(Path.GetFileNameWithoutExtension(fileName ?? ""));
@@ -570,8 +570,8 @@ public static class InvoiceKeys
 
         var (seriesA, numberA) = Split(ca);
         var (seriesB, numberB) = Split(cb);
-        (seriesA, numberA) = (StripFtSeriesPrefix(seriesA), numberA);
-        (seriesB, numberB) = (StripFtSeriesPrefix(seriesB), numberB);
+        seriesA = StripFtSeriesPrefix(seriesA);
+        seriesB = StripFtSeriesPrefix(seriesB);
 
         if (seriesA.Length >= 2 && seriesB.Length >= 2)
         {

@@ -121,9 +121,9 @@ public static class InvoiceLedgerEngine
             }
 
             fill.InvoiceDate = profile.Date ?? "";
-            var dateTokenGet = InvoiceAnalyzer.PickDateTiedToInvoiceNo(workTokens, fill.InvoiceNo);
-            if (!string.IsNullOrWhiteSpace(dateTokenGet))
-                fill.InvoiceDate = dateTokenGet;
+            var tiedDate = InvoiceAnalyzer.PickDateTiedToInvoiceNo(workTokens, fill.InvoiceNo);
+            if (!string.IsNullOrWhiteSpace(tiedDate))
+                fill.InvoiceDate = tiedDate;
             else if (string.IsNullOrWhiteSpace(fill.InvoiceDate))
                 fill.InvoiceDate = InvoiceAnalyzer.PickInvoiceDatePublic(profile.FullText, workTokens) ?? "";
             var fromLines = InvoiceLines.DocumentCurrency(workTokens);
@@ -255,8 +255,7 @@ public static class InvoiceLedgerEngine
                 IsForeignCurrency(fill.Currency) && tradeDay.HasValue &&
                 pick.Amount > 0 && !pick.FailedMatch && !pick.NoTotals)
             {
-                var tradeDayValue = tradeDay.Value;
-                ApplyRateCascade(fill, pick, ledger, buyRate, tradeDayValue, profile);
+                ApplyRateCascade(fill, pick, ledger, buyRate, tradeDay.Value, profile);
             }
 
             // The profile amount is tried as a fallback only for unsplit documents. On a split
@@ -755,13 +754,13 @@ public static class InvoiceLedgerEngine
     /// </summary>
     private static bool RawAmountMatchesLedger(decimal amount, decimal ledger)
     {
-        var raw = Math.Abs(Math.Abs(amount) - Math.Abs(ledger));
-        if (raw < 0.51m)
+        var diff = Math.Abs(Math.Abs(amount) - Math.Abs(ledger));
+        if (diff < 0.51m)
             return true;
 
         // Example: 1.234,00 against 1.234,90 differs by 0,90 and matches; 999,00 against 999,90
         // does not.
-        return Math.Max(Math.Abs(amount), Math.Abs(ledger)) >= 1000m && raw <= 1m;
+        return Math.Max(Math.Abs(amount), Math.Abs(ledger)) >= 1000m && diff <= 1m;
     }
 
     private static bool TryMatchProfileAmount(
@@ -781,14 +780,14 @@ public static class InvoiceLedgerEngine
         var code = NormalizeCurrency(currency);
         var factor = IsForeignCurrency(code) && rate is > 0 ? rate.Value : 1m;
         var asTl = IsForeignCurrency(code) ? Math.Abs(raw) * factor : Math.Abs(raw);
-        var gap = Math.Abs(wanted);
-        if (Math.Abs(asTl - gap) > 0.51m && Math.Abs(Math.Abs(raw) - gap) > 0.51m)
+        var target = Math.Abs(wanted);
+        if (Math.Abs(asTl - target) > 0.51m && Math.Abs(Math.Abs(raw) - target) > 0.51m)
             return false;
 
         var amount = Math.Abs(raw);
         // TL is used when the converted value is at least as close as the raw value; ties go to
         // TL.
-        var usedTl = Math.Abs(asTl - gap) <= Math.Abs(Math.Abs(raw) - gap);
+        var usedTl = Math.Abs(asTl - target) <= Math.Abs(Math.Abs(raw) - target);
         pick = new InvoiceAmountPick
         {
             Amount = amount,
@@ -1012,7 +1011,7 @@ public static class InvoiceLedgerEngine
     private static PdfRect? FindBesideInvoiceLabel(List<TextToken> ordered, string want, out int page)
     {
         page = 0;
-        TextToken? bestLabel = null;
+        TextToken? bestValue = null;
         var bestScore = double.MinValue;
 
         for (var i = 0; i < ordered.Count; i++)
@@ -1091,14 +1090,14 @@ public static class InvoiceLedgerEngine
                 if (score <= bestScore)
                     continue;
                 bestScore = score;
-                bestLabel = cand;
+                bestValue = cand;
             }
         }
 
-        if (bestLabel is null || bestLabel.Bounds.Width < 2 || bestLabel.Bounds.Height < 2)
+        if (bestValue is null || bestValue.Bounds.Width < 2 || bestValue.Bounds.Height < 2)
             return null;
-        page = bestLabel.Page > 0 ? bestLabel.Page : 1;
-        return bestLabel.Bounds;
+        page = bestValue.Page > 0 ? bestValue.Page : 1;
+        return bestValue.Bounds;
     }
 
     private static PdfRect? FindDateToken(List<TextToken> tokens, string? dateRaw, out int page)

@@ -125,14 +125,14 @@ public static partial class InvoiceLines
         IReadOnlyList<decimal> rateFactors, decimal target, string docCur,
         AmountPriorityKind kind, IReadOnlyList<TextToken> tokens)
     {
-        string tl = LedgerColumns.Normalize(total.Description);
+        string label = LedgerColumns.Normalize(total.Description);
         // Relies on rateFactors being non-empty, which BuildRateFactors guarantees.
-        decimal brutRate = rateFactors[0];
-        decimal totalTl = ToTl(total.Amount, AmountToTlFactor(total, brutRate, docCur));
+        decimal firstRate = rateFactors[0];
+        decimal totalTl = ToTl(total.Amount, AmountToTlFactor(total, firstRate, docCur));
 
         // Gross-fee totals are never replaced by a line combination. Only an exact rate match or
         // an unverified total is returned.
-        if (LooksBrutUcretLabel(tl))
+        if (LooksBrutUcretLabel(label))
         {
             foreach (decimal rate in rateFactors)
             {
@@ -140,12 +140,12 @@ public static partial class InvoiceLines
                     return Pick(total.Amount, brutFactor, new List<InvoiceLine>(), true, true,
                         total.Bounds, total.Page, tokens, kind);
             }
-            var brt = BestTotalAmountBounds(tokens, total.Amount, out int brp, kind) ?? total.Bounds;
+            var brutBounds = BestTotalAmountBounds(tokens, total.Amount, out int brutPage, kind) ?? total.Bounds;
             return new InvoiceAmountPick
             {
                 Amount = total.Amount, AmountTl = totalTl, UsedTotal = true, Exact = false,
                 NotVerified = true, UsedKind = kind,
-                FocusBounds = brt, FocusPage = brp > 0 ? brp : total.Page,
+                FocusBounds = brutBounds, FocusPage = brutPage > 0 ? brutPage : total.Page,
             };
         }
 
@@ -453,14 +453,14 @@ public static partial class InvoiceLines
             return 1m;
 
         string lineCur = NormCurrency(line.Currency);
-        string tl = LedgerColumns.Normalize(line.Description);
+        string label = LedgerColumns.Normalize(line.Description);
         // TL / TÜRK LİRASI / ödenecek / karşılık — tutarı aynen al (yabancı belgede kur çarpma).
         if (lineCur == "TRY" || lineCur == "TL")
         {
             // This must run before the IsTotal check below. Otherwise a TL payable or
             // counter-value total on a foreign document would be multiplied by the rate.
-            if (tl.Contains("odenecek") || tl.Contains("karsilik") || tl.Contains("muavin")
-                || tl.Contains("kayit"))
+            if (label.Contains("odenecek") || label.Contains("karsilik") || label.Contains("muavin")
+                || label.Contains("kayit"))
                 return 1m;
         }
         // On foreign documents, totals take the rate unless caught above, even when their currency
@@ -485,18 +485,18 @@ public static partial class InvoiceLines
             InvoiceLine pick = PickAmountForDocCurrency(
                 totals.Where(t =>
                 {
-                    string tl = LedgerColumns.Normalize(t.Description);
-                    if (IsGoodsDescription(tl) || IsRegistrationTotal(tl))
+                    string label = LedgerColumns.Normalize(t.Description);
+                    if (IsGoodsDescription(label) || IsRegistrationTotal(label))
                         return false;
-                    if (tl.Contains("vergiler dahil") || tl.Contains("odenecek")
-                        || tl.Contains("tahsil") || tl.Contains("kdv") || tl.Contains("matrah"))
+                    if (label.Contains("vergiler dahil") || label.Contains("odenecek")
+                        || label.Contains("tahsil") || label.Contains("kdv") || label.Contains("matrah"))
                         return false;
                     // Generic keys such as "toplam tutar" and "genel toplam" count only on a plain
                     // total label, so they do not pick up qualified totals.
-                    if (!IsPlainToplamTutarLabel(tl)
+                    if (!IsPlainToplamTutarLabel(label)
                         && key is "toplam tutar" or "genel toplam")
                         return false;
-                    return tl.Contains(key);
+                    return label.Contains(key);
                 }).ToList(),
                 totals, docCur);
             if (pick != null)
@@ -523,10 +523,10 @@ public static partial class InvoiceLines
         {
             var matched = totals.Where(t =>
             {
-                string tl = LedgerColumns.Normalize(t.Description);
-                if (IsRegistrationTotal(tl) || IsGoodsDescription(tl))
+                string label = LedgerColumns.Normalize(t.Description);
+                if (IsRegistrationTotal(label) || IsGoodsDescription(label))
                     return false;
-                return tl.Contains(key);
+                return label.Contains(key);
             }).ToList();
             InvoiceLine pick = PickAmountForDocCurrency(matched, totals, docCur);
             if (pick != null)
@@ -535,9 +535,9 @@ public static partial class InvoiceLines
             // have a foreign/TL counterpart elsewhere in the totals.
             if (IsForeign(docCur) && matched.Count > 0)
             {
-                InvoiceLine tl = FindFxSibling(totals, matched, docCur);
-                if (tl != null)
-                    return tl;
+                InvoiceLine sibling = FindFxSibling(totals, matched, docCur);
+                if (sibling != null)
+                    return sibling;
             }
         }
         return PayableTotal(totals, docCur);

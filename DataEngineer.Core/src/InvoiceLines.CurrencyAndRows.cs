@@ -51,14 +51,14 @@ public static partial class InvoiceLines
                 if (bestFx != null) return bestFx;
                 return Best(fxHits);
             }
-            InvoiceLine dual2 = PickFxFromDualColumn(hits);
-            if (dual2 != null) return dual2;
+            InvoiceLine dualPick = PickFxFromDualColumn(hits);
+            if (dualPick != null) return dualPick;
             // A TRY amount on an FX invoice is ambiguous (a shipping fee, a payment
             // fragment) and must not be taken as the total in place of the FX one.
             var blank = hits.Where(t =>
             {
-                var itc = NormCurrency(t.Currency);
-                return itc is not "TRY" and not "TL" && !IsTlLabeled(t.Description);
+                var hitCur = NormCurrency(t.Currency);
+                return hitCur is not "TRY" and not "TL" && !IsTlLabeled(t.Description);
             }).ToList();
             return blank.Count > 0 ? Best(blank) : null;
         }
@@ -87,14 +87,14 @@ public static partial class InvoiceLines
         // The large figure must be echoed by a hit at least 95% of it. That hit must differ from
         // the small one by more than 0.05 and share its row, with centres within 24 points, or
         // share its label.
-        bool score = hits.Where(t => Math.Abs(t.Amount - small.Amount) > 0.05m)
+        bool echoed = hits.Where(t => Math.Abs(t.Amount - small.Amount) > 0.05m)
                 .Where(t => Math.Abs((t.Bounds.Y + t.Bounds.Height / 2d) - (small.Bounds.Y + small.Bounds.Height / 2d)) < 24d ||
                             LedgerColumns.Normalize(t.Description) == LedgerColumns.Normalize(small.Description))
                 .Any(t => t.Amount >= large.Amount * 0.95m);
         // With exactly two hits the ratio test alone is enough, so the pair counts as dual even
         // without a row or label match.
-        if (!score && hits.Count == 2) score = true;
-        if (!score) return null;
+        if (!echoed && hits.Count == 2) echoed = true;
+        if (!echoed) return null;
 
         string lcur = NormCurrency(large.Currency);
         // When the large figure is lira, the small one is taken as the foreign amount.
@@ -259,16 +259,16 @@ public static partial class InvoiceLines
     private static InvoiceLine FromProductRow(
         List<TextToken> row,
         string preferCurrency,
-        (double? UnitX, double? LineX) cols = default,
+        (double? AmountX, double? UnitPriceX) cols = default,
         string fallbackDesc = null)
     {
         var money = ProductMoneyTokens(row);
         if (money.Count == 0) return null;
 
         var cur = NormCurrency(preferCurrency);
-        var unitCol = PreferMoney(money.Where(m => ClassifyMoneyColumn(m.Token, cols) == 1).ToList(), cur);
-        var lineCol = PreferMoney(money.Where(m => ClassifyMoneyColumn(m.Token, cols) == 0).ToList(), cur);
-        var vatCol = PreferMoney(money.Where(m => ClassifyMoneyColumn(m.Token, cols) == 2).ToList(), cur);
+        var amountCol = PreferMoney(money.Where(m => ClassifyMoneyColumn(m.Token, cols) == 1).ToList(), cur);
+        var otherCol = PreferMoney(money.Where(m => ClassifyMoneyColumn(m.Token, cols) == 0).ToList(), cur);
+        var unitPriceCol = PreferMoney(money.Where(m => ClassifyMoneyColumn(m.Token, cols) == 2).ToList(), cur);
         var unitHeader = PreferMoney(money, cur);
 
         string desc = DescriptionOf(row);
@@ -279,44 +279,44 @@ public static partial class InvoiceLines
         {
             if (!string.IsNullOrWhiteSpace(fallbackDesc) && fallbackDesc.Trim().Length >= 2)
                 desc = fallbackDesc.Trim();
-            else if (unitCol.Count > 0 || LooksProductDataRow(rowText))
+            else if (amountCol.Count > 0 || LooksProductDataRow(rowText))
                 desc = "Kalem";
             else
                 return null;
         }
 
         List<(TextToken Token, decimal Value, string Cur)> pick;
-        bool treatAsUnit = false;
-        bool treatAsLine = false;
+        bool isMalHizmet = false;
+        bool isUnitPrice = false;
 
-        if (unitCol.Count > 0)
+        if (amountCol.Count > 0)
         {
-            pick = unitCol;
-            treatAsUnit = true;
-            // A unit-column pick is replaced by the line column when only the line column looks
+            pick = amountCol;
+            isMalHizmet = true;
+            // An amount-column pick is replaced by the other column when only the other column looks
             // like a lira line amount. It is also replaced when a much larger figure stands
             // further right.
-            if (unitCol.All(m => !LooksTrLineMoney(m.Token.Text)) &&
-                lineCol.Any(m => LooksTrLineMoney(m.Token.Text)))
-                pick = lineCol;
-            else if (LooksUnitBesideLineAmount(unitCol, lineCol))
-                pick = lineCol;
-            else if (LooksUnitBesideLineAmount(unitCol, unitHeader))
+            if (amountCol.All(m => !LooksTrLineMoney(m.Token.Text)) &&
+                otherCol.Any(m => LooksTrLineMoney(m.Token.Text)))
+                pick = otherCol;
+            else if (LooksUnitBesideLineAmount(amountCol, otherCol))
+                pick = otherCol;
+            else if (LooksUnitBesideLineAmount(amountCol, unitHeader))
                 pick = unitHeader;
         }
-        else if (lineCol.Count > 0)
-            pick = lineCol;
-        else if (vatCol.Count > 0)
+        else if (otherCol.Count > 0)
+            pick = otherCol;
+        else if (unitPriceCol.Count > 0)
         {
-            pick = vatCol;
-            treatAsLine = true;
+            pick = unitPriceCol;
+            isUnitPrice = true;
         }
         else
             pick = unitHeader;
 
-        // The flag is inverted: a row read from the VAT column is parsed in unit mode, and the
+        // The flag is inverted: a row read from the unit-price column is parsed in unit mode, and the
         // other rows in line mode.
-        var (net, vat, token, curOut) = PickLineAmount(pick, preferMalHizmetOverUnit: !treatAsLine);
+        var (net, vat, token, curOut) = PickLineAmount(pick, preferMalHizmetOverUnit: !isUnitPrice);
         // Rows whose net is below 0.5 are dropped.
         if (net < 0.5m) return null;
 
@@ -325,39 +325,39 @@ public static partial class InvoiceLines
         if (curOut.Length == 0 && IsForeign(cur) && !IsTlLabeled(desc))
             curOut = cur;
 
-        if (treatAsLine)
+        if (isUnitPrice)
         {
-            // A VAT-column row is recast as a Mal Hizmet amount when it carries VAT, or when its
+            // A unit-price-column row is recast as a Mal Hizmet amount when it carries VAT, or when its
             // net equals the largest figure and is at least 50.
             if (vat > 0m ||
                 (pick.Count >= 2 &&
                  (Near(net, pick.Max(m => Math.Abs(m.Value)), 0.01m) && net >= 50)))
             {
-                treatAsUnit = true;
-                treatAsLine = false;
+                isMalHizmet = true;
+                isUnitPrice = false;
             }
         }
 
-        if (!treatAsUnit && !treatAsLine)
+        if (!isMalHizmet && !isUnitPrice)
         {
             // No header cue: let the row's own layout decide which figure is the Mal Hizmet amount.
-            var (unitX, _) = cols;
-            // With no unit-column position known, the row's own layout decides. Otherwise the
+            var (amountX, _) = cols;
+            // With no amount-column position known, the row's own layout decides. Otherwise the
             // picked token's column sets the flags.
-            if (!unitX.HasValue && unitHeader.Count >= 2)
+            if (!amountX.HasValue && unitHeader.Count >= 2)
             {
                 var pair = PreferMalHizmetWithoutHeader(unitHeader, net, token);
                 if (pair.HasValue)
                 {
                     (net, vat, token, curOut,
-                        treatAsUnit, treatAsLine) = pair.Value;
+                        isMalHizmet, isUnitPrice) = pair.Value;
                 }
             }
             else
             {
                 int column = ClassifyMoneyColumn(token, cols);
-                treatAsUnit = column == 1;
-                treatAsLine = column == 2;
+                isMalHizmet = column == 1;
+                isUnitPrice = column == 2;
             }
         }
 
@@ -371,8 +371,8 @@ public static partial class InvoiceLines
             Bounds = PadAmount(token.Bounds),
             Raw = token.Text,
             IsTotal = false,
-            IsMalHizmetAmount = treatAsUnit,
-            IsUnitPrice = treatAsLine
+            IsMalHizmetAmount = isMalHizmet,
+            IsUnitPrice = isUnitPrice
         };
     }
 

@@ -134,12 +134,12 @@ public static partial class InvoiceLines
             var fx = money.Where(m => IsForeign(NormCurrency(m.Currency)) && !IsSymbolPrefixedMoney(m.Token.Text)).ToList();
             var tl = money.Where(m => NormCurrency(m.Currency) is "TRY" or "TL").ToList();
             if (fx.Count == 0 || tl.Count == 0) continue;
-            var fxBig = fx.Min(m => Math.Abs(m.Value));
-            var tlBig = tl.Max(m => Math.Abs(m.Value));
+            var fxMin = fx.Min(m => Math.Abs(m.Value));
+            var tlMax = tl.Max(m => Math.Abs(m.Value));
             // The smallest foreign value is checked against the largest TL value, so one row with
             // 100 EUR and 4.000 TL is enough. Foreign values below 1 are ignored so a zero cell
             // cannot match.
-            if (fxBig < 1m || tlBig < fxBig * 2.5m) continue;
+            if (fxMin < 1m || tlMax < fxMin * 2.5m) continue;
             return NormCurrency(fx[0].Currency);
         }
 
@@ -181,7 +181,7 @@ public static partial class InvoiceLines
         var fromDual = InferFxFromDualColumnTotals(tokens);
         if (fromDual.Length > 0) return fromDual;
 
-        var freqterCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var currencyCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var symbolPrefCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var row in RowsOf(tokens))
         {
@@ -196,12 +196,12 @@ public static partial class InvoiceLines
                     symbolPrefCount[nc] = symbolPrefCount.GetValueOrDefault(nc) + 1;
                     continue;
                 }
-                freqterCount[nc] = freqterCount.GetValueOrDefault(nc) + 1;
+                currencyCounts[nc] = currencyCounts.GetValueOrDefault(nc) + 1;
             }
         }
 
-        var tlCount = freqterCount.GetValueOrDefault("TRY");
-        var fxTop = freqterCount.Where(kv => kv.Key is not ("TRY" or "TL"))
+        var tlCount = currencyCounts.GetValueOrDefault("TRY");
+        var fxTop = currencyCounts.Where(kv => kv.Key is not ("TRY" or "TL"))
             .OrderByDescending(kv => kv.Value).FirstOrDefault();
         // A foreign currency wins only if it is seen at least twice and more often than TRY. After
         // that, any TRY sighting wins. Symbol-prefixed counts are used last and also need two

@@ -17,12 +17,12 @@ public static partial class InvoiceLines
         page = 1;
         // Tokens are ordered by page, then Y, then X before merging, so split amount pieces sit
         // next to each other; blank tokens are dropped first so they cannot break a merge.
-        var coloured = MergeSplitAmountTokens(tokens.Where(t => !string.IsNullOrWhiteSpace(t.Text))
+        var mergedTokens = MergeSplitAmountTokens(tokens.Where(t => !string.IsNullOrWhiteSpace(t.Text))
             .OrderBy(t => t.Page).ThenBy(t => t.Bounds.Y).ThenBy(t => t.Bounds.X).ToList());
-        if (coloured.Count == 0) return null;
+        if (mergedTokens.Count == 0) return null;
 
         var candidates = new List<TextToken>();
-        foreach (var t in coloured)
+        foreach (var t in mergedTokens)
         {
             if (!TryReadMoneyToken(t, out var n, out _)) continue;
             // Sign is ignored on both sides, so a negative reading or a credit amount still
@@ -36,7 +36,7 @@ public static partial class InvoiceLines
         var labelRows = new List<(double Y, double XMax, double XMin, int Page, int Rank)>();
         // Label search walks rows from the largest Y down, unlike the candidate order above, so
         // the "a few tokens to the left" look-back below depends on this ordering.
-        var grouped = coloured.OrderBy(t => t.Page).ThenByDescending(t => t.Bounds.Y).ThenBy(t => t.Bounds.X).ToList();
+        var grouped = mergedTokens.OrderBy(t => t.Page).ThenByDescending(t => t.Bounds.Y).ThenBy(t => t.Bounds.X).ToList();
 
         // Aynı satırda yan yana duran (en çok 6) rakamsız token'lardan oluşan toplam etiketleri.
         for (var i = 0; i < grouped.Count; i++)
@@ -65,9 +65,9 @@ public static partial class InvoiceLines
                         // Page 0 is treated as page 1 throughout, so tokens with no page number
                         // compare equal to first-page tokens.
                         if ((grouped[bk].Page == 0 ? 1 : grouped[bk].Page) != (chunk[0].Page == 0 ? 1 : chunk[0].Page)) continue;
-                        var yBa = grouped[bk].Bounds.Y + grouped[bk].Bounds.Height / 2;
-                        var yCb = chunk[0].Bounds.Y + chunk[0].Bounds.Height / 2;
-                        if (Math.Abs(yBa - yCb) > 18) continue;
+                        var prevMidY = grouped[bk].Bounds.Y + grouped[bk].Bounds.Height / 2;
+                        var labelMidY = chunk[0].Bounds.Y + chunk[0].Bounds.Height / 2;
+                        if (Math.Abs(prevMidY - labelMidY) > 18) continue;
                         var wide = LedgerColumns.Normalize(string.Join(" ", grouped.Skip(bk).Take(i + len - bk).Select(t => t.Text)));
                         if (!wide.Contains("vergiler dahil") && !wide.Contains("odenecek")) continue;
                         rank = TotalFocusLabelRank(wide);
@@ -93,7 +93,7 @@ public static partial class InvoiceLines
             // Row band is at least 7 units, or 90% of the candidate height for taller text, so
             // neighbours on a slightly skewed scan still count as the same row.
             var yBand = Math.Max(7.0, candidate.Bounds.Height * 0.9);
-            var rowWords = coloured
+            var rowWords = mergedTokens
                 .Where(w => (w.Page == 0 ? 1 : w.Page) == pg && Math.Abs(w.Bounds.Y + (w.Bounds.Height / 2) - cy) < yBand)
                 .OrderBy(w => w.Bounds.X)
                 .ToList();
@@ -119,7 +119,7 @@ public static partial class InvoiceLines
 
             // A wider band of at least 16 units lets a label on a neighbouring line influence the
             // item-row test.
-            var fuzzyNear = coloured.Where(w => (w.Page == 0 ? 1 : w.Page) == pg
+            var fuzzyNear = mergedTokens.Where(w => (w.Page == 0 ? 1 : w.Page) == pg
                 && Math.Abs(w.Bounds.Y + (w.Bounds.Height / 2) - cy) < Math.Max(yBand, 16))
                 .Select(w => LedgerColumns.Normalize(w.Text));
             var anyCtx = string.Join(" ", fuzzyNear);
@@ -168,7 +168,7 @@ public static partial class InvoiceLines
                 score += 200;
             // A foreign currency code within 80 units vertically and 55 horizontally suggests a
             // total box priced in that currency, adding 120.
-            if (coloured.Any(w =>
+            if (mergedTokens.Any(w =>
                 {
                     var ok = (w.Page == 0 ? 1 : w.Page) == pg;
                     if (ok)
@@ -181,7 +181,7 @@ public static partial class InvoiceLines
                 score += 120;
             // A TRY/TL code just right of the amount (within 30 vertically and 40 horizontally)
             // marks a converted value and costs 150.
-            if (coloured.Any(w =>
+            if (mergedTokens.Any(w =>
                 {
                     var tl = (w.Page == 0 ? 1 : w.Page) == pg;
                     if (tl)
@@ -203,21 +203,21 @@ public static partial class InvoiceLines
             var alignBonus = 0.0;
             // Only labels on the candidate's page count, and only the single best alignment is
             // kept, so several labels cannot stack bonuses.
-            foreach (var or in labelRows.Where(l => l.Page == pg))
+            foreach (var label in labelRows.Where(l => l.Page == pg))
             {
-                var dy = Math.Abs(cy - or.Y);
-                var dx = candidate.Bounds.X - or.XMin;
+                var dy = Math.Abs(cy - label.Y);
+                var dx = candidate.Bounds.X - label.XMin;
                 // Same-row case: the amount must start no more than 18 units left of the label's
                 // right end. Example: rank 100, dy 2, 100 units right gives 400 - 10 - 3 = 387.
-                if (dy <= 18 && candidate.Bounds.X + 8 >= or.XMax - 10)
+                if (dy <= 18 && candidate.Bounds.X + 8 >= label.XMax - 10)
                 {
-                    var addB = or.Rank * 4 - dy * 5 - Math.Max(0, candidate.Bounds.X - or.XMax) * 0.03;
-                    alignBonus = Math.Max(alignBonus, addB);
+                    var bonus = label.Rank * 4 - dy * 5 - Math.Max(0, candidate.Bounds.X - label.XMax) * 0.03;
+                    alignBonus = Math.Max(alignBonus, bonus);
                 }
                 else if (dy > 2 && dy < 60 && dx > -40 && dx < 140)
                 {
-                    var addB = or.Rank * 5 - dy * 2.5 - Math.Abs(dx) * 0.08 + 50;
-                    alignBonus = Math.Max(alignBonus, addB);
+                    var bonus = label.Rank * 5 - dy * 2.5 - Math.Abs(dx) * 0.08 + 50;
+                    alignBonus = Math.Max(alignBonus, bonus);
                 }
             }
             score += alignBonus;
@@ -241,7 +241,7 @@ public static partial class InvoiceLines
         var bestCy = best.Bounds.Y + (best.Bounds.Height / 2);
         // The currency code just right of the chosen amount on its row is joined to the highlight
         // so the box covers the amount and its code.
-        var companionCurrency = coloured.Where(w => (w.Page == 0 ? 1 : w.Page) == focusPage
+        var companionCurrency = mergedTokens.Where(w => (w.Page == 0 ? 1 : w.Page) == focusPage
             && Math.Abs(w.Bounds.Y + (w.Bounds.Height / 2) - bestCy) < Math.Max(8, best.Bounds.Height)
             && w.Bounds.X >= best.Bounds.X - 2
             && NormCurrencyCode(w.Text) is "EUR" or "USD" or "GBP" or "CHF" or "TRY" or "TL")
@@ -315,15 +315,15 @@ public static partial class InvoiceLines
     public static List<InvoiceLine> Extract(IReadOnlyList<TextToken> tokens, string? preferCurrency = null)
     {
         // Sayfa başına fiyat/tutar sütunları; sütun bulunamayan sayfalar ilk bulunan sütunları kullanır.
-        var moneyColumnsByPage = new Dictionary<int, (double? Fiyat, double? Tutar)>();
-        (double? Fiyat, double? Tutar) fallbackCols = default;
+        var moneyColumnsByPage = new Dictionary<int, (double? Amount, double? UnitPrice)>();
+        (double? Amount, double? UnitPrice) fallbackCols = default;
         // Columns are found per page in page order; the first page that has any column becomes the
         // fallback for pages where none are found.
         foreach (var pg in tokens.GroupBy(t => t.Page == 0 ? 1 : t.Page).OrderBy(x => x.Key))
         {
             var c = DetectLineAmountColumnsOnPage(pg.ToList());
             moneyColumnsByPage[pg.Key] = c;
-            if (fallbackCols.Fiyat is null && fallbackCols.Tutar is null
+            if (fallbackCols.Amount is null && fallbackCols.UnitPrice is null
                 && (c.UnitPrice is not null || c.Amount is not null))
                 fallbackCols = c;
         }
@@ -339,7 +339,7 @@ public static partial class InvoiceLines
             // ürün verisi olmayan toplam/KDV/kur notu satırları kalem sayılmaz
             if (!LooksProductDataRow(norm) && (SkipTotalLabels.Any(l => norm.Contains(l)) || IsRateOrConversionNoise(norm))) { pendingDescription = null; continue; }
             var rowPage = row.Count > 0 && row[0].Page != 0 ? row[0].Page : 1;
-            var lineCols = moneyColumnsByPage.TryGetValue(rowPage, out var cols) && (cols.Fiyat is not null || cols.Tutar is not null)
+            var lineCols = moneyColumnsByPage.TryGetValue(rowPage, out var cols) && (cols.Amount is not null || cols.UnitPrice is not null)
                 ? cols : fallbackCols;
             // A row without amounts, or one followed by a quantity/unit line, is kept as a pending
             // description for the next row with amounts.
@@ -378,7 +378,7 @@ public static partial class InvoiceLines
     }
 
     /// <summary>Fiyat/Tutar sütunlarının konumu: bu sütunların bulunduğu ilk sayfadan alınır.</summary>
-    private static (double? Fiyat, double? Tutar) DetectLineAmountColumns(IReadOnlyList<TextToken> tokens)
+    private static (double? Amount, double? UnitPrice) DetectLineAmountColumns(IReadOnlyList<TextToken> tokens)
     {
         foreach (var pg in tokens.GroupBy(t => t.Page == 0 ? 1 : t.Page).OrderBy(x => x.Key))
         {

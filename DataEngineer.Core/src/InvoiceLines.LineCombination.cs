@@ -20,10 +20,10 @@ public static partial class InvoiceLines
         string docCur,
         bool exactOnly)
     {
-        // Each pool is (gross, gg): gross measures lines with LineGrossTl instead of the unit
-        // value, and gg restricts the pool to foreign statement-side lines measured in the
-        // grand-total form. The gg pools are added only when a real conversion factor is present.
-        var pools = new List<(bool gross, bool gg)> { (false, false), (true, false) };
+        // Each pool is (gross, grand): gross measures lines with LineGrossTl instead of the unit
+        // value, and grand restricts the pool to foreign statement-side lines measured in the
+        // grand-total form. The grand pools are added only when a real conversion factor is present.
+        var pools = new List<(bool gross, bool grand)> { (false, false), (true, false) };
         if (factor > 1.001m)
         {
             pools.Add((false, true));
@@ -33,15 +33,15 @@ public static partial class InvoiceLines
         InvoiceAmountPick? bestNear = null;
         var bestDist = decimal.MaxValue;
 
-        foreach (var (gross, gg) in pools)
+        foreach (var (gross, grand) in pools)
         {
-            var pool = gg
+            var pool = grand
                 ? lines.Where(l => IsForeignStatementSide(l.Description)).ToList()
                 : lines.ToList();
             if (pool.Count == 0)
                 continue;
 
-            Func<InvoiceLine, decimal> measure = gg
+            Func<InvoiceLine, decimal> measure = grand
                 ? (gross ? l => LineGrandGrossTl(l, factor) : l => LineGrandUnitTl(l, factor))
                 : gross
                     ? l => LineGrossTl(l, factor)
@@ -49,9 +49,9 @@ public static partial class InvoiceLines
 
             decimal poolTarget;
             decimal poolTol;
-            if (gg)
+            if (grand)
             {
-                // A gg pool whose plain sum already sits within max(0.51, 2% of target) of the
+                // A grand pool whose plain sum already sits within max(0.51, 2% of target) of the
                 // target is skipped. For a target of 10,000 that band is 200.
                 var poolSum = Sum(pool);
                 var safetyMax = Math.Max(0.51m, Math.Abs(target) * 0.02m);
@@ -60,7 +60,7 @@ public static partial class InvoiceLines
                 // Pools containing a USD unit-fragment price of 100 or more are skipped as well.
                 if (pool.Any(l => LineLooksLikeUsdUnitFragmentPrice(l.Raw) && l.Amount >= 100m))
                     continue;
-                // gg pools are matched in document currency, so the TL target is divided back by
+                // grand pools are matched in document currency, so the TL target is divided back by
                 // the factor. With target 52,320.40 and factor 52.3204 the pool target is
                 // 1,000.00.
                 poolTarget = Math.Round(target / factor, 2, MidpointRounding.AwayFromZero);
@@ -92,7 +92,7 @@ public static partial class InvoiceLines
             var comboTl = picked.Sum(l => gross ? LineGrossTl(l, factor) : LineUnitToTl(l, factor));
 
             // The first exact hit wins and ends the search. Pool order therefore sets priority:
-            // unit before gross, and the plain pool before gg.
+            // unit before gross, and the plain pool before grand.
             var nearCap = subtotalMatch
                 || NearLedger(comboTl, target, factor);
             var candidate = new InvoiceAmountPick

@@ -50,20 +50,20 @@ public static partial class InvoiceLines
                 if (nums.Count == 0)
                     continue;
 
-                foreach (var best in nums)
+                foreach (var hit in nums)
                 {
                     // Skip rate numbers on rows like "1 EUR_Dönüşüm 1 = 19,5616 TL"
-                    if (IsMoneyNearRateLabel(ordered, best.Token))
+                    if (IsMoneyNearRateLabel(ordered, hit.Token))
                         continue;
                     // Skip goods/tax column numbers that share the same row altitude as a footer total label
                     // (printer dots " .... " between description and amount).
-                    if (IsFooterAmountLabel(lab.NormLabel) && MoneyLooksLikeLineItem(best.Token, ordered))
+                    if (IsFooterAmountLabel(lab.NormLabel) && MoneyLooksLikeLineItem(hit.Token, ordered))
                         continue;
-                    var cur = NormCurrency(best.Cur);
+                    var cur = NormCurrency(hit.Cur);
                     if (cur.Length == 0)
                         cur = InferCurrencyFromDescription(lab.NormLabel);
                     if (cur.Length == 0)
-                        cur = InferCurrencyFromTokenText(best.Token.Text);
+                        cur = InferCurrencyFromTokenText(hit.Token.Text);
                     // A TL marker in the label overrides any currency found on the amount or
                     // inferred from the text.
                     if (IsTlLabeled(lab.Label) || IsTlLabeled(lab.NormLabel))
@@ -72,24 +72,24 @@ public static partial class InvoiceLines
                     // the foreign amount to the right. Keep both lines.
                     if (cur.Length == 0 && IsForeign(preferNorm) && nums.Count >= 2 && LooksDualColumnMoney(nums))
                     {
-                        var peek = nums.Max(x => Math.Abs(x.Value));
+                        var largest = nums.Max(x => Math.Abs(x.Value));
                         // The largest amount in a dual row is taken as lira; anything within 95%
                         // of it also counts as TRY, and smaller amounts get the preferred foreign
                         // currency.
-                        cur = Math.Abs(best.Value) >= peek * 0.95m ? "TRY" : preferNorm;
+                        cur = Math.Abs(hit.Value) >= largest * 0.95m ? "TRY" : preferNorm;
                     }
                     if (cur.Length == 0)
                         cur = IsForeign(preferNorm) ? preferNorm : "TRY";
 
-                    var amt = Math.Abs(best.Value);
+                    var amt = Math.Abs(hit.Value);
                     result.Add(new InvoiceLine
                     {
                         Amount = amt,
                         Description = lab.Label,
                         Currency = cur,
                         Page = pageNo,
-                        Bounds = PadAmount(best.Token.Bounds),
-                        Raw = best.Token.Text,
+                        Bounds = PadAmount(hit.Token.Bounds),
+                        Raw = hit.Token.Text,
                         IsTotal = true,
                     });
                 }
@@ -164,10 +164,10 @@ public static partial class InvoiceLines
             if (mp != label.Page)
                 continue;
             var dy = m.T.Bounds.Y + m.T.Bounds.Height / 2 - label.Y;
-            var adAbs = Math.Abs(dy);
+            var absDy = Math.Abs(dy);
             // Amounts whose centre is more than 52 units above or below the label's centre are
             // never paired with it.
-            if (adAbs > 52)
+            if (absDy > 52)
                 continue;
             var dx = m.T.Bounds.X - label.Right;
             var below = dy < -2;
@@ -180,8 +180,8 @@ public static partial class InvoiceLines
             // there is a flat 20-point bonus for a money box under the label. Same-row amounts
             // left of the label's right edge pay 30 extra.
             var score = below
-                ? adAbs * 2 + Math.Abs(m.T.Bounds.X - label.Left) * 0.08 - 20
-                : adAbs * 4 + Math.Max(0, dx) * 0.05 + (dx < 0 ? 30 : 0);
+                ? absDy * 2 + Math.Abs(m.T.Bounds.X - label.Left) * 0.08 - 20
+                : absDy * 4 + Math.Max(0, dx) * 0.05 + (dx < 0 ? 30 : 0);
 
             candidates.Add((m, score));
         }

@@ -37,7 +37,7 @@ public static partial class InvoiceLines
                     // label further on is not picked up.
                     if (tail.Length > 80) tail = tail[..80];
 
-                    // UFRC shredded amounts: "1.327,45" as "1.327,45" or "1.327,4 5" / "1.327,4” 5" / "1 .327, 45"
+                    // OCR-split amounts: "1.327,45" as "1.327,45" or "1.327,4 5" / "1.327,4” 5" / "1 .327, 45"
                     string amountChunk = "";
                     // The shred pattern looks for a short head like "1.32" followed by a separate
                     // "7,45" group, so that a split amount can be rebuilt before the plain amount
@@ -363,8 +363,7 @@ public static partial class InvoiceLines
                     && !LooksVergiHaricLabel(d) && !(d.Contains("urun") && d.Contains("hizmet"))
                 : d.Contains("urun") && d.Contains("hizmet") && d.Contains("toplam");
         }).ToList();
-        var fromGeneric = PickAmountForDocCurrency(generic, totals, docCur);
-        return fromGeneric;
+        return PickAmountForDocCurrency(generic, totals, docCur);
     }
 
     private static InvoiceLine PayableTotal(IReadOnlyList<InvoiceLine> totals, string docCur)

@@ -111,7 +111,7 @@ public static partial class InvoiceLines
         return primary;
     }
 
-    /// <summary>Fix common RapidOCR misreads on invoice total labels (totz→total, etc.).</summary>
+    /// <summary>Fix common OCR misreads on invoice total labels (totz→total, etc.).</summary>
     private static string NormalizeTotalOcr(string norm)
     {
         if (string.IsNullOrWhiteSpace(norm))

@@ -8,7 +8,7 @@ namespace DataEngineer.Core;
 
 /// <summary>
 /// Fatura fişindeki gerçek "ürün tablosu" satırlarını ve genel toplam (TOPLAM / Tutar / KDV) alanlarını çıkarır.
-/// Amaç: perakende listelerini jenerik "match any number" kurallarla şişirmemek (TO-BE-2).
+/// Amaç: perakende listelerini jenerik "match any number" kurallarla şişirmemek.
 /// </summary>
 public static partial class InvoiceLines
 {
@@ -235,7 +235,7 @@ public static partial class InvoiceLines
 
             if (IsGrandTotalRow(rowText) && !IsGoodsColumnHeader(rowText))
             {
-                // Döviz kuru karma geri sayımı toplamla karışmasın (TCMB CABE-25).
+                // Döviz kuru karma geri sayımı toplamla karışmasın.
                 if (IsRateOrConversionNoise(rowText) && !KeepsTotalDespiteRateLabel(rowText))
                     continue;
                 var perRow = FromTotalRowAll(row, preferCurrency);
@@ -258,13 +258,13 @@ public static partial class InvoiceLines
         var deduped = DedupKeepCurrency(totals);
 
         // Aynı rakamın iki kez KDV aşamasına ait fragmanlar (ör. 134 ile 13424): aynı sonunu paylaşırsa,
-        // daha kısa (tam sayı eksiği) olanı alma — gerçek tam sayı varsa. TCMB CABE-25: başlık içinde "13424 183113424"
+        // daha kısa (tam sayı eksiği) olanı alma — gerçek tam sayı varsa. Başlık içinde "13424 183113424"
         deduped = deduped.Where(t => !deduped.Any(o => !ReferenceEquals(o, t) && IsOcrSplitAmountFragment(t.Amount, o.Amount))).ToList();
         deduped = DropFxEqualityRateTwins(deduped, tokens);
         return RelabelDualColumnCurrencies(deduped, preferCurrency);
     }
 
-    /// <summary>CABE-27 §1 — Kur eşitliği satırındaki kurun toplam sanılan ikizlerini ve kur/dönüşüm gürültüsünü atar.</summary>
+    /// <summary>Kur eşitliği satırındaki kurun toplam sanılan ikizlerini ve kur/dönüşüm gürültüsünü atar.</summary>
     private static List<InvoiceLine> DropFxEqualityRateTwins(
         List<InvoiceLine> totals, IReadOnlyList<TextToken> tokens)
     {
@@ -278,7 +278,7 @@ public static partial class InvoiceLines
             .ToList();
     }
 
-    /// <summary>"1 USD = 45,91" / "1 EUR = 54,71" satırlarından kur sayıları (CABE-27).</summary>
+    /// <summary>"1 USD = 45,91" / "1 EUR = 54,71" satırlarından kur sayıları.</summary>
     private static List<decimal> DetectFxEqualityRates(IReadOnlyList<TextToken> tokens)
     {
         string blob = LedgerColumns.Normalize(string.Join(" ", tokens.Select(t => t.Text)));
@@ -312,7 +312,7 @@ public static partial class InvoiceLines
         return false;
     }
 
-    /// <summary>Mega TRY + USD yan yana: aynı dip çizgide iki tutar, profilde TRY — birini TRY, birini profil dövizi bırak (CABE-27).</summary>
+    /// <summary>Mega TRY + USD yan yana: aynı dip çizgide iki tutar, profilde TRY — birini TRY, birini profil dövizi bırak.</summary>
     private static List<InvoiceLine> RelabelDualColumnCurrencies(
         List<InvoiceLine> totals, string? preferCurrency)
     {
@@ -343,8 +343,8 @@ public static partial class InvoiceLines
 
             bool sameLine = Math.Abs(larger.Bounds.Y + larger.Bounds.Height / 2
                 - (smaller.Bounds.Y + smaller.Bounds.Height / 2)) < 28;
-            bool laterRow = ShortDescriptionKey(larger.Description) == ShortDescriptionKey(smaller.Description);
-            if (!sameLine && !laterRow)
+            bool sameLabel = ShortDescriptionKey(larger.Description) == ShortDescriptionKey(smaller.Description);
+            if (!sameLine && !sameLabel)
                 continue;
 
             for (int i = 0; i < list.Count; i++)
@@ -358,10 +358,10 @@ public static partial class InvoiceLines
                     list[i] = CloneLine(t, currency: "TRY");
                 else if (Near(t.Amount, smaller.Amount, 0.05m) && ShortDescriptionKey(t.Description) == ShortDescriptionKey(smaller.Description))
                 {
-                    string job = NormCurrency(t.Currency);
+                    string cur = NormCurrency(t.Currency);
                     // An explicit other currency on the smaller amount is kept. Only empty, TRY,
                     // TL or the preferred code is replaced.
-                    if (job.Length == 0 || job == "TRY" || job == "TL" || job == prefer)
+                    if (cur.Length == 0 || cur == "TRY" || cur == "TL" || cur == prefer)
                         list[i] = CloneLine(t, currency: prefer);
                 }
             }

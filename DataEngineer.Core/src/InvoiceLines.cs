@@ -113,7 +113,7 @@ public static partial class InvoiceLines
         RegexOptions.Compiled);
 
     /// <summary>English final-total labels; TotalPhrases adds "toplam" to them.</summary>
-    private static readonly string[] Bullets =
+    private static readonly string[] EnglishTotalLabels =
     {
         "grand total", "invoice total", "total amount", "total due", "amount due"
     };
@@ -124,7 +124,7 @@ public static partial class InvoiceLines
         ("toplam", PlainTotalLabels),
         ("document-total", DocumentTotalLabels),
         ("cash-total", new[] { "nakit toplam iskonto sonrasi", "nakit toplam" }),
-        ("total", Bullets.Append("toplam").ToArray()),
+        ("total", EnglishTotalLabels.Append("toplam").ToArray()),
     };
 
     /// <summary>VAT rates used to derive the VAT-exclusive amount from a VAT-inclusive one.</summary>
@@ -177,14 +177,14 @@ public static partial class InvoiceLines
         var totals = ExtractTotals(tokens, docCur);
         totals = FilterSpuriousGoodsTotals(totals, lines);
 
-        var fragmentTotals = DropFragmentTotals(totals, lines);
-        lines = DropOcrTwinsOfTotals(lines, fragmentTotals);
-        lines = DropListPriceWhenTotalExists(lines, fragmentTotals);
-        lines = DropInflatedOcrOfTotals(lines, fragmentTotals);
+        var keptTotals = DropFragmentTotals(totals, lines);
+        lines = DropOcrTwinsOfTotals(lines, keptTotals);
+        lines = DropListPriceWhenTotalExists(lines, keptTotals);
+        lines = DropInflatedOcrOfTotals(lines, keptTotals);
         // Withholding rows are removed from both lines and totals. This keeps them out of every
         // combination and labelled lookup below.
         lines = lines.Where(l => !IsWithholdingNoise(LedgerColumns.Normalize(l.Description))).ToList();
-        totals = fragmentTotals.Where(t => !IsWithholdingNoise(LedgerColumns.Normalize(t.Description))).ToList();
+        totals = keptTotals.Where(t => !IsWithholdingNoise(LedgerColumns.Normalize(t.Description))).ToList();
 
         // Kinds are tried in the user's order, and the first one that yields an amount is
         // returned. A line kind that finds no match moves on to the next kind instead of failing.
@@ -318,7 +318,7 @@ public static partial class InvoiceLines
             return false;
         }
 
-        var lines = ResolveRemaining(
+        var linePick = ResolveRemaining(
             tokens,
             sumLedgers,
             currency,
@@ -326,10 +326,10 @@ public static partial class InvoiceLines
             sellingRate,
             invoiceRate,
             Array.Empty<InvoiceLine>());
-        if (lines.FailedMatch || !lines.Exact || lines.Lines.Count < 2)
+        if (linePick.FailedMatch || !linePick.Exact || linePick.Lines.Count < 2)
             return false;
 
-        return !HasRemainingProductLines(tokens, currency, lines.Lines);
+        return !HasRemainingProductLines(tokens, currency, linePick.Lines);
     }
 
     internal static bool SameProductLine(InvoiceLine a, InvoiceLine b)
@@ -388,14 +388,14 @@ public static partial class InvoiceLines
         lines = Extract(tokens, docCur);
         var totals = ExtractTotals(tokens, docCur);
         totals = FilterSpuriousGoodsTotals(totals, lines);
-        var fragmentTotals = DropFragmentTotals(totals, lines);
-        lines = DropOcrTwinsOfTotals(lines, fragmentTotals);
-        lines = DropListPriceWhenTotalExists(lines, fragmentTotals);
-        lines = DropInflatedOcrOfTotals(lines, fragmentTotals);
+        var keptTotals = DropFragmentTotals(totals, lines);
+        lines = DropOcrTwinsOfTotals(lines, keptTotals);
+        lines = DropListPriceWhenTotalExists(lines, keptTotals);
+        lines = DropInflatedOcrOfTotals(lines, keptTotals);
         lines = lines.Where(l => !IsWithholdingNoise(LedgerColumns.Normalize(l.Description))).ToList();
         // Succeeds when either lines or totals survive. The caller still checks whether any lines
         // are left.
-        return lines.Count > 0 || fragmentTotals.Count > 0;
+        return lines.Count > 0 || keptTotals.Count > 0;
     }
 
     /// <summary>Debug / UI: amounts Resolve would evaluate for each ledger column, without matching.</summary>
@@ -418,13 +418,13 @@ public static partial class InvoiceLines
         var lines = Extract(tokens, docCur);
         var totals = ExtractTotals(tokens, docCur);
         totals = FilterSpuriousGoodsTotals(totals, lines);
-        var fragmentTotals = DropFragmentTotals(totals, lines);
-        lines = DropOcrTwinsOfTotals(lines, fragmentTotals);
-        lines = DropListPriceWhenTotalExists(lines, fragmentTotals);
+        var keptTotals = DropFragmentTotals(totals, lines);
+        lines = DropOcrTwinsOfTotals(lines, keptTotals);
+        lines = DropListPriceWhenTotalExists(lines, keptTotals);
         // This path does not drop inflated copies of totals, so line sums can differ from what
         // Resolve combines.
         lines = lines.Where(l => !IsWithholdingNoise(LedgerColumns.Normalize(l.Description))).ToList();
-        totals = fragmentTotals.Where(t => !IsWithholdingNoise(LedgerColumns.Normalize(t.Description))).ToList();
+        totals = keptTotals.Where(t => !IsWithholdingNoise(LedgerColumns.Normalize(t.Description))).ToList();
 
         var peeks = new List<AmountFieldPeek>();
         foreach (var rule in MatchRulesStore.Current.AmountOrder.Where(s => s.Enabled && !s.IsCustom))
@@ -589,7 +589,7 @@ public static partial class InvoiceLines
         if (rates.Count == 0)
             return null;
 
-        bool big(decimal fxAmt) => rates.Any(r =>
+        bool ExplainsTlGoods(decimal fxAmt) => rates.Any(r =>
         {
             // The TL value is truncated to cents. For example, 1000 × 32.5 = 32500 counts against
             // a TL goods amount of 33000, because 32500 ≥ 0.98 × 33000 = 32340. A shortfall of at
@@ -600,7 +600,7 @@ public static partial class InvoiceLines
         });
 
         // When the current hit already explains the TL amount, null tells the caller to keep it.
-        if (big(hit.Amount))
+        if (ExplainsTlGoods(hit.Amount))
             return null;
 
         InvoiceLine? best = null;
@@ -615,7 +615,7 @@ public static partial class InvoiceLines
                 continue;
             if (cur.Length > 0 && cur != NormCurrency(docCur))
                 continue;
-            if (!big(a))
+            if (!ExplainsTlGoods(a))
                 continue;
             // Among the qualifying amounts, the one highest on the page wins.
             if (best == null || tok.Bounds.Y < best.Bounds.Y)

@@ -43,12 +43,12 @@ public static class LearnRag
                 s += (1 + Math.Log(freq)) * idf;
             }
 
-            var title = chunk.SearchBlob;
+            var blob = chunk.SearchBlob;
             // The whole trimmed, lower-cased query must appear verbatim in the search blob to earn
             // the flat +4 bonus. Queries under 4 characters are excluded so short fragments don't
             // match everywhere.
             if (query.Trim().ToLowerInvariant().Length >= 4
-                && title.Contains(query.Trim().ToLowerInvariant(), StringComparison.Ordinal))
+                && blob.Contains(query.Trim().ToLowerInvariant(), StringComparison.Ordinal))
                 s += 4;
 
             scored.Add((chunk, s));

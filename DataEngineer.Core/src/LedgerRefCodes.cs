@@ -58,7 +58,7 @@ public static class LedgerRefCodes {
 				// Only the first row for each invoice key gets a ref. Later rows with the same key
 				// pick up that code in the label loop below.
 				if (!seen.Add(key)) continue;
-				int inv = fill.InvoiceNoPage > 0 ? fill.InvoiceNoPage : 1;
+				int page = fill.InvoiceNoPage > 0 ? fill.InvoiceNoPage : 1;
 				var prior = old.FirstOrDefault(
 					s => s.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
 				string code;
@@ -81,7 +81,7 @@ public static class LedgerRefCodes {
 				// A reused or migrated code also claims its number, so a later invoice in the same
 				// run cannot take it.
 				if (TryParseSequence(prefix, code, out int seq)) used.Add(seq);
-				refs.Add(new InvoiceRef(key, inv, code, fill.InvoiceNoBounds));
+				refs.Add(new InvoiceRef(key, page, code, fill.InvoiceNoBounds));
 			}
 			foreach (var fill in group) {
 				string key = InvoiceKey(fill);
@@ -623,8 +623,8 @@ public static class LedgerRefCodes {
 				marks[write.Text] = write.Page;
 		if (marks.Count == 0) {
 			// no ref is marked any more: drop the marker file.
-			string v2 = MarkerPath(pdfPath);
-			try { if (v2.Length > 0 && File.Exists(v2)) File.Delete(v2); } catch { }
+			string marker = MarkerPath(pdfPath);
+			try { if (marker.Length > 0 && File.Exists(marker)) File.Delete(marker); } catch { }
 			return;
 		}
 		WriteMarks(pdfPath, marks);

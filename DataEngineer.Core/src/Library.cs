@@ -553,7 +553,7 @@ public static class DocumentLibrary
 
     private static ImportedDocument? FindByPath(string fullPath)
     {
-        return (_state ?? null)?.Documents.FirstOrDefault(d =>
+        return _state?.Documents.FirstOrDefault(d =>
         {
             try { return string.Equals(Path.GetFullPath(d.FullPath), fullPath, StringComparison.OrdinalIgnoreCase); }
             catch { return false; }

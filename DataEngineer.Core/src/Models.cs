@@ -199,8 +199,8 @@ public sealed class LedgerSheet
         // An explicit header row is an Excel row number; subtracting usedStartRow turns it into a
         // grid index, clamped so a row outside the used range still picks the first or last grid
         // row. Example: usedStartRow 3, header row 5 → index 2.
-        if (headerExcelRow is { } en && en > 0)
-            headerIdx = Math.Clamp(en - usedStartRow, 0, list.Count - 1);
+        if (headerExcelRow is { } excelRow && excelRow > 0)
+            headerIdx = Math.Clamp(excelRow - usedStartRow, 0, list.Count - 1);
         else
         {
             // Fallback order: a row naming a description column, then the detector's header row,

@@ -589,13 +589,13 @@ public sealed class PdfDocumentService : IDisposable
             var fills = page is not null ? ExtractFills(page, tableBounds) : new List<PdfFill>();
 
             // Column wins only after measuring: rows may differ because the viewer merges lines.
-            var latGuide = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, statementLayout: true, polish: true);
-            var latPlain = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, statementLayout: false, polish: true);
+            var statementGrid = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, statementLayout: true, polish: true);
+            var textGrid = TableDetector.Build(inRect, pageNumber, tableBounds, rules, columns, rows, fills, statementLayout: false, polish: true);
             // With guides the grid whose column count is closest to the guide count wins;
             // otherwise score and column count decide.
             var grid = spatialGuide
-                ? PreferGuidedGrid(latGuide, latPlain, columns?.Count ?? 0)
-                : BetterGrid(latGuide, latPlain, PrefersTextLayout);
+                ? PreferGuidedGrid(statementGrid, textGrid, columns?.Count ?? 0)
+                : BetterGrid(statementGrid, textGrid, PrefersTextLayout);
 
             if (!PrefersTextLayout && !spatialGuide)
             {
@@ -909,15 +909,15 @@ public sealed class PdfDocumentService : IDisposable
             // one rule at its darkest index.
             foreach (int y in ClusterDark(rowDark, 0.45f, maxRun: 4))
             {
-                var left = page.ImageToPdf(new System.Drawing.Point(x0 + w / 2, y0 + y));
+                var at = page.ImageToPdf(new System.Drawing.Point(x0 + w / 2, y0 + y));
                 // Detected lines are stretched across the whole selection instead of keeping their
                 // pixel length.
-                result.Add(new PdfRule { X1 = rect.X, Y1 = left.Y, X2 = rect.X + rect.Width, Y2 = left.Y });
+                result.Add(new PdfRule { X1 = rect.X, Y1 = at.Y, X2 = rect.X + rect.Width, Y2 = at.Y });
             }
             foreach (int x in ClusterDark(colDark, 0.35f, maxRun: 4))
             {
-                var left = page.ImageToPdf(new System.Drawing.Point(x0 + x, y0 + h / 2));
-                result.Add(new PdfRule { X1 = left.X, Y1 = rect.Y, X2 = left.X, Y2 = rect.Y + rect.Height });
+                var at = page.ImageToPdf(new System.Drawing.Point(x0 + x, y0 + h / 2));
+                result.Add(new PdfRule { X1 = at.X, Y1 = rect.Y, X2 = at.X, Y2 = rect.Y + rect.Height });
             }
         }
         finally
@@ -1689,13 +1689,12 @@ public sealed class PdfDocumentService : IDisposable
         // The crop is clipped to the image; under 8 px on a side gives null, so OCR callers get no
         // words.
         var r = System.Drawing.Rectangle.Round(page.PdfToImage(pdf));
-        var r2 = r;
-        r2.Intersect(new System.Drawing.Rectangle(0, 0, page.Image.Width, page.Image.Height));
-        if (r2.Width < 8 || r2.Height < 8)
+        r.Intersect(new System.Drawing.Rectangle(0, 0, page.Image.Width, page.Image.Height));
+        if (r.Width < 8 || r.Height < 8)
             return null;
-        var bmp = new Bitmap(r2.Width, r2.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        var bmp = new Bitmap(r.Width, r.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         using var g = System.Drawing.Graphics.FromImage(bmp);
-        g.DrawImage(page.Image, new System.Drawing.Rectangle(0, 0, r2.Width, r2.Height), r2, System.Drawing.GraphicsUnit.Pixel);
+        g.DrawImage(page.Image, new System.Drawing.Rectangle(0, 0, r.Width, r.Height), r, System.Drawing.GraphicsUnit.Pixel);
         return bmp;
     }
 

@@ -173,9 +173,9 @@ public static class SharedWork
         var slash = afterName.IndexOf('\\');
         var server = slash < 0 ? afterName : afterName[..slash];
         var rest = slash < 0 ? "" : afterName[(slash + 1)..];
-        var share2 = rest.IndexOf('\\');
-        var share = share2 < 0 ? rest : rest[..share2];
-        var inside = share2 < 0 ? "" : rest[(share2 + 1)..];
+        var shareEnd = rest.IndexOf('\\');
+        var share = shareEnd < 0 ? rest : rest[..shareEnd];
+        var inside = shareEnd < 0 ? "" : rest[(shareEnd + 1)..];
         // UNC paths to other servers, or paths with no share name, come back with quotes and
         // trailing backslash removed.
         if (share.Length == 0 || !IsThisMachine(server)) return p;

@@ -227,10 +227,10 @@ public static partial class TableDetector
                     double gap = c.X - (last.X + last.Width);
                     if (gap <= touch && !MustSplit(last.Text, c.Text))
                     {
-                        double rt = Math.Max(last.X + last.Width, c.X + c.Width);
-                        double bb = Math.Max(last.Y + last.Height, c.Y + c.Height);
-                        double tt = Math.Min(last.Y, c.Y);
-                        merged[^1] = new Cell(JoinCell(last.Text, c.Text, " "), last.X, tt, rt - last.X, bb - tt);
+                        double right = Math.Max(last.X + last.Width, c.X + c.Width);
+                        double maxY = Math.Max(last.Y + last.Height, c.Y + c.Height);
+                        double minY = Math.Min(last.Y, c.Y);
+                        merged[^1] = new Cell(JoinCell(last.Text, c.Text, " "), last.X, minY, right - last.X, maxY - minY);
                         continue;
                     }
                 }

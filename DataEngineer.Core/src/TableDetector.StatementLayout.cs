@@ -590,10 +590,10 @@ public static partial class TableDetector
 
         // En fazla iki dolu hücresi olan ve 14+ karakterlik metin taşıyan satırlar metin satırı sayılır.
         var colN = grid.Rows[st].Length;
-        var rowsF = new string[colN];
-        var rowsN = new string[colN];
-        Array.Fill(rowsF, "");
-        Array.Fill(rowsN, "");
+        var textRow = new string[colN];
+        var otherRow = new string[colN];
+        Array.Fill(textRow, "");
+        Array.Fill(otherRow, "");
         for (var r = st; r < firstNum; r++)
         {
             var row = grid.Rows[r];
@@ -609,25 +609,25 @@ public static partial class TableDetector
 
                 if (isTextLine)
                 {
-                    rowsF[c] = JoinCell(rowsF[c], row[c], " ");
+                    textRow[c] = JoinCell(textRow[c], row[c], " ");
                 }
                 else
                 {
-                    rowsN[c] = JoinCell(rowsN[c], row[c], "\n");
+                    otherRow[c] = JoinCell(otherRow[c], row[c], "\n");
                 }
             }
         }
 
-        grid.Rows[st] = rowsF;
-        if (rowsN.Any(v => !string.IsNullOrWhiteSpace(v)))
+        grid.Rows[st] = textRow;
+        if (otherRow.Any(v => !string.IsNullOrWhiteSpace(v)))
         {
             if (st + 1 < firstNum)
             {
-                grid.Rows[st + 1] = rowsN;
+                grid.Rows[st + 1] = otherRow;
             }
             else
             {
-                grid.Rows.Insert(st + 1, rowsN);
+                grid.Rows.Insert(st + 1, otherRow);
                 firstNum++;
             }
 
@@ -683,23 +683,23 @@ public static partial class TableDetector
             return;
         }
 
-        var mF = IndexOf(subRow, @"maddi|duran\s*varl[ıi]k");
-        var mT = IndexOf(subRow, @"tan[ıi]mlanm[ıi][sş]|fayda\s*plan");
-        var mG = IndexOf(subRow, @"ge[cç]mi[sş]\s*y[ıi]l");
-        var mP = IndexOf(subRow, @"d[öo]nem\s*kar");
+        var tangibleCol = IndexOf(subRow, @"maddi|duran\s*varl[ıi]k");
+        var definedBenefitCol = IndexOf(subRow, @"tan[ıi]mlanm[ıi][sş]|fayda\s*plan");
+        var priorYearCol = IndexOf(subRow, @"ge[cç]mi[sş]\s*y[ıi]l");
+        var periodProfitCol = IndexOf(subRow, @"d[öo]nem\s*kar");
         if (firstYear is not null)
         {
             // If no matching subheader column is found, the groups fall back to columns 3 and 6. A
-            // span is always at least 2 columns. Example: mF 3 and mT 5 give a span of 3.
-            var start = mF >= 1 ? mF : 3;
-            var span = mT > start ? mT - start + 1 : 2;
+            // span is always at least 2 columns. Example: tangibleCol 3 and definedBenefitCol 5 give a span of 3.
+            var start = tangibleCol >= 1 ? tangibleCol : 3;
+            var span = definedBenefitCol > start ? definedBenefitCol - start + 1 : 2;
             span = Math.Clamp(span, 2, Math.Max(2, baseRow.Length - start));
             PlaceGroup(baseRow, grid.CellStyles[detail], start, span, firstYear, hdr);
         }
         if (secondYear is not null)
         {
-            var start = mG >= 1 ? mG : 6;
-            var span = mP > start ? mP - start + 1 : 2;
+            var start = priorYearCol >= 1 ? priorYearCol : 6;
+            var span = periodProfitCol > start ? periodProfitCol - start + 1 : 2;
             span = Math.Clamp(span, 2, Math.Max(2, baseRow.Length - start));
             PlaceGroup(baseRow, grid.CellStyles[detail], start, span, secondYear, hdr);
         }

@@ -295,8 +295,7 @@ public static partial class TableDetector
             .Concat(new[] { left, right }), charW);
         // The same strong vertical rules feed both the cut candidates and the final split, so
         // drawn lines can split a chosen band even when another candidate won.
-        var chosen = SplitBandsWithRules(PickColumnBands(densest, a, b, c), StrongAxes(rules, vertical: true, bounds, tol: 4.2), charW);
-        return chosen;
+        return SplitBandsWithRules(PickColumnBands(densest, a, b, c), StrongAxes(rules, vertical: true, bounds, tol: 4.2), charW);
     }
 
     /// <summary>
@@ -374,24 +373,24 @@ public static partial class TableDetector
     private static List<Band> SplitBandsWithRules(List<Band> bands, List<double> colX, double charW)
     {
         if (bands.Count == 0 || colX.Count == 0) return bands;
-        var bands2 = bands.ToList();
+        var split = bands.ToList();
         foreach (double cut in colX.OrderBy(v => v))
         {
-            for (int i = 0; i < bands2.Count; i++)
+            for (int i = 0; i < split.Count; i++)
             {
-                var b = bands2[i];
+                var b = split[i];
                 double wl = cut - b.Start, wr = b.End - cut;
                 // A cut splits a band only when both halves are at least max(14, 4 character
                 // widths) wide; cuts near an existing edge are ignored.
                 if (wl < Math.Max(14, charW * 4) || wr < Math.Max(14, charW * 4)) continue;
                 // Each cut splits at most one band; the right half keeps the original Numeric
                 // flag.
-                bands2[i] = b with { End = cut };
-                bands2.Insert(i + 1, new Band(cut, b.End, b.Numeric));
+                split[i] = b with { End = cut };
+                split.Insert(i + 1, new Band(cut, b.End, b.Numeric));
                 break;
             }
         }
-        return bands2;
+        return split;
     }
 
     /// <summary>

@@ -384,9 +384,8 @@ public static class TableScanner
         if (tokens.Count == 0) return false;
         // This is the topmost edge, not an average. Tokens whose centre lies within 10 of two
         // units below it form the top line.
-        var avgTop = tokens.Max(t => t.Bounds.Y + t.Bounds.Height);
-        var top = string.Join(" ", tokens.Where(t => Math.Abs((t.Bounds.Y + t.Bounds.Height / 2) - (avgTop - 2)) < 10).Select(t => t.Text));
-        var text = top.Trim();
+        var topEdge = tokens.Max(t => t.Bounds.Y + t.Bounds.Height);
+        var text = string.Join(" ", tokens.Where(t => Math.Abs((t.Bounds.Y + t.Bounds.Height / 2) - (topEdge - 2)) < 10).Select(t => t.Text)).Trim();
         return LooksLikeTitle(text) || LooksLikeHeader(text) || IsNewTableIntro(text) || LooksLikeTableBreak(text);
     }
 

@@ -530,11 +530,11 @@ public sealed class WorkbookSession
                 // fallback is disallowed; otherwise the PDF is analyzed again.
                 if (cached.UsedOcr || !NeedsOcrFallback(cached, doc.FileName) || !allowOcrFallback)
                 {
-                    var miCached = AzureDocIntel.TryEnrich(doc.FullPath, cached, doc.PageCount);
-                    if (miCached != null)
+                    var enrichedCached = AzureDocIntel.TryEnrich(doc.FullPath, cached, doc.PageCount);
+                    if (enrichedCached != null)
                     {
-                        InvoiceProfileCache.TrySave(doc, miCached);
-                        return (doc, miCached);
+                        InvoiceProfileCache.TrySave(doc, enrichedCached);
+                        return (doc, enrichedCached);
                     }
                     return (doc, cached);
                 }
@@ -547,11 +547,11 @@ public sealed class WorkbookSession
             using var pdf = new PdfDocumentService(doc.FullPath);
             doc.PageCount = pdf.PageCount;
             DocumentProfile profile;
-            // Full scans use the higher OCR DPI, 2200 versus 1400.
-            var forcedOcrDpi = fullScan ? 2200 : 1400;
+            // Full scans use the higher OCR width, 2200 versus 1400.
+            var forcedOcrWidth = fullScan ? 2200 : 1400;
             if (forceOcr)
             {
-                profile = pdf.Analyze(null, cancel, true, forcedOcrDpi, fullScan);
+                profile = pdf.Analyze(null, cancel, true, forcedOcrWidth, fullScan);
                 profile.UsedOcr = true;
             }
             else
@@ -560,14 +560,14 @@ public sealed class WorkbookSession
                 if (!allowOcr && allowOcrFallback && NeedsOcrFallback(profile, doc.FileName))
                 {
                     cancel.ThrowIfCancellationRequested();
-                    profile = pdf.Analyze(null, cancel, allowOcr: true, ocrMaxWidth: forcedOcrDpi, allPages: fullScan);
+                    profile = pdf.Analyze(null, cancel, allowOcr: true, ocrMaxWidth: forcedOcrWidth, allPages: fullScan);
                     profile.UsedOcr = true;
                 }
             }
 
-            var miPdf = AzureDocIntel.TryEnrich(doc.FullPath, profile, doc.PageCount);
-            if (miPdf != null)
-                profile = miPdf;
+            var enriched = AzureDocIntel.TryEnrich(doc.FullPath, profile, doc.PageCount);
+            if (enriched != null)
+                profile = enriched;
             // Only a profile without OCR, or with forced OCR, a full scan or cloud use is cached;
             // a normal OCR result is not saved.
             if (!allowOcr || forceOcr || fullScan || profile.UsedCloud)
