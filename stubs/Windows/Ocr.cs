@@ -60,15 +60,15 @@ namespace Windows.Media.Ocr
         private static OcrResult ParseTsv(string tsv)
         {
             var lines = new List<OcrLine>();
-            var keys = new Dictionary<string, List<OcrWord>>();
+            var wordsByLine = new Dictionary<string, List<OcrWord>>();
             foreach (var row in tsv.Split('\n'))
             {
                 var c = row.TrimEnd('\r').Split('\t');
                 if (c.Length < 12 || c[0] != "5" || string.IsNullOrWhiteSpace(c[11])) continue;
                 var key = c[2] + "/" + c[3] + "/" + c[4];
-                if (!keys.TryGetValue(key, out var words))
+                if (!wordsByLine.TryGetValue(key, out var words))
                 {
-                    keys[key] = words = new List<OcrWord>();
+                    wordsByLine[key] = words = new List<OcrWord>();
                     lines.Add(new OcrLine { Words = words });
                 }
                 words.Add(new OcrWord
