@@ -12,7 +12,6 @@ public static class DocumentLibrary
     /// Cached catalogue. Null means the next Load reads it from disk again.
     /// </summary>
     private static DocumentLibraryState? _state;
-    private static bool _legacyCopied;
     private const string SharedWorkFolder = "_calisma";
 
     public static string PathFile => Path.Combine(AppPaths.Root, "fatura-yolu.txt");
@@ -43,8 +42,7 @@ public static class DocumentLibrary
             var modern = ModernizePath(raw);
             // Files are copied before the path file is rewritten, so the new folder already holds
             // the old contents. The old folder stays in use until every file has been copied.
-            MigrateLegacyFolder(raw, modern);
-            if (!_legacyCopied)
+            if (!MigrateLegacyFolder(raw, modern))
                 return raw;
             WritePathFile(modern);
             return modern;
@@ -97,15 +95,16 @@ public static class DocumentLibrary
             .Any(p => p.Equals("AuditScan", StringComparison.OrdinalIgnoreCase)
                    || p.Equals("ProofLink", StringComparison.OrdinalIgnoreCase));
 
-    private static void MigrateLegacyFolder(string from, string to)
+    /// <summary>False when a file could not be copied.</summary>
+    private static bool MigrateLegacyFolder(string from, string to)
     {
-        _legacyCopied = true;
+        bool copied = true;
         try
         {
             // The target is created even when the old folder no longer exists.
             Directory.CreateDirectory(to);
             if (!Directory.Exists(from) || string.Equals(Path.GetFullPath(from), Path.GetFullPath(to), StringComparison.OrdinalIgnoreCase))
-                return;
+                return true;
             foreach (var file in Directory.EnumerateFiles(from, "*.*", SearchOption.AllDirectories))
             {
                 var rel = Path.GetRelativePath(from, file);
@@ -119,11 +118,12 @@ public static class DocumentLibrary
                         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                         File.Copy(file, dest, false);
                     }
-                    catch { _legacyCopied = false; }
+                    catch { copied = false; }
                 }
             }
         }
-        catch { _legacyCopied = false; }
+        catch { return false; }
+        return copied;
     }
 
     private static void WritePathFile(string path)
