@@ -19,6 +19,8 @@ public sealed class InvoiceMatchPlan
     public int MatchColumn { get; set; } = -1;
     public int LedgerAmountColumn { get; set; } = -1;
     public int TradeDateColumn { get; set; } = -1;
+    public string LedgerAmountHeader { get; set; } = "";
+    public string TradeDateHeader { get; set; } = "";
 
     public string TargetSheet { get; set; } = "";
 
@@ -99,10 +101,12 @@ public sealed class InvoiceMatchPlan
         // A header saved with the old column wins over its index, so a moved column is still
         // found; only when neither resolves does it fall back to the "muavin tutar" guess, then to
         // the saved or detected index even if that column is gone.
-        plan.LedgerAmountColumn = Resolve(sheet, plan.LedgerAmountColumn, saved?.LedgerAmountColumn >= 0 ? HeaderOf(sheet, saved.LedgerAmountColumn) : null)
+        plan.LedgerAmountColumn = Resolve(sheet, plan.LedgerAmountColumn, saved?.LedgerAmountHeader)
             ?? Guess(sheet, "muavin tutar") ?? plan.LedgerAmountColumn;
-        plan.TradeDateColumn = Resolve(sheet, plan.TradeDateColumn, saved?.TradeDateColumn >= 0 ? HeaderOf(sheet, saved.TradeDateColumn) : null)
+        plan.TradeDateColumn = Resolve(sheet, plan.TradeDateColumn, saved?.TradeDateHeader)
             ?? GuessTradeDate(sheet) ?? plan.TradeDateColumn;
+        plan.LedgerAmountHeader = HeaderOf(sheet, plan.LedgerAmountColumn) ?? "";
+        plan.TradeDateHeader = HeaderOf(sheet, plan.TradeDateColumn) ?? "";
 
         foreach (var field in InvoiceFields.All)
         {

@@ -53,6 +53,11 @@ public class InvoiceAnalyzerTests
             var credit = new LedgerRow { ExcelRow = 3, Description = "ABC2024000000123 iade", LedgerAmount = -1190m };
             var refund = Assert.Single(InvoiceLedgerEngine.Fill(new[] { credit }, new[] { (doc, profile) }, new InvoiceMatchPlan()));
             Assert.Equal(-10m, refund.Difference);
+
+            // A saved plan finds its ledger amount and trade date columns by header once they move.
+            var saved = InvoiceMatchPlan.Build(LedgerSheet.FromGrid(new[] { new[] { "Kayıt Açıklama", "Muavin Tutar", "İşlem Tarihi" } }, 1, 1), null);
+            var moved = InvoiceMatchPlan.Build(LedgerSheet.FromGrid(new[] { new[] { "Kayıt Açıklama", "Not", "Ek", "İşlem Tarihi", "Muavin Tutar" } }, 1, 1), saved);
+            Assert.Equal((4, 3), (moved.LedgerAmountColumn, moved.TradeDateColumn));
         }
         finally
         {
