@@ -23,8 +23,8 @@ public static class LearnArt
     public static Bitmap RenderShot(LearnArtKind kind, int width, int height)
     {
         // The light palette is forced before any Theme color is read, so every picture looks the
-        // same whatever theme the user has chosen. This changes shared Theme state for the rest of
-        // the program too.
+        // same whatever theme the user has chosen; the user's theme is set back before returning.
+        var dark = Theme.Dark;
         Theme.SetDark(false);
         // The premultiplied-alpha format is used for the bitmap that is returned. The caller owns
         // it and must dispose it.
@@ -57,6 +57,7 @@ public static class LearnArt
         // surface.
         area.Inflate(-12, -12);
         Draw(g, area, kind);
+        Theme.SetDark(dark);
         return bmp;
     }
 

@@ -15,17 +15,20 @@ public class AddInTests
 {
     /// <summary>
     /// Runs the body on an STA thread with a fresh stand-in Excel; every window that opens is noted
-    /// and closed, so a modal dialog or message box cannot hang the test.
+    /// and closed, so a modal dialog or message box cannot hang the test, and disposed at the end,
+    /// so no later test's theme change reaches a dialog of this thread.
     /// </summary>
     private static List<string> InExcel(Action<Excel.Application> body)
     {
         var opened = new List<string>();
+        var closed = new List<Form>();
         void CloseOpenForms(object? s, EventArgs e)
         {
             foreach (var form in Application.OpenForms.Cast<Form>().ToList())
             {
                 opened.Add(form.GetType().Name + ": " + form.Text);
                 form.Close();
+                closed.Add(form);
             }
         }
         Sta(() =>
@@ -39,7 +42,11 @@ public class AddInTests
                 ExcelDnaUtil.Application = app;
                 body(app);
             }
-            finally { Application.Idle -= CloseOpenForms; }
+            finally
+            {
+                Application.Idle -= CloseOpenForms;
+                closed.ForEach(f => f.Dispose());
+            }
         });
         return opened;
     }

@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using DataEngineer.Core;
+using DataEngineer.UI;
 using DataEngineer.UI.Dialogs;
 using Xunit;
 using static DataEngineer.Tests.TestUi;
@@ -90,7 +91,13 @@ public sealed class InfoDialogsTests : IDisposable
     public void LearnDialogShowsALessonWithItsPicture() => Sta(() =>
     {
         using var dialog = Shown(new LearnDialog());
+        // The picture is drawn in the light theme; the user's dark theme stays.
+        var dark = Theme.Dark;
+        Theme.SetDark(true);
         Find<ListBox>(dialog, "lessons").SelectedIndex = 4;
+        var stayedDark = Theme.Dark;
+        Theme.SetDark(dark);
+        Assert.True(stayedDark);
         var lesson = LearnKnowledge.Lessons[4];
         Assert.Equal(lesson.Title, Find<Label>(dialog, "lessonTitle").Text);
         Assert.Contains("1. " + lesson.Steps[0], Find<TextBox>(dialog, "lessonText").Text);
